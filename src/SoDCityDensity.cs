@@ -1,0 +1,942 @@
+/*
+ * These are Harmony patches and polled helpers that change how the game behaves. While
+ * Plugin.DeepBasements is on, a player below the game's height limit is not rescued if they stand
+ * in a room on a negative floor: a prefix skips the game's out-of-world check, and another mod's
+ * pier rescue is skipped too. That second patch is added by name the first time a city is
+ * generated or loaded. EchelonSwitch turns Game.allowEchelons off for generated cities and later
+ * puts the saved value back. The City Editor helpers thin the fog, re-centre the camera pivot and
+ * add a Random button for the city name. Every path passes its messages to Plugin.Find.
+ */
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using HarmonyLib;
+using Il2CppInterop.Runtime.InteropTypes.Arrays;
+using TMPro;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.Rendering;
+using UnityEngine.Rendering.HighDefinition;
+using UnityEngine.UI;
+using UnityStandardAssets.Characters.FirstPerson;
+using Object = UnityEngine.Object;
+
+namespace SoDCityDensity;
+
+/// <summary>
+/// Returning false from this prefix skips PlayerOutOfWorldCheck, and the caller then gets the
+/// __result set here.
+/// </summary>
+[HarmonyPatch(typeof(FirstPersonController), "PlayerOutOfWorldCheck")]
+internal static class DeepBasements
+{
+	/// <summary>
+	/// At or above this height the game's own check always runs unchanged.
+	/// </summary>
+	private const float GameLow = -50f;
+
+	/// <summary>
+	/// Unscaled time before which no new message is sent, so the log is throttled.
+	/// </summary>
+	private static float nextLog;
+
+	/// <summary>
+	/// Example with DeepLimit -200: y -80 in a room on floor -2 gives flag true, so __result is
+	/// false and the original is skipped. y -80 on floor 0, or y -250, lets the original run. A NaN
+	/// height also always reaches the original.
+	/// </summary>
+	private static bool Prefix(FirstPersonController __instance, ref bool __result)
+	{
+		try
+		{
+			if (!Plugin.DeepBasements.Value)
+			{
+				return true;
+			}
+			float y = __instance.transform.position.y;
+			if (float.IsNaN(y) || y >= GameLow)
+			{
+				return true;
+			}
+			Player instance = Player.Instance;
+			NewRoom currentRoom = ((instance != null) ? instance.currentRoom : null);
+			// A room with no floor counts as floor 0, so it is never treated as a basement.
+			int num = ((currentRoom != null && currentRoom.floor != null) ? currentRoom.floor.floor : 0);
+			bool flag = currentRoom != null && num < 0 && y >= Plugin.DeepLimit.Value;
+			// Unscaled time keeps the 10 s throttle running while the game is paused.
+			if (Time.unscaledTime >= nextLog)
+			{
+				nextLog = Time.unscaledTime + 10f;
+				Plugin.Find(string.Format("player at height {0:0.#} (game limit {1:0}) in {2}: ", y, GameLow, (currentRoom == null) ? "no room" : $"'{currentRoom.name}' floor {num}") + (flag ? "deep basement, left where they are" : "the game's out-of-world rescue runs"));
+			}
+			if (!flag)
+			{
+				return true;
+			}
+			__result = false;
+			return false;
+		}
+		catch
+		{
+			// Any exception falls back to the game's own check.
+			return true;
+		}
+	}
+
+	/// <summary>
+	/// Uses the same room and negative-floor rule as the prefix, but has no height test. `where` is
+	/// filled for messages even when the result is false.
+	/// </summary>
+	internal static bool InBasement(out string where)
+	{
+		where = "no room";
+		Player instance = Player.Instance;
+		NewRoom val = ((instance != null) ? instance.currentRoom : null);
+		if (val == null)
+		{
+			return false;
+		}
+		int num = ((val.floor != null) ? val.floor.floor : 0);
+		where = $"'{val.name}' floor {num}";
+		return num < 0;
+	}
+}
+
+/// <summary>
+/// Patches a method of another mod, found by name at run time, so this code compiles without that
+/// mod.
+/// </summary>
+internal static class PierRescue
+{
+	private static bool tried;
+
+	private static float nextLog;
+
+	internal static void Hook(Harmony h)
+	{
+		// tried is set only once the setting is on. While the option is off, a later call can
+		// still hook. After one attempt, success or failure, no call tries again.
+		if (tried || !Plugin.DeepBasements.Value)
+		{
+			return;
+		}
+		tried = true;
+		try
+		{
+			// TypeByName returns null when that mod is not loaded, and that null leads to the
+			// message below.
+			Type type = AccessTools.TypeByName("CustomBuildings.PierBuilder");
+			MethodInfo methodInfo = ((type != null) ? AccessTools.Method(type, "BackOnThePier") : null);
+			if (methodInfo == null)
+			{
+				Plugin.Find("no pier rescue from another mod found, nothing to skip");
+			}
+			else
+			{
+				h.Patch(methodInfo, new HarmonyMethod(typeof(PierRescue), "Prefix"));
+				Plugin.Find("pier rescue of the custom buildings mod found: skipped while the player is in a basement room");
+			}
+		}
+		catch (Exception ex)
+		{
+			Plugin.Find("pier rescue could not be hooked: " + ex.GetType().Name + " " + ex.Message);
+		}
+	}
+
+	/// <summary>
+	/// Unlike the out-of-world prefix, there is no height test here: any negative floor skips the
+	/// pier rescue.
+	/// </summary>
+	private static bool Prefix()
+	{
+		try
+		{
+			string where;
+			if (!Plugin.DeepBasements.Value || !DeepBasements.InBasement(out where))
+			{
+				return true;
+			}
+			if (Time.unscaledTime >= nextLog)
+			{
+				nextLog = Time.unscaledTime + 30f;
+				Player instance = Player.Instance;
+				Plugin.Find($"player below the sea surface at height {((instance != null) ? instance.transform.position.y : 0f):0.#} in {where}: deep basement, pier rescue skipped");
+			}
+			// False skips BackOnThePier for this call.
+			return false;
+		}
+		catch
+		{
+			return true;
+		}
+	}
+}
+
+/// <summary>
+/// This and the two prefixes below all call Hook. Whichever of generate, load or new game runs
+/// first adds the patch, and the tried flag makes the later calls return at once.
+/// </summary>
+[HarmonyPatch(typeof(CityConstructor), "GenerateNewCity")]
+internal static class PierHookOnGenerate
+{
+	private static void Prefix()
+	{
+		PierRescue.Hook(Plugin.H);
+	}
+}
+
+[HarmonyPatch(typeof(CityConstructor), "LoadSaveGame")]
+internal static class PierHookOnLoad
+{
+	private static void Prefix()
+	{
+		PierRescue.Hook(Plugin.H);
+	}
+}
+
+[HarmonyPatch(typeof(CityConstructor), "LoadCityStartNewGame")]
+internal static class PierHookOnNewGame
+{
+	private static void Prefix()
+	{
+		PierRescue.Hook(Plugin.H);
+	}
+}
+
+internal static class EchelonSwitch
+{
+	/// <summary>
+	/// True while allowEchelons is lowered by this class and not yet restored.
+	/// </summary>
+	private static bool lowered;
+
+	private static float nextCheck;
+
+	private static CityConstructor cached;
+
+	/// <summary>
+	/// The value Restore puts back. It defaults to true if OnGenerate never saved one.
+	/// </summary>
+	private static bool oldValue = true;
+
+	internal static void OnGenerate()
+	{
+		try
+		{
+			if (Plugin.Echelons.Value || Game.Instance == null)
+			{
+				return;
+			}
+			// A city made by the City Planner mod keeps the echelon setting that mod chose.
+			if (PlannerCheck.PlannedCity())
+			{
+				Plugin.Find("Echelon Floors: City Planner city, its own Echelon setting is used");
+				return;
+			}
+			// The old value is saved only on the first lowering. Without this, a second generation
+			// before Restore would save the already-lowered false.
+			if (!lowered)
+			{
+				oldValue = Game.Instance.allowEchelons;
+				lowered = true;
+			}
+			Game.Instance.allowEchelons = false;
+			Plugin.Find("Echelon Floors off for this new city: tower tops are built as ordinary floors");
+		}
+		catch (Exception ex)
+		{
+			Plugin.Find("Echelon Floors switch failed, the game's setting is kept: " + ex.GetType().Name + " " + ex.Message);
+		}
+	}
+
+	/// <summary>
+	/// Without force, calls are limited to one every 0.5 s. Restoring also waits while the
+	/// constructor is still generating a new city (loadState below 19). With force, the value is
+	/// put back at once.
+	/// </summary>
+	internal static void Restore(bool force)
+	{
+		if (!lowered || (!force && Time.unscaledTime < nextCheck))
+		{
+			return;
+		}
+		nextCheck = Time.unscaledTime + 0.5f;
+		try
+		{
+			// The constructor is cached and searched for again only after the native object has
+			// been collected.
+			if (cached == null || cached.WasCollected)
+			{
+				cached = Object.FindObjectOfType<CityConstructor>();
+			}
+			CityConstructor val = cached;
+			if (val != null && val.generateNew && (int)val.loadState < 19 && !force)
+			{
+				return;
+			}
+			if (Game.Instance != null)
+			{
+				Game.Instance.allowEchelons = oldValue;
+			}
+			// Cleared so that later Restore calls do nothing until OnGenerate lowers the value
+			// again.
+			lowered = false;
+			Plugin.Find("Echelon Floors: the game's own setting is back (" + (oldValue ? "on" : "off") + ")");
+		}
+		catch
+		{
+		}
+	}
+}
+
+[HarmonyPatch(typeof(CityConstructor), "GenerateNewCity")]
+internal static class EchelonOnGenerate
+{
+	private static void Prefix()
+	{
+		EchelonSwitch.OnGenerate();
+	}
+}
+
+/// <summary>
+/// For a floor not marked isEchelons, at or above the preset's echelonFloorStart in a building
+/// whose preset has echelon floors, the screen's object is destroyed and Setup never runs. Floor
+/// editing keeps the original behaviour.
+/// </summary>
+[HarmonyPatch(typeof(EchelonsLaserScreenController), "Setup")]
+internal static class EchelonLaserScreen
+{
+	private static bool Prefix(EchelonsLaserScreenController __instance, InteractableController newController)
+	{
+		try
+		{
+			// Any missing link in the chain gives null, and then the original Setup runs.
+			NewFloor floor = newController?.interactable?.node?.gameLocation?.thisAsAddress?.floor;
+			if (floor == null || floor.isEchelons)
+			{
+				return true;
+			}
+			SessionData instance = SessionData.Instance;
+			if (instance != null && instance.isFloorEdit)
+			{
+				return true;
+			}
+			NewBuilding building = newController.interactable.node.building;
+			if (building?.preset == null || !building.preset.buildingFeaturesEchelonFloors || floor.floor < building.preset.echelonFloorStart)
+			{
+				return true;
+			}
+			Object.Destroy(__instance.gameObject);
+			return false;
+		}
+		catch
+		{
+			return true;
+		}
+	}
+}
+
+/// <summary>
+/// Reads a public or non-public static property `Active` from the type CityPlanner.Plugin in any
+/// loaded assembly, without depending on that mod at compile time.
+/// </summary>
+internal static class PlannerCheck
+{
+	private static PropertyInfo active;
+
+	private static bool looked;
+
+	internal static bool PlannedCity()
+	{
+		try
+		{
+			if (!looked)
+			{
+				// looked is set before the search, so the assemblies are scanned only once, even
+				// if the type is absent or the scan throws. After that, active stays null and the
+				// answer is false.
+				looked = true;
+				Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
+				foreach (Assembly assembly in assemblies)
+				{
+					Type type = assembly.GetType("CityPlanner.Plugin", throwOnError: false);
+					if (!(type == null))
+					{
+						active = type.GetProperty("Active", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+						break;
+					}
+				}
+			}
+			// A null or non-bool value counts as false.
+			if (active != null && active.GetValue(null) is bool val)
+			{
+				return val;
+			}
+			return false;
+		}
+		catch
+		{
+			return false;
+		}
+	}
+}
+
+internal static class EditorAir
+{
+	/// <summary>
+	/// Each fog this code has changed, with its override state and mean free path from before, so
+	/// Release can restore them exactly.
+	/// </summary>
+	private static readonly System.Collections.Generic.List<(Fog fog, bool ov, float val)> held = new System.Collections.Generic.List<(Fog, bool, float)>();
+
+	/// <summary>
+	/// -1 can never equal a real count, so the first Camera call always counts as a change.
+	/// </summary>
+	private static int lastCount = -1;
+
+	private static bool thin;
+
+	private static float nextFind;
+
+	private static float nextCam;
+
+	private static int stableTicks;
+
+	private static bool camChecked;
+
+	private static bool InEditor()
+	{
+		try
+		{
+			SessionData instance = SessionData.Instance;
+			return instance != null && instance.isCityEdit;
+		}
+		catch
+		{
+			return false;
+		}
+	}
+
+	/// <summary>
+	/// In the editor with the option on, fog is thinned. Outside it, or with the option off, held
+	/// fog is restored. The camera check then runs at most once a second, in the editor only.
+	/// Leaving the editor resets the camera state, so the next session checks again.
+	/// </summary>
+	internal static void Poll()
+	{
+		bool isEditor = InEditor();
+		try
+		{
+			if (isEditor && Plugin.EditorClearAir.Value)
+			{
+				Thin();
+			}
+			else if (thin)
+			{
+				Release();
+			}
+		}
+		catch (Exception ex)
+		{
+			// After a failure, held values are dropped without being restored, and thin is cleared
+			// so the next poll scans anew.
+			held.Clear();
+			thin = false;
+			Plugin.Find("editor haze change failed: " + ex.Message);
+		}
+		if (!isEditor)
+		{
+			lastCount = -1;
+			stableTicks = 0;
+			camChecked = false;
+			return;
+		}
+		if (!(Time.unscaledTime < nextCam))
+		{
+			nextCam = Time.unscaledTime + 1f;
+			try
+			{
+				Camera();
+			}
+			catch (Exception ex2)
+			{
+				Plugin.Find("editor camera check failed: " + ex2.GetType().Name + " " + ex2.Message);
+				camChecked = true;
+			}
+		}
+	}
+
+	/// <summary>
+	/// Does the camera half of Poll alone, with the same reset and the same one-second spacing.
+	/// </summary>
+	internal static void PollCamera()
+	{
+		if (!InEditor())
+		{
+			lastCount = -1;
+			stableTicks = 0;
+			camChecked = false;
+		}
+		else
+		{
+			if (!(Time.unscaledTime < nextCam))
+			{
+				nextCam = Time.unscaledTime + 1f;
+				try
+				{
+					Camera();
+				}
+				catch (Exception ex)
+				{
+					Plugin.Find("editor camera check failed: " + ex.GetType().Name + " " + ex.Message);
+					camChecked = true;
+				}
+			}
+		}
+	}
+
+	/// <summary>
+	/// Acts once per stable city: the building count must be non-zero and unchanged on two more
+	/// checks. Example, counts 0,120,120,120: the first call sees -1→0 and the second 0→120, both
+	/// changes; the third sets stableTicks to 1 and the fourth to 2, so the check runs. Any change
+	/// in the count starts it over.
+	/// </summary>
+	private static void Camera()
+	{
+		CityBuildings val = Object.FindObjectOfType<CityBuildings>();
+		int num = ((val != null && val.buildingDirectory != null) ? val.buildingDirectory.Count : 0);
+		if (num != lastCount)
+		{
+			lastCount = num;
+			stableTicks = 0;
+			camChecked = false;
+		}
+		else if (!camChecked && num != 0 && ++stableTicks >= 2)
+		{
+			camChecked = true;
+			// flag stays true until the first live building sets both corners of the x/y/z
+			// bounding box.
+			bool flag = true;
+			Vector3 val2 = default(Vector3);
+			Vector3 val3 = default(Vector3);
+			Il2CppSystem.Collections.Generic.List<NewBuilding>.Enumerator enumerator = val.buildingDirectory.GetEnumerator();
+			while (enumerator.MoveNext())
+			{
+				NewBuilding current = enumerator.Current;
+				if (!(current == null))
+				{
+					Vector3 position = current.transform.position;
+					if (flag)
+					{
+						val3 = (val2 = position);
+						flag = false;
+					}
+					else
+					{
+						val2 = Vector3.Min(val2, position);
+						val3 = Vector3.Max(val3, position);
+					}
+				}
+			}
+			if (flag)
+			{
+				return;
+			}
+			Vector3 val4 = (val2 + val3) / 2f;
+			CityEditorInputController val5 = Object.FindObjectOfType<CityEditorInputController>();
+			Transform val6 = ((val5 != null) ? val5.cameraPivot : null);
+			if (val6 == null)
+			{
+				Plugin.Find($"City Editor view: {num} buildings, centre {val4.x:0},{val4.z:0}; camera pivot not found");
+				return;
+			}
+			Vector3 position2 = val6.position;
+			// The test uses x and z only, with a 30 unit margin. Example: a city at x 0..500 and a
+			// pivot at x 540 is outside, so the pivot moves to the centre, x 250, and keeps its
+			// height.
+			bool flag2 = position2.x < val2.x - 30f || position2.x > val3.x + 30f || position2.z < val2.z - 30f || position2.z > val3.z + 30f;
+			Plugin.Find($"City Editor view: {num} buildings, city {val2.x:0}..{val3.x:0} x {val2.z:0}..{val3.z:0}, centre {val4.x:0},{val4.z:0}; camera pivot {position2.x:0},{position2.y:0},{position2.z:0}{(flag2 ? ", OUTSIDE the city: moved over the centre" : ", inside the city")}");
+			if (flag2)
+			{
+				val6.position = new Vector3(val4.x, position2.y, val4.z);
+			}
+		}
+	}
+
+	/// <summary>
+	/// Runs at once on the first call, then rescans every 3 s while thin. Each fog not yet held has
+	/// its mean free path raised tenfold, once only.
+	/// </summary>
+	private static void Thin()
+	{
+		if (!thin || !(Time.unscaledTime < nextFind))
+		{
+			nextFind = Time.unscaledTime + 3f;
+			// Keys are native pointers, so the same fog found again, here or twice by AllFogs, is
+			// never multiplied a second time.
+			HashSet<nint> hashSet = new HashSet<nint>();
+			foreach (var item2 in held)
+			{
+				Fog item = item2.fog;
+				if (item != null && !item.WasCollected)
+				{
+					hashSet.Add(item.Pointer);
+				}
+			}
+			foreach (Fog item3 in AllFogs())
+			{
+				if (hashSet.Add(item3.Pointer))
+				{
+					// The old state is recorded before Override, which changes both the override
+					// flag and the value.
+					held.Add((item3, item3.meanFreePath.overrideState, item3.meanFreePath.value));
+					Plugin.Find($"City Editor haze: fog '{item3.name}' enabled {item3.enabled.value}, mean free path {item3.meanFreePath.value:0} -> {item3.meanFreePath.value * 10f:0}, max distance {item3.maxFogDistance.value:0}, volumetric {item3.enableVolumetricFog.value}");
+					item3.meanFreePath.Override(item3.meanFreePath.value * 10f);
+				}
+			}
+			thin = true;
+		}
+	}
+
+	/// <summary>
+	/// Fogs already collected are skipped. The list is then cleared, so the next editor session
+	/// records fresh values.
+	/// </summary>
+	private static void Release()
+	{
+		foreach (var item in held)
+		{
+			Fog item2 = item.fog;
+			bool item3 = item.ov;
+			float item4 = item.val;
+			if (item2 != null && !item2.WasCollected)
+			{
+				item2.meanFreePath.value = item4;
+				item2.meanFreePath.overrideState = item3;
+			}
+		}
+		Plugin.Find($"City Editor closed: haze back as it was ({held.Count} fogs)");
+		held.Clear();
+		thin = false;
+	}
+
+	private static IEnumerable<Fog> AllFogs()
+	{
+		Il2CppSystem.Collections.Generic.List<VolumeComponent>.Enumerator enumerator;
+		foreach (Volume volume in Object.FindObjectsOfType<Volume>())
+		{
+			if (volume == null)
+			{
+				continue;
+			}
+			// Reading volume.profile with no instance would make a copy of the shared profile, so
+			// sharedProfile is read in that case.
+			VolumeProfile val = (volume.HasInstantiatedProfile() ? volume.profile : volume.sharedProfile);
+			if (val == null)
+			{
+				continue;
+			}
+			enumerator = val.components.GetEnumerator();
+			while (enumerator.MoveNext())
+			{
+				Fog val2 = enumerator.Current?.TryCast<Fog>();
+				if (!(val2 == null))
+				{
+					yield return val2;
+				}
+			}
+		}
+		// The session's own volFog is yielded as well, even if a volume also holds it.
+		SessionData instance = SessionData.Instance;
+		if (instance != null && instance.volFog != null && !instance.volFog.WasCollected)
+		{
+			yield return instance.volFog;
+		}
+	}
+}
+
+/// <summary>
+/// Holds at most one fog: the first Fog of a volume named "CityEditor". Only its
+/// enableVolumetricFog is changed, and it is restored when the editor closes or the option is
+/// turned off.
+/// </summary>
+internal static class EditorFog
+{
+	private static Fog fog;
+
+	private static bool oldOv;
+
+	private static bool oldVal;
+
+	private static float next;
+
+	internal static void Poll()
+	{
+		if (Time.unscaledTime < next)
+		{
+			return;
+		}
+		next = Time.unscaledTime + 1f;
+		try
+		{
+			SessionData instance = SessionData.Instance;
+			if (instance == null || !instance.isCityEdit || !Plugin.EditorClearAir.Value)
+			{
+				Restore();
+				return;
+			}
+			// While the held fog is still alive, nothing is searched for again.
+			if (fog != null && !fog.WasCollected)
+			{
+				return;
+			}
+			Volume[] array = Object.FindObjectsOfType<Volume>();
+			foreach (Volume val in array)
+			{
+				if (val == null || !(val.name == "CityEditor"))
+				{
+					continue;
+				}
+				VolumeProfile val2 = (val.HasInstantiatedProfile() ? val.profile : val.sharedProfile);
+				if (val2 == null)
+				{
+					continue;
+				}
+				Il2CppSystem.Collections.Generic.List<VolumeComponent>.Enumerator enumerator = val2.components.GetEnumerator();
+				while (enumerator.MoveNext())
+				{
+					Fog val3 = enumerator.Current?.TryCast<Fog>();
+					if (val3 != null)
+					{
+						fog = val3;
+						oldOv = val3.enableVolumetricFog.overrideState;
+						oldVal = val3.enableVolumetricFog.value;
+						val3.enableVolumetricFog.Override(false);
+						Plugin.Find("[HAZE] City Editor: volume 'CityEditor' volumetric fog " + (oldOv ? oldVal.ToString() : "(not set, main fog's on)") + " -> off (only this value, back when the editor closes)");
+						return;
+					}
+				}
+			}
+		}
+		catch (Exception ex)
+		{
+			// After a failure, the next attempt waits 30 s instead of 1 s.
+			next = Time.unscaledTime + 30f;
+			Plugin.Find("[HAZE] editor fog change failed: " + ex.GetType().Name + " " + ex.Message);
+		}
+	}
+
+	private static void Restore()
+	{
+		if (fog == null)
+		{
+			return;
+		}
+		try
+		{
+			if (!fog.WasCollected)
+			{
+				fog.enableVolumetricFog.value = oldVal;
+				fog.enableVolumetricFog.overrideState = oldOv;
+				Plugin.Find("[HAZE] City Editor closed: volumetric fog setting put back");
+			}
+		}
+		catch
+		{
+		}
+		// Cleared even if restoring threw, so the next editor session searches afresh.
+		fog = null;
+	}
+}
+
+internal static class EditorName
+{
+	/// <summary>
+	/// Unscaled time of the last handled click. -1 means none yet.
+	/// </summary>
+	private static float last = -1f;
+
+	/// <summary>
+	/// Tries CityData, then RestartSafeController. It returns an empty string when both are blank
+	/// or throw.
+	/// </summary>
+	private static string Current()
+	{
+		try
+		{
+			string cityName = CityData.Instance?.cityName;
+			if (!string.IsNullOrWhiteSpace(cityName))
+			{
+				return cityName;
+			}
+		}
+		catch
+		{
+		}
+		try
+		{
+			string cityName2 = RestartSafeController.Instance?.cityName;
+			if (!string.IsNullOrWhiteSpace(cityName2))
+			{
+				return cityName2;
+			}
+		}
+		catch
+		{
+		}
+		return "";
+	}
+
+	/// <summary>
+	/// First finds the name button next to a label reading "City Name". Failing that, it looks for
+	/// text equal to the current city name. The button is cloned beside itself as "CityNameRandom"
+	/// and the width is split about two thirds to one third.
+	/// </summary>
+	internal static void Add(PrototypeDebugPanel panel)
+	{
+		try
+		{
+			ButtonController val2 = null;
+			foreach (TextMeshProUGUI val in panel.GetComponentsInChildren<TextMeshProUGUI>(true))
+			{
+				if (!(val == null) && val.text != null && val.text.Trim().Equals("City Name", StringComparison.OrdinalIgnoreCase) && !(val.transform.parent == null))
+				{
+					val2 = val.transform.parent.GetComponentInChildren<ButtonController>(true);
+					if (val2 != null)
+					{
+						break;
+					}
+				}
+			}
+			if (val2 == null)
+			{
+				string text = Current();
+				foreach (TextMeshProUGUI val3 in panel.GetComponentsInChildren<TextMeshProUGUI>(true))
+				{
+					// When the current name is empty, this fallback cannot match anything.
+					if (!(val3 == null) && text.Length > 0 && val3.text != null && val3.text.Trim() == text.Trim())
+					{
+						val2 = val3.GetComponentInParent<ButtonController>();
+						if (val2 != null)
+						{
+							break;
+						}
+					}
+				}
+			}
+			TextMeshProUGUI val4 = ((val2 != null) ? val2.GetComponentInChildren<TextMeshProUGUI>(true) : null);
+			if (val4 == null || val2 == null)
+			{
+				Plugin.Find("editor Random name: city name button not found");
+				return;
+			}
+			// The fixed name stops a second Add from adding another button.
+			if (val2.transform.parent.Find("CityNameRandom") != null)
+			{
+				return;
+			}
+			GameObject val5 = Object.Instantiate<GameObject>(val2.gameObject, val2.transform.parent);
+			val5.name = "CityNameRandom";
+			RectTransform component = val2.GetComponent<RectTransform>();
+			RectTransform component2 = val5.GetComponent<RectTransform>();
+			// Example with stretched anchors 0.2..0.8: the split is at 0.2+0.6×0.66=0.596, with 3
+			// px gaps on each side. Example with a fixed width of 300: the original becomes 195
+			// wide and moves left 51, and the clone becomes 99 wide and moves right 99.
+			if (component.anchorMax.x - component.anchorMin.x > 0.3f)
+			{
+				float num = component.anchorMin.x + (component.anchorMax.x - component.anchorMin.x) * 0.66f;
+				component.anchorMax = new Vector2(num, component.anchorMax.y);
+				component.offsetMax = new Vector2(-3f, component.offsetMax.y);
+				component2.anchorMin = new Vector2(num, component2.anchorMin.y);
+				component2.offsetMin = new Vector2(3f, component2.offsetMin.y);
+			}
+			else
+			{
+				float x = component.sizeDelta.x;
+				component.sizeDelta = new Vector2(x * 0.66f - 3f, component.sizeDelta.y);
+				component.anchoredPosition -= new Vector2(x * 0.17f, 0f);
+				component2.sizeDelta = new Vector2(x * 0.34f - 3f, component2.sizeDelta.y);
+				component2.anchoredPosition += new Vector2(x * 0.33f, 0f);
+			}
+			Il2CppArrayBase<MenuAutoTextController> componentsInChildren3 = val5.GetComponentsInChildren<MenuAutoTextController>(true);
+			foreach (MenuAutoTextController val6 in componentsInChildren3)
+			{
+				val6.enabled = false;
+			}
+			ButtonController component3 = val5.GetComponent<ButtonController>();
+			// This assignment has its own catch, so a failure here does not stop the label and
+			// click setup below.
+			try
+			{
+				component3.useAutomaticText = false;
+			}
+			catch
+			{
+			}
+			Il2CppArrayBase<TextMeshProUGUI> componentsInChildren4 = val5.GetComponentsInChildren<TextMeshProUGUI>(true);
+			foreach (TextMeshProUGUI val7 in componentsInChildren4)
+			{
+				val7.text = "Random";
+			}
+			Button button = component3.button;
+			if (!(button == null))
+			{
+				// A new event drops any listeners copied from the original, so Random runs only
+				// the handler below.
+				button.onClick = new Button.ButtonClickedEvent();
+				button.interactable = true;
+				button.onClick.AddListener((UnityAction)new Action(() =>
+				{
+					float unscaledTime = Time.unscaledTime;
+					// Clicks less than 0.5 s after the last handled one are ignored.
+					if (!(last >= 0f && unscaledTime - last < 0.5f))
+					{
+						last = unscaledTime;
+						try
+						{
+							string text3 = Current();
+							MainMenuController val9 = Object.FindObjectOfType<MainMenuController>();
+							if (val9 == null)
+							{
+								Plugin.Find("editor Random name: menu not found");
+							}
+							else
+							{
+								string text4 = text3;
+								// RandomCityName is called up to 5 times until
+								// RestartSafeController's name differs from the starting one. If
+								// all five give the same name, that name is still written.
+								for (int num2 = 0; num2 < 5 && text4 == text3; num2++)
+								{
+									val9.RandomCityName();
+									text4 = RestartSafeController.Instance?.cityName ?? "";
+								}
+								// An empty result leaves CityData and the label unchanged.
+								if (text4.Length != 0)
+								{
+									if (CityData.Instance != null)
+									{
+										CityData.Instance.cityName = text4;
+									}
+									if (val4 != null && !val4.WasCollected)
+									{
+										val4.text = text4;
+									}
+									Plugin.Find("editor Random name: " + text3 + " -> " + text4);
+								}
+							}
+						}
+						catch (Exception ex2)
+						{
+							Plugin.Find("editor Random name failed: " + ex2.GetType().Name + " " + ex2.Message);
+						}
+					}
+				}));
+			}
+		}
+		catch (Exception ex)
+		{
+			Plugin.Find("editor Random name could not be added: " + ex.GetType().Name + " " + ex.Message);
+		}
+	}
+}
