@@ -71,7 +71,7 @@ internal static class AreaWealth
         if (Plugin.AreaWealth.Value)
             Results.Add("Wealth by Area", changed > 0,
                 changed > 0 ? $"{changed} homes and businesses took their wealth from their area"
-                            : "no home or business worked out its wealth while this city was made", soft: true);
+                            : "no home or business worked out its wealth while this city was made", isLate: true);
         // The counter is reset even when the setting is off, so the next city starts from zero.
         changed = 0;
     }

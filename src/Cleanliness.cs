@@ -8,7 +8,6 @@
 using System;
 using HarmonyLib;
 using Il2CppInterop.Runtime.InteropTypes;
-using Toolbox;
 using UnityEngine;
 
 namespace SoDCityDensity;

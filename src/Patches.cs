@@ -55,6 +55,37 @@ internal static class BuildingLookSaved
     }
 }
 
+/// <summary>
+/// After the editor selects a tile, that tile is passed on to TileEdit.OnSelect.
+/// </summary>
+[HarmonyPatch(typeof(CityEditorBuildingEdit), nameof(CityEditorBuildingEdit.SelectBuilding))]
+internal static class TileEditSelect
+{
+    private static void Postfix(CityTile newTile) => TileEdit.OnSelect(newTile);
+}
+
+/// <summary>
+/// Clearing the editor selection is passed on as a null tile.
+/// </summary>
+[HarmonyPatch(typeof(CityEditorBuildingEdit), nameof(CityEditorBuildingEdit.ResetSelection))]
+internal static class TileEditReset
+{
+    private static void Postfix() => TileEdit.OnSelect(null);
+}
+
+[HarmonyPatch(typeof(CityTile), nameof(CityTile.GenerateSaveData))]
+internal static class TileEditSaved
+{
+    /// <summary>
+    /// Runs after each tile writes its save record; any exception is dropped so the save itself
+    /// goes on.
+    /// </summary>
+    private static void Postfix(CityTile __instance, CitySaveData.CityTileCitySave __result)
+    {
+        try { TileEdit.ReportSaved(__instance, __result); } catch { }
+    }
+}
+
 internal static class CityCost
 {
     /// <summary>

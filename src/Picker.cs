@@ -279,7 +279,7 @@ internal sealed class Picker
     /// smallest side does not fit.
     internal static (int side, int people) SafeSize()
     {
-        // Sides are tried from smallest upward. The first side that is not Comfortable ends the
+        // Sides are tried from smallest upward. The first side that is not Fine ends the
         // scan, so larger sides are never checked.
         int best = 0;
         for (int side = MinSide; side <= Max; side++)
@@ -288,7 +288,7 @@ internal sealed class Picker
                                             Estimate(side * side, 1f));
             // If Installed is not positive at any side reached, the result is 0 at once.
             if (r.Installed <= 0) return (0, 0);
-            if (r.Level != CityCost.Level.Comfortable) break;
+            if (r.Level != CityCost.Level.Fine) break;
             best = side;
         }
         return (best, best);
@@ -305,10 +305,10 @@ internal sealed class Picker
         int lo = 0, hi = knob;
         while (lo < hi)
         {
-            // Binary search for the largest Comfortable count in 0 to 400000. Rounding mid up
+            // Binary search for the largest Fine count in 0 to 400000. Rounding mid up
             // means lo = mid always moves the range, so the loop ends.
             int mid = (lo + hi + 1) / 2;
-            if (CityCost.Of(tiles, mid, full).Level == CityCost.Level.Comfortable)
+            if (CityCost.Of(tiles, mid, full).Level == CityCost.Level.Fine)
                 lo = mid; else hi = mid - 1;
         }
         // The result is rounded down to a multiple of 10, so 12345 becomes 12340.

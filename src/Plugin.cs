@@ -358,9 +358,9 @@ static class Facing
                 StreetController oldStreet = b.street;
                 if (pick < 0)
                 {
-                    // Counted both as skipped and as kept, so the kept total in the summary
-                    // includes these buildings.
-                    skipped++;
+                    // Counted as skipped (and in early, for Report) and as kept, so the kept
+                    // total in the summary includes these buildings.
+                    skipped++; early++;
                     kept++;
                     Line($"[ENTRANCES] {b.preset.name} {cc.x},{cc.y} kept {was}: no street beside it on any side");
                     continue;

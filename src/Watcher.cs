@@ -37,7 +37,7 @@ public class Watcher(nint ptr) : MonoBehaviour(ptr)
         Randomizer.Poll();
         BuildingLook.Poll();
         RowLayout.Poll();
-        if (Plugin.DiagnosticLog.Value) { MapFloors.Poll(); HazeProbe.Poll(); TextCheck.Poll(); }
+        if (Plugin.DiagnosticLog.Value) { MapFloors.Poll(); HazeProbe.Poll(); TextCheck.Poll(); HazeTest.Poll(); }
         EditorFog.Poll();
         ScreenFit.Poll();
         ButtonStrip.Tick();

@@ -1,0 +1,40 @@
+// The plug-in loaded once for the whole run, as the loader does, with a few settings written into
+// its config file first. Harmony patches and the plug-in's state are process-wide, so every test
+// shares this one load and none run in parallel.
+using System;
+using System.IO;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Unity.IL2CPP;
+using SoDCityDensity;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests;
+
+public sealed class Loaded
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "citydensity-tests-" + Environment.ProcessId);
+    public static readonly string Finds;
+    public static readonly string ConfigPath;
+
+    static Loaded()
+    {
+        if (Directory.Exists(Root)) Directory.Delete(Root, true);
+        Paths.SetRoot(Root);
+        var meta = typeof(Plugin).GetCustomAttribute<BepInPlugin>();
+        ConfigPath = Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg");
+        File.WriteAllText(ConfigPath, "[Debug]\nDiagnosticLog = true\n\n[City]\nDeepBasementLimit = -250\n");
+        var plugin = new Plugin();
+        IL2CPPChainloader.Instance.Plugins[meta.GUID] = new PluginInfo(meta, plugin);
+        plugin.Load();
+        Finds = Path.Combine(Root, "SoDCityDensity-finds.log");
+    }
+
+    /// <summary>Loads the plug-in if this run has not yet.</summary>
+    public static void Ensure() { _ = Root; }
+
+    /// <summary>The finds log as it stands.</summary>
+    public static string Log() => File.Exists(Finds) ? File.ReadAllText(Finds) : "";
+}
