@@ -67,9 +67,9 @@ public class GenerationController : MonoBehaviour
 public class MaterialsController : MonoBehaviour
 {
     public static MaterialsController Instance;
-    // Grubiness is the given value when useGrubiness is set, else 0.
+    // Grubiness is the given value (0..1) when useGrubiness is set, else 0.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public MaterialKey GenerateMaterialKey(MaterialGroupPreset material, ColourSchemePreset colourScheme, NewRoom room, bool useGrubiness, float grubiness = 0f)
+    public MaterialKey GenerateMaterialKey(MaterialGroupPreset material, ColourSchemePreset colourScheme, bool useGrubiness, float grubiness = 0f)
         => new MaterialKey { baseMaterial = material, colourScheme = colourScheme, grubiness = useGrubiness ? Mathf.Clamp01(grubiness) : 0f };
 }
 
@@ -234,7 +234,6 @@ public class CityTile : MonoBehaviour
     public BuildingPreset.Density density;
     public BuildingPreset.LandValue landValue;
     public DistrictController district;
-    public BlockController block;
     public NewBuilding building;
     public Gen.List<NewTile> outsideTiles = new();
 
@@ -243,7 +242,7 @@ public class CityTile : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public CitySaveData.CityTileCitySave GenerateSaveData() =>
-        new() { cityCoord = cityCoord, density = density, landValue = landValue, building = building?.buildingID ?? -1 };
+        new() { cityCoord = cityCoord, density = density, landValue = landValue };
 }
 
 public class NewTile : Il2CppSystem.Object
@@ -288,12 +287,7 @@ public class NewBuilding : MonoBehaviour
     {
         cityTile = newGroundmap;
         preset = newpreset;
-        if (newGroundmap != null)
-        {
-            newGroundmap.building = this;
-            globalTileCoords = new Vector3Int(newGroundmap.cityCoord.x, newGroundmap.cityCoord.y, 0);
-        }
-        if (newpreset != null) name = newpreset.name;
+        if (newGroundmap != null) newGroundmap.building = this;
     }
 
     public void SetFacing(Direction newFacing, bool updateStreet) => facing = newFacing;
@@ -315,7 +309,6 @@ public class NewFloor : MonoBehaviour
     public int floor;
     public string floorName = "";
     public bool isEchelons;
-    public NewBuilding building;
     public Gen.Dictionary<Vector3Int, NewNode> nodeMap = new();
     public Gen.List<NewAddress> addresses = new();
 }
@@ -337,10 +330,7 @@ public class NewAddress : NewGameLocation
     public AddressPreset preset;
     public AddressPreset addressPreset;
     public float normalizedLandValue;
-    public ResidenceController residence;
-    public Company company;
-    public Gen.List<Human> inhabitants = new();
-    public Gen.List<NewRoom> rooms = new();
+    public Gen.List<Citizen> inhabitants = new();
 
     // Stand-in land value: the tile's level scaled to 0..1.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -403,26 +393,19 @@ public class Player : MonoBehaviour
 
 // ---------------- people and work ----------------
 
-public class Human : Il2CppSystem.Object
+public class Citizen : Il2CppSystem.Object
 {
-    public string citizenName = "";
     public NewAddress home;
     public Occupation job;
 }
 
-public class Citizen : Human { }
-
 public class Occupation : Il2CppSystem.Object
 {
     public Company employer;
-    public Human employee;
+    public Citizen employee;
 }
 
-public class Company : Il2CppSystem.Object
-{
-    public CompanyPreset preset;
-    public NewAddress address;
-}
+public class Company : Il2CppSystem.Object { }
 
 public class ResidenceController : Il2CppSystem.Object
 {
@@ -479,7 +462,7 @@ public class ColourSchemePreset : ScriptableObject { }
 
 public class MaterialGroupPreset : ScriptableObject
 {
-    public enum MaterialType { Floor, Ceiling, Wall, Exterior, Other }
+    public enum MaterialType { Floor, Ceiling, Wall }
     public MaterialType materialType;
 }
 
@@ -511,7 +494,6 @@ public class CitySaveData : Il2CppSystem.Object
         public Vector2Int cityCoord;
         public BuildingPreset.Density density;
         public BuildingPreset.LandValue landValue;
-        public int building;
     }
 }
 
@@ -519,7 +501,7 @@ namespace UnityStandardAssets.Characters.FirstPerson
 {
     public class FirstPersonController : MonoBehaviour
     {
-        public float outOfWorldHeight = -100f;
+        public float outOfWorldHeight = -50f;
         // Out of the world when below the lowest height the game allows.
         [MethodImpl(MethodImplOptions.NoInlining)] public bool PlayerOutOfWorldCheck() => transform.position.y < outOfWorldHeight;
     }

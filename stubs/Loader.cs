@@ -117,14 +117,18 @@ namespace BepInEx.Unity.IL2CPP.Hook
 
         public static INativeDetour CreateAndApply<T>(IntPtr from, T to, out T original) where T : Delegate
         {
-            original = Marshal.GetDelegateForFunctionPointer<T>(from);
+            original = As<T>(Marshal.GetDelegateForFunctionPointer(from, typeof(T)));
             Registered[from] = to;
             return new Detour(from);
         }
 
         /// <summary>The function a call through this pointer reaches: the detour if one is applied.</summary>
         public static T Resolve<T>(IntPtr from) where T : Delegate =>
-            Registered.TryGetValue(from, out var d) ? (T)d : Marshal.GetDelegateForFunctionPointer<T>(from);
+            As<T>(Registered.TryGetValue(from, out var d) ? d : Marshal.GetDelegateForFunctionPointer(from, typeof(T)));
+
+        /// <summary>The same function under another delegate type of the same signature.</summary>
+        static T As<T>(Delegate d) where T : Delegate =>
+            d as T ?? (T)Delegate.CreateDelegate(typeof(T), d, d.GetType().GetMethod("Invoke"));
 
         sealed class Detour(IntPtr from) : INativeDetour
         {
