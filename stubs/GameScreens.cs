@@ -1,7 +1,7 @@
 // Stand-in for the game's menus and screen controllers: the main menu, its option rows (toggles,
 // dropdowns, buttons), the city editor panel, the save list entries, the elevator panel and the
 // string table. Only the members the plug-in uses; methods it patches are plain and not inlined,
-// and methods it calls do the least their name promises. No screen is laid out here.
+// and methods it calls do the least their name promises. The screens are laid out in GameMenus.cs.
 using System;
 using System.Runtime.CompilerServices;
 using TMPro;
