@@ -204,12 +204,14 @@ public class RestartSafeController : MonoBehaviour
 public class ElevatorControlsController : MonoBehaviour
 {
     public Il2CppSystem.Collections.Generic.List<RectTransform> buttons = new();
+    /// <summary>The floor the lift was last sent to.</summary>
+    public int pressedFloor;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnEnable() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void PressNumberButton(int floor) { }
+    public void PressNumberButton(int floor) => pressedFloor = floor;
 }
 
 public class CityEditorBuildingEdit : MonoBehaviour
