@@ -19,6 +19,7 @@ public sealed class CityWorld
     public Toolbox toolbox;
     public readonly List<BuildingPreset> presets = new();
     public readonly List<AddressPreset> addressPresets = new();
+    public CompanyStructurePreset structure;
     public readonly Dictionary<string, StreetController> streets = new();
     int nextId = 1;
 
@@ -93,7 +94,7 @@ public sealed class CityWorld
             addressPresets.Add(a);
             toolbox.allAddressPresets.Add(a);
         }
-        var structure = Asset<CompanyStructurePreset>("ShopStructure");
+        structure = Asset<CompanyStructurePreset>("ShopStructure");
         var level = structure.companyStructure;
         for (int depth = 0; depth < 4; depth++)
         {
@@ -153,6 +154,7 @@ public sealed class CityWorld
         if (streets.TryGetValue(name, out var s)) return s;
         s = new GameObject(name).AddComponent<StreetController>();
         s.transform.SetParent(root.transform, false);
+        s.thisAsStreet = s;
         return streets[name] = s;
     }
 
@@ -162,7 +164,7 @@ public sealed class CityWorld
 
     /// <summary>
     /// The game's placing of one building: the object, Setup with the picked preset, then floors
-    /// from the preset Setup kept (basements negative), an address on each floor.
+    /// from the preset Setup kept (basements negative), an address on each floor with its homes or jobs.
     /// </summary>
     public NewBuilding Place(CityTile tile, BuildingPreset preset)
     {
@@ -188,8 +190,35 @@ public sealed class CityWorld
             a.building = b; a.floor = floor; a.thisAsAddress = a; a.id = b.buildingID * 100 + f;
             a.preset = a.addressPreset = addressPresets[f < 0 ? 3 : f == 0 ? 1 : 0];
             floor.addresses.Add(a);
+            Occupy(a);
         }
         return b;
+    }
+
+    /// <summary>
+    /// What an address holds: a flat is a home with two bed places; a company's address gets the
+    /// company and, for every role of the staff structure, its highest number of positions as jobs.
+    /// </summary>
+    void Occupy(NewAddress a)
+    {
+        if (a.addressPreset.presetName == "Apartment")
+        {
+            var home = new ResidenceController { address = a };
+            for (int i = 0; i < 2; i++) home.bedrooms.Add(new FurnitureClusterLocation());
+            data.residenceDirectory.Add(home);
+        }
+        if (a.addressPreset.company == null) return;
+        var company = new Company();
+        data.companyDirectory.Add(company);
+        void Staff(CompanyStructurePreset.OccupationSettings s)
+        {
+            foreach (var sub in s.subordinates)
+            {
+                for (int i = 0; i < sub.positionsMaximum; i++) data.jobsDirectory.Add(new Occupation { employer = company });
+                Staff(sub);
+            }
+        }
+        Staff(structure.companyStructure);
     }
 
     /// <summary>Takes the whole city away and clears the game's managers.</summary>

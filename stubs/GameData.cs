@@ -43,7 +43,26 @@ public class AssetLoader : MonoBehaviour
 public class CitizenCreator : MonoBehaviour
 {
     public static CitizenCreator Instance;
-    [MethodImpl(MethodImplOptions.NoInlining)] public void Populate() { }
+    // Stand-in: round(bed places x populationMultiplier) citizens; the first fill the bed places home
+    // by home, the rest are homeless; each takes the next job nobody holds.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Populate()
+    {
+        var cd = CityData.Instance;
+        if (cd == null) return;
+        var beds = new Gen.List<ResidenceController>();
+        foreach (var r in cd.residenceDirectory) foreach (var _ in r.bedrooms) beds.Add(r);
+        int n = (int)Math.Round(beds.Count * cd.populationMultiplier), j = 0;
+        for (int i = 0; i < n; i++)
+        {
+            var c = new Citizen();
+            cd.citizenDirectory.Add(c);
+            if (i < beds.Count) { c.home = beds[i].address; c.home.inhabitants.Add(c); }
+            else cd.homelessDirectory.Add(c);
+            while (j < cd.jobsDirectory.Count && cd.jobsDirectory[j].employee != null) j++;
+            if (j < cd.jobsDirectory.Count) { c.job = cd.jobsDirectory[j]; c.job.employee = c; }
+        }
+    }
 }
 
 public class PathFinder : MonoBehaviour
@@ -79,6 +98,10 @@ public class SideJobController : MonoBehaviour
     public Gen.List<Citizen> candidates = new();
     public Il2CppSystem.Object rules = new();
     public int lastScore, lastPassed;
+    // Answers MotivePass has worked out itself; drift moves each score by that count times drift, so
+    // with drift set the same question gets another answer later in a pass.
+    public static int computed;
+    public int drift;
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     public delegate byte MotivePassFn(nint self, nint rulesRef, nint cit, nint scoreRef, nint methodInfo);
@@ -96,12 +119,13 @@ public class SideJobController : MonoBehaviour
         return cell;
     }
 
-    // Stand-in score: deterministic from the rules and citizen pointers; passes when it is even.
+    // Stand-in score: from the rules and citizen pointers (and the drift); passes when it is even.
     [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
     static byte MotivePass(nint self, nint rulesRef, nint cit, nint scoreRef, nint methodInfo)
     {
         long rules = rulesRef != 0 ? (long)Marshal.ReadIntPtr(rulesRef) : 0;
-        int score = (int)(((rules >> 4) * 31 + ((long)cit >> 4) * 17) % 100);
+        long drift = (long)(Instance != null ? Instance.drift : 0) * computed++;
+        int score = (int)(((rules >> 4) * 31 + ((long)cit >> 4) * 17 + drift) % 100);
         if (scoreRef != 0) Marshal.WriteInt32(scoreRef, score);
         return (byte)(score % 2 == 0 ? 1 : 0);
     }

@@ -9,8 +9,9 @@ public static class City
 {
     /// <summary>
     /// GenerateNewCity; load state 5 and the preset read that starts the pick; Setup for every tile
-    /// (ring tiles get boundary pieces, the rest the picked or the next preset in turn); the path
-    /// map; the people; FinalizePostSave; then a few seconds of frames for the Watcher's polls.
+    /// (ring tiles get boundary pieces, the rest the picked or the next preset in turn); streets and
+    /// interiors (what the caller's interiors step does); the path map; the people; FinalizePostSave;
+    /// then a few seconds of frames for the Watcher's polls.
     /// </summary>
     public static CityWorld Generate(int width, int height, Func<CityWorld, CityTile, BuildingPreset> pick = null, string seed = "stand-in")
     {
@@ -19,7 +20,7 @@ public static class City
         return w;
     }
 
-    public static void Generate(CityWorld w, Func<CityWorld, CityTile, BuildingPreset> pick = null)
+    public static void Generate(CityWorld w, Func<CityWorld, CityTile, BuildingPreset> pick = null, Action<CityWorld> interiors = null)
     {
         pick ??= InTurn;
         var cc = w.constructor;
@@ -28,6 +29,8 @@ public static class City
         Engine.RunFrame();
         w.assets.GetAllBuildingPresets();
         foreach (var tile in w.tiles.cityTiles.Values.ToList()) w.Place(tile, pick(w, tile));
+        cc.loadState = CityConstructor.LoadState.generateInteriors;
+        interiors?.Invoke(w);
         cc.loadState = CityConstructor.LoadState.generatePathfinding;
         PathFinder.Instance.CompilePathFindingMap();
         cc.loadState = CityConstructor.LoadState.generateCitizens;
