@@ -336,13 +336,15 @@ public class NewAddress : NewGameLocation
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CalculateLandValue() => normalizedLandValue = building?.cityTile != null ? (int)building.cityTile.landValue / 4f : 0f;
 
-    // Applies the first design style that lists this address type, if any.
+    // Applies one of the design styles that list this address type, picked by the address id.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateDesignStyle()
     {
         if (Toolbox.Instance == null) return;
+        var fit = new System.Collections.Generic.List<DesignStylePreset>();
         foreach (var s in Toolbox.Instance.allDesignStyles)
-            if (s != null && s.compatibleAddressTypes.Contains(preset ?? addressPreset)) { SetDesignStyle(s); return; }
+            if (s != null && s.compatibleAddressTypes.Contains(preset ?? addressPreset)) fit.Add(s);
+        if (fit.Count > 0) SetDesignStyle(fit[(int)((uint)id % (uint)fit.Count)]);
     }
 }
 
@@ -363,9 +365,10 @@ public class NewRoom : MonoBehaviour
     public RoomPreset preset;
     public RoomTypePreset roomType;
     public Gen.List<NewNode> nodes = new();
-    public int materialUpdates;
+    public int materialUpdates, materialRoll;
 
-    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateColourSchemeAndMaterials() => materialUpdates++;
+    // The materials are rolled from the room id; the id rolled from is kept.
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateColourSchemeAndMaterials() { materialUpdates++; materialRoll = roomID; }
 }
 
 public class FurnitureClusterLocation : Il2CppSystem.Object

@@ -19,7 +19,8 @@ public static class City
         return w;
     }
 
-    public static void Generate(CityWorld w, Func<CityWorld, CityTile, BuildingPreset> pick = null)
+    /// <summary>buildTime: seconds of frames after the last Setup, as the game spends building the rest.</summary>
+    public static void Generate(CityWorld w, Func<CityWorld, CityTile, BuildingPreset> pick = null, float buildTime = 0f)
     {
         pick ??= InTurn;
         var cc = w.constructor;
@@ -28,6 +29,7 @@ public static class City
         Engine.RunFrame();
         w.assets.GetAllBuildingPresets();
         foreach (var tile in w.tiles.cityTiles.Values.ToList()) w.Place(tile, pick(w, tile));
+        if (buildTime > 0) Engine.RunFor(buildTime);
         cc.loadState = CityConstructor.LoadState.generatePathfinding;
         PathFinder.Instance.CompilePathFindingMap();
         cc.loadState = CityConstructor.LoadState.generateCitizens;
