@@ -43,7 +43,7 @@ internal static class AllTypes
     /// made required at least once and given more importance.</summary>
     internal static void Raise(List<BuildingPreset> pool, int tiles)
     {
-        saved.Clear();
+        Restore();   // a raise from an earlier pick of this city goes back first, so it never stacks
         GameMin.Clear();
         var types = new List<BuildingPreset>();
         var seen = new HashSet<string>();

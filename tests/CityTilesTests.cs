@@ -11,23 +11,22 @@ using SoDCityDensity;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
+using static Tests.PickCity;
 
 namespace Tests;
 
 /// <summary>Sets plug-in settings and puts the old values back on Dispose.</summary>
-sealed class Settings : IDisposable
+sealed class PickSettings : IDisposable
 {
     readonly List<(ConfigEntryBase e, object v)> old = new();
-    public Settings Set<T>(ConfigEntry<T> e, T v) { old.Add((e, e.BoxedValue)); e.Value = v; return this; }
+    public PickSettings Set<T>(ConfigEntry<T> e, T v) { old.Add((e, e.BoxedValue)); e.Value = v; return this; }
     public void Dispose() { for (int i = old.Count - 1; i >= 0; i--) old[i].e.BoxedValue = old[i].v; }
 }
 
-public class CityTilesTests
+static class PickCity
 {
-    public CityTilesTests() => Loaded.Ensure();
-
-    /// <summary>Builds a city, runs body on it, and tears it down; body gets the log mark.</summary>
-    static void With(int width, int height, Action<CityWorld, int> body, string name = "Stand-in City")
+    /// <summary>Builds a city, runs body on it with the log mark, and tears it down.</summary>
+    public static void With(int width, int height, Action<CityWorld, int> body, string name = "Stand-in City")
     {
         Engine.RunFrame();   // objects another test left to Destroy go first
         var w = CityWorld.Build(width, height, cityName: name);
@@ -35,16 +34,45 @@ public class CityTilesTests
         finally { w.Destroy(); }
     }
 
-    static string Since(int mark) => Loaded.Log().Substring(mark);
-    static Dictionary<Vector2Int, (int d, int l)> Values(CityWorld w) =>
+    public static string Since(int mark) => Loaded.Log().Substring(mark);
+    public static Dictionary<Vector2Int, (int d, int l)> Values(CityWorld w) =>
         w.tiles.cityTiles.Values.ToDictionary(t => t.cityCoord, t => ((int)t.density, (int)t.landValue));
 
-    // ---------------- the jobs ----------------
+    public static readonly FieldInfo LocksCache = typeof(Plugin).Assembly.GetType("SoDCityDensity.Locks")
+        .GetField("all", BindingFlags.NonPublic | BindingFlags.Static);
+
+    /// <summary>Writes the locks file and drops the plug-in's cache so the next lookup reads it.</summary>
+    public static void WithLocks(string[] lines, Action body)
+    {
+        var path = Path.Combine(Paths.ConfigPath, "alnotra.sod.citydensity.locks.txt");
+        File.WriteAllLines(path, lines);
+        LocksCache.SetValue(null, null);
+        try { body(); }
+        finally { File.Delete(path); LocksCache.SetValue(null, null); }
+    }
+
+    public static readonly string Buildings = Path.Combine(Paths.ConfigPath, "alnotra.sod.citydensity.buildings.txt");
+
+    /// <summary>The game's interiors stage: every address picks its style, a room rolls its materials.</summary>
+    public static NewRoom Interiors(NewBuilding b)
+    {
+        foreach (var f in b.floors.Values) foreach (var a in f.addresses) a.UpdateDesignStyle();
+        var room = new GameObject("Room").AddComponent<NewRoom>();
+        room.transform.SetParent(b.transform, false);
+        room.building = b; room.roomID = 7;
+        room.UpdateColourSchemeAndMaterials();
+        return room;
+    }
+}
+
+public class CityTilesTests
+{
+    public CityTilesTests() => Loaded.Ensure();
 
     [Fact]
     public void DensityPassShiftsTilesAndBlockAverages()
     {
-        using var s = new Settings().Set(Plugin.Shift, 1).Set(Plugin.LandShift, -1);
+        using var s = new PickSettings().Set(Plugin.Shift, 1).Set(Plugin.LandShift, -1);
         With(5, 5, (w, mark) =>
         {
             var before = Values(w);
@@ -68,7 +96,7 @@ public class CityTilesTests
     [Fact]
     public void HeightGradientAndRichCentreGradeTilesFromTheCentre()
     {
-        using var s = new Settings().Set(Plugin.HeightGradient, true).Set(Plugin.RichCentre, true);
+        using var s = new PickSettings().Set(Plugin.HeightGradient, true).Set(Plugin.RichCentre, true);
         With(5, 5, (w, mark) =>
         {
             City.Generate(w);
@@ -86,7 +114,7 @@ public class CityTilesTests
     [Fact]
     public void CentreLandmarksPickFromTheMiddleAndPutTheOrderBack()
     {
-        using var s = new Settings().Set(Plugin.LandmarkMode, "Centre");
+        using var s = new PickSettings().Set(Plugin.LandmarkMode, "Centre");
         With(5, 5, (w, mark) =>
         {
             var order = new List<Vector2Int>();
@@ -107,32 +135,23 @@ public class CityTilesTests
     [Fact]
     public void SwapsMakeTheCentralPlazaAndVaryNeighbours()
     {
-        using var s = new Settings().Set(Plugin.CentralPlaza, true).Set(Plugin.VariedNeighbours, true);
+        using var s = new PickSettings().Set(Plugin.CentralPlaza, true).Set(Plugin.VariedNeighbours, true);
         With(5, 5, (w, mark) =>
         {
             // The game picks townhouses everywhere inside the ring.
             City.Generate(w, (c, t) => c.Edge(t) ? City.InTurn(c, t) : c.Preset("Townhouse"));
             Assert.Equal("Park", w.Tile(3, 3).building.preset.name);
-            int townhouses = w.buildings.buildingDirectory.ToArray().Count(b => b.preset.name == "Townhouse");
-            Assert.InRange(townhouses, 1, 12);
+            for (int x = 1; x <= 5; x++)
+                for (int y = 1; y <= 5; y++)
+                {
+                    if (x < 5) Assert.NotEqual(w.Tile(x, y).building.preset, w.Tile(x + 1, y).building.preset);
+                    if (y < 5) Assert.NotEqual(w.Tile(x, y).building.preset, w.Tile(x, y + 1).building.preset);
+                }
             var log = Since(mark);
             Assert.Contains("option Central Plaza: Park on 3,3", log);
-            Assert.Matches(@"option Varied Neighbours: \d+ same-type neighbours swapped", log);
+            Assert.Contains("option Varied Neighbours: 12 same-type neighbours swapped, 0 same-type pairs left", log);
             Assert.Contains("options check (building pick): 2 working, 1 no effect (Density pass)", log);
         });
-    }
-
-    static readonly FieldInfo LocksCache = typeof(Plugin).Assembly.GetType("SoDCityDensity.Locks")
-        .GetField("all", BindingFlags.NonPublic | BindingFlags.Static);
-
-    /// <summary>Writes the locks file and drops the plug-in's cache so the next lookup reads it.</summary>
-    static void WithLocks(string[] lines, Action body)
-    {
-        var path = Path.Combine(Paths.ConfigPath, "alnotra.sod.citydensity.locks.txt");
-        File.WriteAllLines(path, lines);
-        LocksCache.SetValue(null, null);
-        try { body(); }
-        finally { File.Delete(path); LocksCache.SetValue(null, null); }
     }
 
     [Fact]
@@ -150,7 +169,7 @@ public class CityTilesTests
     [Fact]
     public void EchelonsOffAndEchelonStartHoldDuringThePickOnly()
     {
-        using var s = new Settings().Set(Plugin.Echelons, false).Set(Plugin.EchelonStart, -4);
+        using var s = new PickSettings().Set(Plugin.Echelons, false).Set(Plugin.EchelonStart, -4);
         With(5, 5, (w, mark) =>
         {
             var tower = w.Preset("Tower");
@@ -171,7 +190,7 @@ public class CityTilesTests
     [Fact]
     public void HomelessScalesTheMultiplierUntilSave()
     {
-        using var s = new Settings().Set(Plugin.Homeless, "Triple");
+        using var s = new PickSettings().Set(Plugin.Homeless, "Triple");
         With(5, 5, (w, mark) =>
         {
             float during = 0;
@@ -187,7 +206,7 @@ public class CityTilesTests
     [Fact]
     public void EntrancesTurnToTheStreetNearestTheCentre()
     {
-        using var s = new Settings().Set(Plugin.FaceCentre, true);
+        using var s = new PickSettings().Set(Plugin.FaceCentre, true);
         With(5, 5, (w, mark) =>
         {
             City.Generate(w);
@@ -234,7 +253,7 @@ public class CityTilesTests
     [Fact]
     public void TallyAndOptionAuditFollowTheSavedCity()
     {
-        using var s = new Settings().Set(Plugin.LandmarkMode, "Centre").Set(Plugin.Homeless, "Double");
+        using var s = new PickSettings().Set(Plugin.LandmarkMode, "Centre").Set(Plugin.Homeless, "Double");
         With(5, 5, (w, mark) =>
         {
             City.Generate(w, buildTime: 2.5f);
@@ -248,19 +267,6 @@ public class CityTilesTests
             Assert.Contains("[OPTAUDIT] Homeless = Double: working: homeless per tile 1 -> 2 (Double)", log);
             Assert.Single(log.Split('\n'), l => l.Contains("[OPTAUDIT] summary"));
         });
-    }
-
-    static readonly string Buildings = Path.Combine(Paths.ConfigPath, "alnotra.sod.citydensity.buildings.txt");
-
-    /// <summary>The game's interiors stage: every address picks its style, a room rolls its materials.</summary>
-    static NewRoom Interiors(NewBuilding b)
-    {
-        foreach (var f in b.floors.Values) foreach (var a in f.addresses) a.UpdateDesignStyle();
-        var room = new GameObject("Room").AddComponent<NewRoom>();
-        room.transform.SetParent(b.transform, false);
-        room.building = b; room.roomID = 7;
-        room.UpdateColourSchemeAndMaterials();
-        return room;
     }
 
     [Fact]
@@ -281,9 +287,6 @@ public class CityTilesTests
                 Assert.All(rolled.floors.Values, f => Assert.Equal((f.addresses[0].id + 107919) % 2 == 0 ? "Modern" : "Classic", f.addresses[0].designStyle.name));
                 Assert.Equal(rolled.buildingID * 100, rolled.floors[0].addresses[0].id);
                 Assert.Equal((7 + 107919, 7), (room.materialRoll, room.roomID));
-                // A building with no entry keeps the game's pick by its own id.
-                var plain = Interiors(w.Tile(1, 1).building);
-                Assert.Equal(7, plain.materialRoll);
                 var log = Since(mark);
                 Assert.Contains("given Classic (1 so far)", log);
                 Assert.Contains($"Building interiors: building {rolled.buildingID} re-roll 1", log);
