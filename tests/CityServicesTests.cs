@@ -121,7 +121,7 @@ public class CityServicesTests
     internal static int Pass(SideJobController sj)
     {
         int before = SideJobController.computed;
-        sj.JobCreationCheck();
+        Loaded.OnMainThread(sj.JobCreationCheck);
         return SideJobController.computed - before;
     }
 
@@ -361,7 +361,7 @@ public class CityServicesTests
                 var (sj, asked, people) = Candidates(w);
                 for (int i = 0; i < 3; i++) Pass(sj);
                 int offMain = 0;
-                var t = new Thread(() => offMain = Pass(sj));
+                var t = new Thread(() => { int before = SideJobController.computed; sj.JobCreationCheck(); offMain = SideJobController.computed - before; });
                 t.Start(); t.Join();
                 Assert.Equal(asked, offMain);
                 Assert.Equal(people, Pass(sj));

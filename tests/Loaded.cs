@@ -2,8 +2,11 @@
 // its config file first. Harmony patches and the plug-in's state are process-wide, so every test
 // shares this one load and none run in parallel.
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Threading;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
 using SoDCityDensity;
@@ -28,13 +31,33 @@ public sealed class Loaded
         File.WriteAllText(ConfigPath, "[Debug]\nDiagnosticLog = true\n\n[City]\nDeepBasementLimit = -250\n");
         var plugin = new Plugin();
         IL2CPPChainloader.Instance.Plugins[meta.GUID] = new PluginInfo(meta, plugin);
-        plugin.Load();
         Finds = Path.Combine(Root, "SoDCityDensity-finds.log");
+        MainThread.Run(plugin.Load);
     }
+
+    /// <summary>Runs a call on the thread that ran Load, as the game calls in from its main thread.</summary>
+    public static void OnMainThread(Action call) => MainThread.Run(call);
 
     /// <summary>Loads the plug-in if this run has not yet.</summary>
     public static void Ensure() { _ = Root; }
 
     /// <summary>The finds log as it stands.</summary>
     public static string Log() => File.Exists(Finds) ? File.ReadAllText(Finds) : "";
+}
+
+/// <summary>The game's main thread: Load runs on it, and so does what a test hands to it.</summary>
+static class MainThread
+{
+    static readonly BlockingCollection<Action> work = new();
+
+    static MainThread() => new Thread(() => { foreach (var a in work.GetConsumingEnumerable()) a(); }) { IsBackground = true }.Start();
+
+    public static void Run(Action call)
+    {
+        ExceptionDispatchInfo failed = null;
+        using var done = new ManualResetEventSlim();
+        work.Add(() => { try { call(); } catch (Exception e) { failed = ExceptionDispatchInfo.Capture(e); } done.Set(); });
+        done.Wait();
+        failed?.Throw();
+    }
 }
