@@ -413,7 +413,7 @@ namespace SoDCityDensity
             // from the previous target, so pressing +100 twice gives the same value.
             int tileAtMax = Population.Tiles();
             int minimum = Picker.Estimate(tileAtMax, 0.05f);
-            int exactNormal = Picker.Estimate(tileAtMax);
+            int exactNormal = Picker.Estimate(tileAtMax, 1f);
             int[] delta = { 0, -500, -100, 100, 500 };
             if (i == 0) Plugin.TargetPeople.Value = 0;
             else

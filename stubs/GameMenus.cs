@@ -12,13 +12,15 @@ public static class Menus
     const float RowW = 600, RowH = 60, Gap = 4;
 
     /// <summary>
-    /// The main menu on its canvas, with the settings for the next city (5x5, 7x7 with the ring)
-    /// and, where the game has none yet, its toolbox and size table. Every screen below goes under it.
+    /// The main menu on its canvas, with the event system that keeps the selection, the settings for
+    /// the next city (5x5, 7x7 with the ring) and, where the game has none yet, its toolbox and size
+    /// table. Every screen below goes under it.
     /// </summary>
     public static MainMenuController MainMenu()
     {
         var canvas = Rect("MenuCanvas", null, 1920, 1080);
         canvas.gameObject.AddComponent<Canvas>();
+        Part<UnityEngine.EventSystems.EventSystem>(canvas);
         var menu = Rect("MainMenu", canvas, 1920, 1080).gameObject.AddComponent<MainMenuController>();
         var settings = Part<RestartSafeController>(canvas);
         settings.cityX = settings.cityY = 7;
@@ -114,12 +116,15 @@ public static class Menus
         return t;
     }
 
-    /// <summary>A row in a column: a box of one row's height at the index'th slot, with its title "LabelText".</summary>
+    /// <summary>
+    /// A row in a column: a box of one row's height at the index'th slot, with its title
+    /// "LabelText" across the row under the row's controls.
+    /// </summary>
     static RectTransform Row(string name, Transform column, string title, int index)
     {
         var row = Rect(name, column, RowW, RowH, 0, -RowH / 2 - index * (RowH + Gap));
         row.gameObject.AddComponent<LayoutElement>().preferredHeight = RowH;
-        Text("LabelText", row, title, 250, RowH - 10, -165).gameObject.AddComponent<MenuAutoTextController>();
+        Text("LabelText", row, title, RowW - 20, RowH - 10).gameObject.AddComponent<MenuAutoTextController>();
         return row;
     }
 

@@ -79,8 +79,12 @@ public class ButtonController : MonoBehaviour
         if (button != null) button.interactable = val;
     }
 
+    /// <summary>Gives the button automatic navigation again, dropping any explicit links.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void RefreshAutomaticNavigation(bool up, bool down, bool left, bool right, bool includeInactive) { }
+    public void RefreshAutomaticNavigation(bool up, bool down, bool left, bool right, bool includeInactive)
+    {
+        if (button != null) button.navigation = new Navigation { mode = Navigation.Mode.Automatic };
+    }
 }
 
 /// <summary>An On/Off row: two buttons and the value they set.</summary>
@@ -141,8 +145,13 @@ public class DropdownController : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnValueChange() { }
 
+    /// <summary>The control mode changed: the row shows its arrows again.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnControlModeChange() { }
+    public void OnControlModeChange()
+    {
+        foreach (var part in new Component[] { prevButton, nextButton, buttonsRect })
+            if (part != null) part.gameObject.SetActive(true);
+    }
 
     /// <summary>Steps the dropdown's value (clamped at the ends), which notifies its listeners.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -108,7 +108,8 @@ namespace UnityEngine.EventSystems
     public class EventSystem : UIBehaviour
     {
         static EventSystem currentValue;
-        public EventSystem() { currentValue ??= this; }
+        /// <summary>The first live one is current, as the engine enables it.</summary>
+        public EventSystem() { if (currentValue == null) currentValue = this; }
         public static EventSystem current { get => currentValue; set => currentValue = value; }
         public GameObject currentSelectedGameObject { get; private set; }
         public void SetSelectedGameObject(GameObject selected) => currentSelectedGameObject = selected;

@@ -1,0 +1,96 @@
+using System.Linq;
+using SoDCityDensity;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Tests;
+
+/// <summary>Jobs 32 to 35: the Load City row, the pause menu guard, the controller helpers and row fitting.</summary>
+public class MenuControlsTests
+{
+    public MenuControlsTests() => Loaded.Ensure();
+
+    [Fact]
+    public void TheLoadCitySwitchWritesFloodedAndIsLinkedForTheControllerWhenShown()
+    {
+        using var m = new OptionsMenu("Harbor", "Docks");
+        var list = m.Menu.selectCityDropdown;
+        var screen = list.transform.parent;
+        var row = screen.Find("FloodedBasementsLoadToggle").GetComponent<ToggleController>();
+        Assert.Equal(list.transform.GetSiblingIndex() + 1, row.transform.GetSiblingIndex());
+        screen.gameObject.SetActive(false);
+        Engine.RunFor(0.3f);
+        screen.gameObject.SetActive(true);
+        Engine.RunFor(0.3f);
+        Button on = row.onButton.button, off = row.offButton.button;
+        Assert.Same(on, list.dropdown.navigation.selectOnDown);
+        Assert.Same(on, list.nextButton.button.navigation.selectOnDown);
+        Assert.Equal((Navigation.Mode.Explicit, list.nextButton.button, null, off),
+            (on.navigation.mode, on.navigation.selectOnUp, on.navigation.selectOnLeft, on.navigation.selectOnRight));
+        // The game's own refresh drops the links; they are put back after it.
+        row.onButton.RefreshAutomaticNavigation(true, true, true, true, false);
+        Assert.Same(list.nextButton.button, on.navigation.selectOnUp);
+
+        OptionsMenu.Press(off.transform);
+        Assert.False(Plugin.Flooded.Value);
+        Assert.True(OptionsMenu.Saved("FloodedBasements = false"));
+    }
+
+    [Fact]
+    public void LeavingThePauseMenuWithThePageOpenClosesThePageInstead()
+    {
+        using var m = new OptionsMenu();
+        m.Menu.SetMenuComponent(MainMenuController.Component.PauseMenu);
+        OptionsMenu.Press(m.Open);
+        Assert.True(m.Page.gameObject.activeSelf);
+        m.Menu.SetMenuComponent(MainMenuController.Component.CitySettings);
+        Assert.False(m.Page.gameObject.activeSelf);
+        Assert.Equal(MainMenuController.Component.PauseMenu, m.Menu.currentComponent.component);
+        Assert.Equal("Open", OptionsMenu.Text(m.Open));
+        m.Menu.SetMenuComponent(MainMenuController.Component.CitySettings);
+        Assert.Equal(MainMenuController.Component.CitySettings, m.Menu.currentComponent.component);
+    }
+
+    [Fact]
+    public void AHiddenSelectionMovesToAShownControlAndAnOpenedListIsLinkedEntryByEntry()
+    {
+        using var m = new OptionsMenu();
+        OptionsMenu.Press(m.Open);
+        var es = EventSystem.current;
+        var pick = m.Row("RandomBuildingsToggle/ToggleStrip/Pick0").gameObject;
+        es.SetSelectedGameObject(pick);
+        Input.Press(KeyCode.E); Engine.RunFrame(); Input.Release(KeyCode.E);
+        Assert.False(pick.activeInHierarchy);
+        Engine.RunFor(0.3f);
+        Assert.NotSame(pick, es.currentSelectedGameObject);
+        Assert.True(es.currentSelectedGameObject.activeInHierarchy);
+
+        var width = MenuSession.Row(m.Menu, "CityWidthDropdown").dropdown;
+        width.Show();
+        var items = width.GetComponentsInChildren<Toggle>(false).ToArray();
+        Assert.Equal(19, items.Length);
+        Assert.Equal((Navigation.Mode.Explicit, null, items[1]), (items[0].navigation.mode, items[0].navigation.selectOnUp, items[0].navigation.selectOnDown));
+        Assert.Equal((items[17], null), (items[18].navigation.selectOnUp, items[18].navigation.selectOnDown));
+    }
+
+    [Fact]
+    public void TitlesEndBeforeTheirControlsBlankButtonWordsComeBackAndOurRowsAreCutTo80Percent()
+    {
+        using var m = new OptionsMenu();
+        var column = (RectTransform)m.Column;
+        float height = column.sizeDelta.y;
+        var title = (RectTransform)m.Column.Find("MoreCityOptionsToggle/LabelText");
+        Assert.Equal(((RectTransform)m.Open).offsetMin.x - 6, title.offsetMax.x, 3);
+
+        var words = m.Open.GetComponentInChildren<TMPro.TextMeshProUGUI>();
+        words.text = "";
+        Engine.RunFor(1.2f);
+        Assert.Equal("Open", words.text);
+        Assert.Contains("[ROWS] MoreCityOptionsToggle 600x", Loaded.Log());
+        foreach (var row in new[] { "PresetsRow", "CitySizeInfo", "TargetPeopleRow", "MoreCityOptionsToggle" })
+            Assert.Equal(48, m.Column.Find(row).GetComponent<LayoutElement>().preferredHeight);
+        Assert.Equal(height - 48, column.sizeDelta.y);
+    }
+}
