@@ -15,7 +15,7 @@ public class MenuControlsTests
     [Fact]
     public void TheLoadCitySwitchWritesFloodedAndIsLinkedForTheControllerWhenShown()
     {
-        using var m = new OptionsMenu("Harbor", "Docks");
+        using var m = new OptionsMenu(new[] { "Harbor", "Docks" });
         var list = m.Menu.selectCityDropdown;
         var screen = list.transform.parent;
         var row = screen.Find("FloodedBasementsLoadToggle").GetComponent<ToggleController>();
@@ -92,5 +92,93 @@ public class MenuControlsTests
         foreach (var row in new[] { "PresetsRow", "CitySizeInfo", "TargetPeopleRow", "MoreCityOptionsToggle" })
             Assert.Equal(48, m.Column.Find(row).GetComponent<LayoutElement>().preferredHeight);
         Assert.Equal(height - 48, column.sizeDelta.y);
+    }
+    [Fact]
+    public void TheLoadRowGoesBetweenTheListAndWhatWasBelowItAndIsLeftAloneWhileHidden()
+    {
+        Button below = null;
+        using var m = new OptionsMenu(new[] { "Harbor" }, menu =>
+        {
+            var go = new GameObject("LoadButton", typeof(RectTransform));
+            go.transform.SetParent(menu.selectCityDropdown.transform.parent, false);
+            ((RectTransform)go.transform).anchoredPosition = new Vector2(130, -400);
+            below = go.AddComponent<Button>();
+            below.navigation = new Navigation { mode = Navigation.Mode.Explicit, selectOnUp = menu.selectCityDropdown.dropdown };
+        });
+        var screen = m.Menu.selectCityDropdown.transform.parent;
+        var on = screen.Find("FloodedBasementsLoadToggle").GetComponent<ToggleController>().onButton;
+        m.Column.parent.gameObject.SetActive(false);
+        m.Menu.SetMenuComponent(MainMenuController.Component.CitySettings);
+        Assert.Same(on.button, below.navigation.selectOnUp);
+        Assert.Same(below, on.button.navigation.selectOnDown);
+
+        screen.gameObject.SetActive(false);
+        on.RefreshAutomaticNavigation(true, true, true, true, false);
+        Assert.Equal(Navigation.Mode.Automatic, on.button.navigation.mode);
+    }
+
+    [Fact]
+    public void ArrowsStayHiddenOnButtonRowsPadButtonsPickAControlAndGameListsKeepTheirLinks()
+    {
+        using var m = new OptionsMenu(new[] { "Harbor", "Docks" });
+        var marks = m.Row("LandmarksDropdown").GetComponent<DropdownController>();
+        marks.OnControlModeChange();
+        Assert.False(marks.prevButton.gameObject.activeSelf || marks.nextButton.gameObject.activeSelf || marks.buttonsRect.gameObject.activeSelf);
+        var width = MenuSession.Row(m.Menu, "CityWidthDropdown");
+        width.buttonsRect.gameObject.SetActive(false);
+        width.OnControlModeChange();
+        Assert.True(width.buttonsRect.gameObject.activeSelf);
+
+        // With nothing selected, a pad button picks a control on the page's screen.
+        OptionsMenu.Press(m.Open);
+        var es = EventSystem.current;
+        es.SetSelectedGameObject(null);
+        Engine.RunFor(0.3f);
+        Assert.Null(es.currentSelectedGameObject);
+        Input.Press(KeyCode.JoystickButton3);
+        Engine.RunFor(0.3f);
+        Input.Release(KeyCode.JoystickButton3);
+        Assert.NotNull(es.currentSelectedGameObject);
+
+        var game = m.Menu.selectCityDropdown.dropdown;
+        game.Show();
+        var items = game.GetComponentsInChildren<Toggle>(false);
+        Assert.Equal(2, items.Length);
+        Assert.All(items, t => Assert.Equal(Navigation.Mode.Automatic, t.navigation.mode));
+    }
+
+    [Fact]
+    public void RowsAreMeasuredOnceShownNewWordsAreKeptAndRowsAreCutOnceAndNotInAStartedGame()
+    {
+        var session = SessionData.Instance;
+        SessionData.Instance = new GameObject("Session").AddComponent<SessionData>();
+        SessionData.Instance.startedGame = true;
+        try
+        {
+            using var m = new OptionsMenu();
+            var presets = m.Column.Find("PresetsRow").GetComponent<LayoutElement>();
+            int from = Loaded.Log().Length;
+            Engine.RunFor(1.2f);
+            Assert.Equal(60, presets.preferredHeight);
+            Assert.DoesNotContain("[ROWS] LandmarksDropdown ", Loaded.Log()[from..]);
+
+            SessionData.Instance.startedGame = false;
+            OptionsMenu.Press(m.Open);
+            Engine.RunFor(2.4f);
+            Assert.Contains("[ROWS] LandmarksDropdown ", Loaded.Log()[from..]);
+            Assert.Equal(48, presets.preferredHeight);
+
+            var words = m.Open.GetComponentInChildren<TMPro.TextMeshProUGUI>();
+            words.text = "Go";
+            Engine.RunFor(0.6f);
+            words.text = " ";
+            Engine.RunFor(0.6f);
+            Assert.Equal("Go", words.text);
+        }
+        finally
+        {
+            Object.DestroyImmediate(SessionData.Instance.gameObject);
+            SessionData.Instance = session;
+        }
     }
 }

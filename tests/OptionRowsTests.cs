@@ -25,12 +25,16 @@ internal sealed class OptionsMenu : IDisposable
     readonly MenuSession sizes = new();
     internal readonly MainMenuController Menu;
 
-    internal OptionsMenu(params string[] cities)
+    internal OptionsMenu(string[] cities = null, Action<MainMenuController> before = null)
     {
         Menu = Menus.NewCityPanel();
-        if (cities.Length > 0) Menus.SelectCityScreen(Menu, cities);
+        if (cities != null) Menus.SelectCityScreen(Menu, cities);
+        before?.Invoke(Menu);
         Menu.Start();
     }
+
+    /// <summary>Every plug-in setting's value, to see that nothing changed.</summary>
+    internal static string Values() => string.Join(";", Settings.Select(e => e.BoxedValue));
 
     internal Transform Column => Menu.citySizeDropdown.transform.parent;
     internal Transform Page => Menu.transform.root.Find("CityOptionsLeftPanel");
@@ -81,9 +85,12 @@ public class OptionRowsTests
         Assert.Equal("Grimy", Plugin.CleanLevel.Value);
         Assert.True(OptionsMenu.Saved("Cleanliness = Grimy"));
 
-        // Settings changed elsewhere reach the rows when the page opens.
+        // Settings changed elsewhere: the button strips light them within half a second, the
+        // rows take them when the page opens.
         Plugin.Echelons.Value = false;
         Plugin.LandShift.Value = 2;
+        Engine.RunFor(0.6f);
+        Assert.Equal(FontStyles.Bold | FontStyles.Underline, m.Row("LandValueShiftDropdown/ButtonStrip/Pick6").GetComponentInChildren<TextMeshProUGUI>(true).fontStyle);
         OptionsMenu.Press(m.Open);
         Assert.False(Switch(m, "EchelonFloorsToggle").isOn);
         Assert.Equal("+2", m.Row("LandValueShiftDropdown").GetComponent<DropdownController>().GetCurrentSelectedStaticOption());
@@ -165,5 +172,111 @@ public class OptionRowsTests
         Assert.StartsWith($"Exact people {normal + 100:#,0} (about ", OptionsMenu.Text(people.Find("LabelText")));
         OptionsMenu.Press(people.Find("Buttons/Act0"));
         Assert.Equal(0, Plugin.TargetPeople.Value);
+    }
+    [Fact]
+    public void OnlyOurRowsWriteSettingsAndAListWritesOnlyANewPick()
+    {
+        using var m = new OptionsMenu();
+        var before = OptionsMenu.Values();
+        var game = m.Column.Find("CityEditorToggle").GetComponent<ToggleController>();
+        OptionsMenu.Press(game.onButton.transform);
+        Assert.True(game.isOn);
+        Assert.Equal(before, OptionsMenu.Values());
+
+        // Step lists store numbers: "+2" is 2 and "Normal" 0; the same pick again writes nothing.
+        var shift = m.Row("DensityShiftDropdown");
+        shift.GetComponent<DropdownController>().dropdown.value = Array.IndexOf(CityOptions.Steps3, "+2");
+        Assert.Equal(2, Plugin.Shift.Value);
+        OptionsMenu.Press(shift.Find("ButtonStrip/Pick3"));
+        Assert.Equal(0, Plugin.Shift.Value);
+        int logged = Loaded.Log().Split("Density Shift Normal (new cities)").Length;
+        OptionsMenu.Press(shift.Find("ButtonStrip/Pick3"));
+        Assert.Equal(logged, Loaded.Log().Split("Density Shift Normal (new cities)").Length);
+
+        // A population level clears the exact people target; Custom keeps the level.
+        Plugin.TargetPeople.Value = 3000;
+        var population = m.Row("PopulationDropdown/ButtonStrip");
+        OptionsMenu.Press(population.Find("Pick6"));
+        Assert.Equal(("150%", 0), (Plugin.PopulationLevel.Value, Plugin.TargetPeople.Value));
+        OptionsMenu.Press(population.Find("Pick9"));
+        Assert.Equal("150%", Plugin.PopulationLevel.Value);
+    }
+
+    [Fact]
+    public void TheRowsAreAddedOnceAndNotAtAllWithoutTheGamesSwitchRow()
+    {
+        using (var m = new OptionsMenu())
+        {
+            var counts = (m.Column.childCount, m.Page.childCount);
+            m.Menu.Start();
+            Assert.Equal(counts, (m.Column.childCount, m.Page.childCount));
+        }
+        using var bare = new OptionsMenu(before: menu =>
+            UnityEngine.Object.DestroyImmediate(menu.citySizeDropdown.transform.parent.Find("CityEditorToggle").gameObject));
+        Assert.Null(bare.Column.Find("MoreCityOptionsToggle"));
+        Assert.Null(bare.Page);
+        Assert.Contains("switch rows: the game's toggle row was not found", Loaded.Log());
+    }
+
+    [Fact]
+    public void TheCreatorRowsWriteTheCreatorPlugInsSettingBothWays()
+    {
+        var found = new[] { "entry", "looked" }.Select(n => typeof(CreatorSkip).GetField(n, BindingFlags.NonPublic | BindingFlags.Static)).ToArray();
+        var was = found.Select(f => f.GetValue(null)).ToArray();
+        var meta = typeof(CreatorPlugin).GetCustomAttribute<BepInPlugin>();
+        var creator = new CreatorPlugin();
+        IL2CPPChainloader.Instance.Plugins[meta.GUID] = new PluginInfo(meta, creator);
+        found[0].SetValue(null, null); found[1].SetValue(null, false);
+        try
+        {
+            using var m = new OptionsMenu();
+            var enable = m.Column.Find("EnableCreatorRow");
+            Assert.Equal(m.Column.Find("CityEditorToggle").GetSiblingIndex() + 1, enable.GetSiblingIndex());
+            Assert.True(enable.GetComponent<ToggleController>().isOn);
+            var skip = Switch(m, "SkipCreatorToggle");
+            OptionsMenu.Press(enable.Find("OffButton"));
+            Assert.True(creator.Skip.Value);
+            Assert.Equal((false, true), (enable.GetComponent<ToggleController>().isOn, skip.isOn));
+            OptionsMenu.Press(skip.transform.Find("ToggleStrip/Pick1"));
+            Assert.False(creator.Skip.Value);
+            Assert.True(enable.GetComponent<ToggleController>().isOn);
+        }
+        finally
+        {
+            IL2CPPChainloader.Instance.Plugins.Remove(meta.GUID);
+            for (int i = 0; i < found.Length; i++) found[i].SetValue(null, was[i]);
+        }
+    }
+
+    [Fact]
+    public void AQuickSecondPressCountsOnceAndThePageClosesByItsCloseButtonOrWhenItsScreenGoes()
+    {
+        using var m = new OptionsMenu();
+        OptionsMenu.Press(m.Open);
+        m.Open.GetComponent<Button>().onClick.Invoke();
+        Assert.True(m.Page.gameObject.activeSelf);
+        OptionsMenu.Press(m.Page.Find("ClosePanelButton"));
+        Assert.False(m.Page.gameObject.activeSelf);
+        OptionsMenu.Press(m.Open);
+        m.Column.parent.gameObject.SetActive(false);
+        Engine.RunFrame();
+        Assert.False(m.Page.gameObject.activeSelf);
+        Assert.Equal("Open", OptionsMenu.Text(m.Open));
+    }
+
+    [Fact]
+    public void ExactPeopleKeepsAMinimumAndAShortSavedPresetChangesNoSetting()
+    {
+        using var m = new OptionsMenu();
+        MenuSession.Row(m.Menu, "CityWidthDropdown").dropdown.value = 0;
+        MenuSession.Row(m.Menu, "CityHeightDropdown").dropdown.value = 0;
+        OptionsMenu.Press(m.Row("TargetPeopleRow/Buttons/Act1"));   // -500 on 2x2
+        Assert.Equal(100, Plugin.TargetPeople.Value);
+
+        Plugin.MyPreset.Value = "8;8;2";
+        Plugin.Preset.Value = "Vanilla";
+        Plugin.Shift.Value = -1;
+        OptionsMenu.Press(m.Row("PresetsRow/Buttons/Act5"));
+        Assert.Equal(("8;8;2", "My preset", -1, 4), (Plugin.MyPreset.Value, Plugin.Preset.Value, Plugin.Shift.Value, RestartSafeController.Instance.cityX));
     }
 }
