@@ -172,6 +172,7 @@ public sealed class CityWorld
         b.seed = "b" + b.buildingID;
         var c = tile.cityCoord;
         b.globalTileCoords = new Vector3Int(3 * c.x + 1, 3 * c.y + 1, 0);
+        b.transform.position = new Vector3(30 * c.x, 0, 30 * c.y);  // over its tile, 30 units a side
         buildings.buildingDirectory.Add(b);
         b.Setup(tile, preset, false);
         b.street = tile.outsideTiles[0].streetController;

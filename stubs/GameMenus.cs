@@ -7,7 +7,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-public static class Menus
+public static partial class Menus
 {
     const float RowW = 600, RowH = 60, Gap = 4;
 

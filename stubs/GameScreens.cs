@@ -171,8 +171,22 @@ public class PrototypeDebugPanel : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnChangeCityGenerationOption() { }
 
+    /// <summary>Generations asked for on an empty map; the host's part carries them out.</summary>
+    public int generations;
+
+    /// <summary>A map with buildings is cleared first (its buildings go); an empty one is generated.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnGenerateBuildingsButton() { }
+    public void OnGenerateBuildingsButton()
+    {
+        var cb = CityBuildings.Instance;
+        if (cb == null || cb.buildingDirectory.Count == 0) { generations++; return; }
+        foreach (var b in cb.buildingDirectory)
+        {
+            if (b.cityTile != null) b.cityTile.building = null;
+            Destroy(b.gameObject);
+        }
+        cb.buildingDirectory.Clear();
+    }
 }
 
 public class SaveGameEntryController : MonoBehaviour
