@@ -19,12 +19,12 @@ public sealed class Editor
     GameObject scene;
 
     /// <summary>
-    /// The editor on the given city, its panel under the main menu (a new one when none is given),
-    /// the camera pivot far off the map; the session is a city edit.
+    /// The editor on the given city, its panel under a main menu of its own, the camera pivot far
+    /// off the map; the session is a city edit.
     /// </summary>
-    public static Editor Open(CityWorld city, MainMenuController menu = null)
+    public static Editor Open(CityWorld city)
     {
-        var e = new Editor { menu = menu ?? Menus.MainMenu() };
+        var e = new Editor { menu = Menus.MainMenu() };
         e.scene = new GameObject("CityEditor");
         CityEditorController.Instance = e.scene.AddComponent<CityEditorController>();
         e.input = e.scene.AddComponent<CityEditorInputController>();

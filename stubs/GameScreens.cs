@@ -1,7 +1,8 @@
 // Stand-in for the game's menus and screen controllers: the main menu, its option rows (toggles,
 // dropdowns, buttons), the city editor panel, the save list entries, the elevator panel and the
 // string table. Only the members the plug-in uses; methods it patches are plain and not inlined,
-// and methods it calls do the least their name promises. The screens are laid out in GameMenus.cs.
+// and methods it calls do the least their name promises. The screens are laid out in GameMenus.cs
+// and GameEditor.cs.
 using System;
 using System.Runtime.CompilerServices;
 using TMPro;
@@ -174,7 +175,7 @@ public class PrototypeDebugPanel : MonoBehaviour
     /// <summary>Generations asked for on an empty map; the host's part carries them out.</summary>
     public int generations;
 
-    /// <summary>A map with buildings is cleared first (its buildings go); an empty one is generated.</summary>
+    /// <summary>A map with buildings is cleared first (its buildings go); on an empty map a generation is counted.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnGenerateBuildingsButton()
     {

@@ -178,4 +178,95 @@ public sealed class EditorTests : IDisposable
         Engine.RunFor(1.1f);
         Assert.True(e.fog.enableVolumetricFog.value);
     }
+
+    // ---------------- the rules under them ----------------
+
+    [Fact]
+    public void ReopeningTheEditorAddsNoRowsTwiceSetsThemFromTheSettingsAndAnOptionChangeKeepsTheSize()
+    {
+        Open();
+        Find<DropdownController>("CityWidthDropdown").dropdown.value = 8;
+        Plugin.Alleys.Value = false;
+        e.panel.OnEnable();
+        // Find takes a single match, so each of these was added once.
+        Assert.Equal("Off", Find<DropdownController>("AlleysToggleEditor").GetCurrentSelectedStaticOption());
+        Assert.NotNull(Find<ButtonController>("CityNameRandom"));
+        Assert.NotNull(Find<RectTransform>("BuildingLookRow"));
+        var settings = RestartSafeController.Instance;
+        settings.cityX = 7;
+        e.panel.OnChangeCityGenerationOption();
+        Assert.Equal(12, settings.cityX);
+    }
+
+    [Fact]
+    public void RandomizeGeneratesAtOnceOnAnEmptyMapAndGivesUpWaitingAfterTenLooks()
+    {
+        Open();
+        e.panel.OnGenerateBuildingsButton();
+        Click("RandomizeBuildingsButton");
+        Assert.Equal(1, e.panel.generations);
+        City.Generate(w);
+        // A building the game has not cleared yet keeps the wait going, a look every half second or so.
+        Click("RandomizeBuildingsButton");
+        w.Place(w.Tile(1, 1), w.Preset("Park"));
+        Engine.RunFor(5f);
+        Assert.Single(w.buildings.buildingDirectory);
+        // The eleventh look presses Generate Buildings anyway, which here clears the one left.
+        Engine.RunFor(2f);
+        Assert.Empty(w.buildings.buildingDirectory);
+        Assert.Contains("Randomize Buildings: generating again (1 buildings still listed)", Loaded.Log());
+    }
+
+    [Fact]
+    public void TileRowWrapsSwallowsADoubleClickReportsOnlyTheShownTileAndWaitsForASelection()
+    {
+        Plugin.EditorBuildingLook.Value = false;
+        Open();
+        var land = Find<ButtonController>("TileLandValueButton");
+        Assert.Equal(("Land: -", false), (Text("TileLandValueButton"), land.interactable));
+        var tile = w.Tile(3, 2);
+        tile.SetLandVlaue(BuildingPreset.LandValue.veryHigh);
+        tile.SetDensity(BuildingPreset.Density.veryHigh);
+        e.buildingEdit.SelectBuilding(tile);
+        int mark = Loaded.Log().Length;
+        Click("TileLandValueButton");
+        land.button.onClick.Invoke();
+        Click("TileDensityButton");
+        Assert.Equal((BuildingPreset.LandValue.veryLow, BuildingPreset.Density.low), (tile.landValue, tile.density));
+        w.Tile(1, 1).GenerateSaveData();
+        Assert.DoesNotContain("saved with", Loaded.Log()[mark..]);
+        e.buildingEdit.ResetSelection();
+        Click("TileLandValueButton");
+        Assert.Equal((BuildingPreset.LandValue.veryLow, "Land: -", false), (tile.landValue, Text("TileLandValueButton"), land.interactable));
+    }
+
+    [Fact]
+    public void BuildingModesAskForABuildingAndLockTileTogglesAndNeedsOne()
+    {
+        Open();
+        e.panel.OnGenerateBuildingsButton();
+        Engine.RunFrame();
+        var tile = w.Tile(2, 2);
+        e.buildingEdit.SelectBuilding(tile);
+        Assert.Equal(("Select a building", TileEdit.LNames[(int)tile.landValue]), (Text("BuildingLookValue3"), Text("BuildingLookValue0")));
+        Click("BuildingLookLock1");
+        Assert.Contains("Lock tile: no building on this tile", Loaded.Log());
+        w.Place(tile, w.Preset("Park"));
+        Click("BuildingLookLock1");
+        Assert.StartsWith("Stand-in City|2|2|Park|", Lines(LocksFile));
+        Click("BuildingLookLock1");
+        Assert.Equal(("", "Off"), (Lines(LocksFile), Text("BuildingLookLock1")));
+    }
+
+    [Fact]
+    public void WithClearAirOffTheFogStaysAndAPivotOverTheCityIsNotMoved()
+    {
+        Plugin.EditorClearAir.Value = false;
+        Open();
+        e.input.cameraPivot.position = new Vector3(160, 90, -20);
+        Engine.RunFor(3.2f);
+        Assert.True(e.fog.enableVolumetricFog.value);
+        Assert.Equal(new Vector3(160, 90, -20), e.input.cameraPivot.position);
+        Assert.Contains("camera pivot 160,90,-20, inside the city", Loaded.Log());
+    }
 }
