@@ -1,7 +1,8 @@
 // Stand-in for the game's menus and screen controllers: the main menu, its option rows (toggles,
 // dropdowns, buttons), the city editor panel, the save list entries, the elevator panel and the
 // string table. Only the members the plug-in uses; methods it patches are plain and not inlined,
-// and methods it calls do the least their name promises. The screens are laid out in GameMenus.cs.
+// and methods it calls do the least their name promises. The screens are laid out in GameMenus.cs
+// and GameEditor.cs.
 using System;
 using System.Runtime.CompilerServices;
 using TMPro;
@@ -180,8 +181,22 @@ public class PrototypeDebugPanel : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnChangeCityGenerationOption() { }
 
+    /// <summary>Generations asked for on an empty map; the host's part carries them out.</summary>
+    public int generations;
+
+    /// <summary>A map with buildings is cleared first (its buildings go); on an empty map a generation is counted.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void OnGenerateBuildingsButton() { }
+    public void OnGenerateBuildingsButton()
+    {
+        var cb = CityBuildings.Instance;
+        if (cb == null || cb.buildingDirectory.Count == 0) { generations++; return; }
+        foreach (var b in cb.buildingDirectory)
+        {
+            if (b.cityTile != null) b.cityTile.building = null;
+            Destroy(b.gameObject);
+        }
+        cb.buildingDirectory.Clear();
+    }
 }
 
 public class SaveGameEntryController : MonoBehaviour
