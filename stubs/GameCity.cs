@@ -51,8 +51,6 @@ public sealed class CityWorld
         var water = new GameObject("BasementWater");
         water.transform.SetParent(go.transform, false);
         w.controls.basementWaterTransform = water.transform;
-        w.controls.lowestFloor = -2;
-        w.controls.basementWaterLevel = -10f;
         w.MakePresets();
         w.MakeTiles(width, height);
         return w;

@@ -170,8 +170,9 @@ public class CityData : MonoBehaviour
 public class CityControls : MonoBehaviour
 {
     public static CityControls Instance;
-    public float homelessMultiplier = 1f, basementWaterLevel;
-    public int lowestFloor;
+    // The game's own water level and lowest floor, the same in every city.
+    public float homelessMultiplier = 1f, basementWaterLevel = -10f;
+    public int lowestFloor = -2;
     public Transform basementWaterTransform;
     public MeshRenderer seaRenderer;
     public Material seaMaterial;
