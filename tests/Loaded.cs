@@ -3,16 +3,20 @@
 // shares this one load and none run in parallel.
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using System.Linq;
 using System.Threading;
 using BepInEx;
 using BepInEx.Unity.IL2CPP;
 using SoDCityDensity;
 using Xunit;
+using Xunit.Abstractions;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("Tests.ByName", "Tests")]
 
 namespace Tests;
 
@@ -60,4 +64,11 @@ static class MainThread
         done.Wait();
         failed?.Throw();
     }
+}
+
+/// <summary>Test classes run in the order of their names, the same in every run.</summary>
+public sealed class ByName : ITestCollectionOrderer
+{
+    public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> collections) =>
+        collections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
 }
