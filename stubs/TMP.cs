@@ -9,9 +9,9 @@ using UnityEngine.UI;
 
 namespace TMPro
 {
-    public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, Midline = 4608 }
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3 }
-    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, UpperCase = 16 }
+    public enum TextAlignmentOptions { TopLeft = 257, Left = 513, BottomLeft = 1025 }
+    public enum TextOverflowModes { Overflow = 0 }
+    [Flags] public enum FontStyles { Normal = 0, Bold = 1, Underline = 4 }
 
     public class TMP_FontAsset : ScriptableObject { }
 
@@ -36,8 +36,6 @@ namespace TMPro
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
         public FontStyles fontStyle { get; set; }
         public float characterSpacing { get; set; }
-        public Vector4 margin { get; set; }
-        public bool richText { get; set; } = true;
         public float alpha { get => color.a; set { var c = color; c.a = value; color = c; } }
 
         /// <summary>The text with its rich-text tags left out.</summary>
@@ -51,12 +49,6 @@ namespace TMPro
             float w = 0; foreach (var l in lines) w = Math.Max(w, l.Length * fontSize * 0.5f);
             return new Vector2(w, lines.Length * fontSize * 1.2f);
         }
-        public Vector2 GetPreferredValues(string s) => GetPreferredValues(s, 0, 0);
-        public Vector2 GetPreferredValues() => GetPreferredValues(text);
-        public float preferredWidth => GetPreferredValues().x;
-        public float preferredHeight => GetPreferredValues().y;
-        public bool isTextOverflowing => rectTransform != null && preferredWidth > rectTransform.rect.width;
-        public void ForceMeshUpdate() { }
     }
 
     public class TextMeshProUGUI : TMP_Text { }
@@ -68,7 +60,6 @@ namespace TMPro
             public OptionData() { }
             public OptionData(string text) { this.text = text; }
             public string text { get; set; }
-            public Sprite image { get; set; }
         }
         public class DropdownEvent : UnityEvent<int> { }
 
@@ -78,7 +69,6 @@ namespace TMPro
         public DropdownEvent onValueChanged { get; set; } = new();
         public RectTransform template { get; set; }
         public TMP_Text captionText { get; set; }
-        public TMP_Text itemText { get; set; }
         public bool IsExpanded => list != null && list.activeSelf;
 
         public int value
@@ -104,11 +94,6 @@ namespace TMPro
         public void AddOptions(Il2CppSystem.Collections.Generic.List<string> texts)
         {
             foreach (var t in texts) options.Add(new OptionData(t));
-            RefreshShownValue();
-        }
-        public void AddOptions(Il2CppSystem.Collections.Generic.List<OptionData> data)
-        {
-            foreach (var d in data) options.Add(d);
             RefreshShownValue();
         }
 
@@ -155,13 +140,7 @@ namespace TMPro
     {
         public class SubmitEvent : UnityEvent<string> { }
         public class OnChangeEvent : UnityEvent<string> { }
-        string textValue = "";
-        public string text
-        {
-            get => textValue;
-            set { if (textValue == (value ?? "")) return; textValue = value ?? ""; if (textComponent != null) textComponent.text = textValue; onValueChanged.Invoke(textValue); }
-        }
-        public void SetTextWithoutNotify(string value) { textValue = value ?? ""; if (textComponent != null) textComponent.text = textValue; }
+        public void SetTextWithoutNotify(string value) { if (textComponent != null) textComponent.text = value ?? ""; }
         public OnChangeEvent onValueChanged { get; set; } = new();
         public SubmitEvent onEndEdit { get; set; } = new();
         public SubmitEvent onSubmit { get; set; } = new();

@@ -8,7 +8,7 @@ using System.Reflection;
 
 namespace UnityEngine.Events
 {
-    public enum UnityEventCallState { Off = 0, EditorAndRuntime = 1, RuntimeOnly = 2 }
+    public enum UnityEventCallState { Off = 0, RuntimeOnly = 2 }
 
     /// <summary>A listener wrapper that converts from a plain delegate, as interop delegates do.</summary>
     public class UnityAction : Il2CppSystem.Object
@@ -38,9 +38,7 @@ namespace UnityEngine.Events
 
         public int GetPersistentEventCount() => persistent.Count;
         public string GetPersistentMethodName(int index) => persistent[index].method;
-        public Object GetPersistentTarget(int index) => persistent[index].target;
         public void SetPersistentListenerState(int index, UnityEventCallState state) => persistent[index].state = state;
-        public abstract void RemoveAllListeners();
 
         /// <summary>The stand-in game's way of wiring a listener into the object it builds.</summary>
         public void AddPersistentListener(Object target, string method) => persistent.Add(new Persistent { target = target, method = method });
@@ -73,8 +71,6 @@ namespace UnityEngine.Events
         List<UnityAction> calls = new();
         public void AddListener(UnityAction call) => calls.Add(call);
         public void AddListener(Action call) => calls.Add(call);
-        public void RemoveListener(UnityAction call) => calls.Remove(call);
-        public override void RemoveAllListeners() => calls.Clear();
         protected override void ClearRuntime() => calls = new();
         public void Invoke()
         {
@@ -87,8 +83,7 @@ namespace UnityEngine.Events
     {
         List<UnityAction<T0>> calls = new();
         public void AddListener(UnityAction<T0> call) => calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => calls.Remove(call);
-        public override void RemoveAllListeners() => calls.Clear();
+        public void RemoveAllListeners() => calls.Clear();
         protected override void ClearRuntime() => calls = new();
         public void Invoke(T0 arg)
         {
@@ -100,10 +95,7 @@ namespace UnityEngine.Events
 
 namespace UnityEngine.EventSystems
 {
-    public class UIBehaviour : MonoBehaviour
-    {
-        public bool IsActive() => isActiveAndEnabled;
-    }
+    public class UIBehaviour : MonoBehaviour { }
 
     public class EventSystem : UIBehaviour
     {
@@ -121,8 +113,6 @@ namespace UnityEngine
     public class Canvas : Behaviour
     {
         public int sortingOrder { get; set; }
-        public float scaleFactor { get; set; } = 1f;
-        public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>() == null;
         public Canvas rootCanvas
         {
             get
@@ -157,9 +147,8 @@ namespace UnityEngine.UI
 
     public struct Navigation
     {
-        public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 }
+        public enum Mode { None = 0, Automatic = 3, Explicit = 4 }
         public Mode mode { get; set; }
-        public bool wrapAround { get; set; }
         public Selectable selectOnUp { get; set; }
         public Selectable selectOnDown { get; set; }
         public Selectable selectOnLeft { get; set; }
@@ -171,10 +160,8 @@ namespace UnityEngine.UI
     {
         public bool interactable { get; set; } = true;
         public Navigation navigation { get; set; } = Navigation.defaultNavigation;
-        public Graphic targetGraphic { get; set; }
 
         public bool IsInteractable() => interactable && isActiveAndEnabled;
-        public void Select() => EventSystem.current?.SetSelectedGameObject(gameObject);
 
         public Selectable FindSelectableOnUp() => navigation.mode == Navigation.Mode.Explicit ? navigation.selectOnUp : Nearest(0, 1);
         public Selectable FindSelectableOnDown() => navigation.mode == Navigation.Mode.Explicit ? navigation.selectOnDown : Nearest(0, -1);
@@ -228,10 +215,7 @@ namespace UnityEngine.UI
         public bool maskable { get; set; } = true;
     }
 
-    public class Image : MaskableGraphic
-    {
-        public Sprite sprite { get; set; }
-    }
+    public class Image : MaskableGraphic { }
 
     public class RectMask2D : UIBehaviour { }
     public class Mask : UIBehaviour { }
@@ -239,12 +223,9 @@ namespace UnityEngine.UI
     public class LayoutElement : UIBehaviour
     {
         public bool ignoreLayout { get; set; }
-        public float minWidth { get; set; } = -1;
         public float minHeight { get; set; } = -1;
-        public float preferredWidth { get; set; } = -1;
         public float preferredHeight { get; set; } = -1;
         public float flexibleWidth { get; set; } = -1;
-        public float flexibleHeight { get; set; } = -1;
     }
 
     public abstract class LayoutGroup : UIBehaviour
@@ -255,18 +236,13 @@ namespace UnityEngine.UI
     public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup
     {
         public float spacing { get; set; }
-        public bool childControlWidth { get; set; }
-        public bool childControlHeight { get; set; }
-        public bool childForceExpandWidth { get; set; } = true;
-        public bool childForceExpandHeight { get; set; } = true;
     }
 
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
 
     public class GridLayoutGroup : LayoutGroup
     {
-        public enum Constraint { Flexible = 0, FixedColumnCount = 1, FixedRowCount = 2 }
+        public enum Constraint { Flexible = 0, FixedColumnCount = 1 }
         public enum Axis { Horizontal = 0, Vertical = 1 }
         public Vector2 cellSize { get; set; } = new(100, 100);
         public Vector2 spacing { get; set; }
@@ -275,14 +251,11 @@ namespace UnityEngine.UI
         public Axis startAxis { get; set; }
     }
 
-    public class ContentSizeFitter : UIBehaviour { }
-
     public class ScrollRect : UIBehaviour
     {
         public float scrollSensitivity { get; set; } = 1f;
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
-        public float verticalNormalizedPosition { get; set; } = 1f;
     }
 
     public static class LayoutRebuilder
