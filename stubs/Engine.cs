@@ -27,14 +27,12 @@ namespace UnityEngine
         static bool Dead(Object o) => o is null || o.destroyed;
         public static bool operator ==(Object a, Object b) => Dead(a) ? Dead(b) : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => !Dead(o);
         public override bool Equals(object o) => o is Object other ? this == other : o == null && Dead(this);
         public override int GetHashCode() => base.GetHashCode();
 
         /// <summary>Deferred to the end of the frame, as in the engine.</summary>
         public static void Destroy(Object o) { if (!Dead(o) && !pendingDestroy.Contains(o)) pendingDestroy.Add(o); }
         public static void DestroyImmediate(Object o) { if (!Dead(o)) o.Kill(); }
-        public static void DontDestroyOnLoad(Object o) { }
 
         internal virtual void Kill() { destroyed = true; Live.Remove(this); }
         internal static void FlushDestroyed()
@@ -142,9 +140,7 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
-        public string tag { get; set; } = "Untagged";
         public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy => !destroyed && activeSelfValue && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => activeSelfValue = value;
@@ -180,9 +176,7 @@ namespace UnityEngine
         public T GetComponent<T>() where T : Component => (T)GetComponent(typeof(T));
         public Component GetComponent(System.Type t) => components.FirstOrDefault(t.IsInstanceOfType);
         public Il2CppArrayBase<T> GetComponents<T>() where T : Component => new Il2CppReferenceArray<T>(components.OfType<T>().ToArray());
-        public T GetComponentInChildren<T>() where T : Component => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) where T : Component => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
-        public Il2CppArrayBase<T> GetComponentsInChildren<T>() where T : Component => GetComponentsInChildren<T>(false);
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) where T : Component
         {
             var found = new List<T>();
@@ -263,7 +257,6 @@ namespace UnityEngine
         public GameObject gameObject => gameObjectRef;
         public Transform transform => gameObjectRef.transform;
         public override string name { get => gameObjectRef?.name ?? base.name; set { if (gameObjectRef != null) gameObjectRef.name = value; else base.name = value; } }
-        public string tag => gameObjectRef.tag;
 
         internal object MemberwiseCloneComponent()
         {
@@ -274,11 +267,9 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
-        public Component GetComponent(System.Type t) => gameObject.GetComponent(t);
         public Il2CppArrayBase<T> GetComponents<T>() where T : Component => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>() where T : Component => gameObject.GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) where T : Component => gameObject.GetComponentInChildren<T>(includeInactive);
-        public Il2CppArrayBase<T> GetComponentsInChildren<T>() where T : Component => gameObject.GetComponentsInChildren<T>(false);
         public Il2CppArrayBase<T> GetComponentsInChildren<T>(bool includeInactive) where T : Component => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() where T : Component => gameObject.GetComponentInParent<T>();
     }
@@ -295,25 +286,17 @@ namespace UnityEngine
     {
         public MonoBehaviour() { }
         public MonoBehaviour(IntPtr pointer) : base(pointer) { }
-        public bool useGUILayout { get; set; }
     }
 
-    public class ScriptableObject : Object
-    {
-        public ScriptableObject() { }
-        public ScriptableObject(IntPtr pointer) : base(pointer) { }
-    }
+    public class ScriptableObject : Object { }
 
     public class Transform : Component
     {
         internal Transform parentRef;
         internal List<Transform> children = new();
-        public Transform() { }
-        public Transform(IntPtr pointer) : base(pointer) { }
 
         public Vector3 localPosition { get; set; }
         public Vector3 localScale { get; set; } = Vector3.one;
-        public Vector3 localEulerAngles { get; set; }
         public Vector3 position
         {
             get => parentRef == null ? localPosition : parentRef.position + localPosition;
@@ -338,7 +321,6 @@ namespace UnityEngine
             return t;
         }
         public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentRef) if (t == p) return true; return false; }
-        public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
             var world = position;
@@ -356,7 +338,6 @@ namespace UnityEngine
             list.Insert(Math.Clamp(i, 0, list.Count), this);
         }
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         internal virtual void TakeOver(Transform old)
         {
@@ -372,8 +353,6 @@ namespace UnityEngine
 
     public class RectTransform : Transform
     {
-        public RectTransform() { }
-        public RectTransform(IntPtr pointer) : base(pointer) { }
         public Vector2 anchorMin { get; set; } = new(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new(0.5f, 0.5f);
         public Vector2 pivot { get; set; } = new(0.5f, 0.5f);
@@ -403,9 +382,6 @@ namespace UnityEngine
             corners[2] = new Vector3(p.x + r.x + r.width, p.y + r.y + r.height, p.z);
             corners[3] = new Vector3(p.x + r.x + r.width, p.y + r.y, p.z);
         }
-        public void SetSizeWithCurrentAnchors(RectTransform.Axis axis, float size) =>
-            sizeDelta = axis == Axis.Horizontal ? new Vector2(size, sizeDelta.y) : new Vector2(sizeDelta.x, size);
-        public enum Axis { Horizontal, Vertical }
     }
 
     /// <summary>The host's handle on the engine: runs frames.</summary>
@@ -456,14 +432,11 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; } = 1f / 60f;
         public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
         public static float realtimeSinceStartup { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
     }
 
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        UpArrow = 273, DownArrow, RightArrow, LeftArrow,
+        E = 101, Q = 113,
         JoystickButton0 = 330, JoystickButton1, JoystickButton2, JoystickButton3, JoystickButton4, JoystickButton5,
         JoystickButton6, JoystickButton7,
     }
@@ -476,7 +449,6 @@ namespace UnityEngine
         public static void Release(KeyCode key) => held.Remove(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
         public static bool GetKey(KeyCode key) => held.Contains(key);
-        public static Vector3 mousePosition { get; set; }
         internal static void EndFrame() => down.Clear();
     }
 
@@ -484,7 +456,6 @@ namespace UnityEngine
     {
         public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "persistent");
         public static string streamingAssetsPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "streaming");
-        public static string version => "stand-in";
     }
 
     public static class Screen
@@ -505,35 +476,20 @@ namespace UnityEngine
     public static class Random
     {
         static System.Random rng = new(1);
-        public static void InitState(int seed) => rng = new System.Random(seed);
         public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
-        public static float Range(float min, float max) => min + (float)rng.NextDouble() * (max - min);
-        public static float value => (float)rng.NextDouble();
     }
 
     public static class Mathf
     {
-        public const float PI = MathF.PI;
         public static float Sqrt(float f) => MathF.Sqrt(f);
         public static float Abs(float f) => Math.Abs(f);
-        public static int Abs(int f) => Math.Abs(f);
-        public static float Min(float a, float b) => Math.Min(a, b);
-        public static int Min(int a, int b) => Math.Min(a, b);
         public static float Max(float a, float b) => Math.Max(a, b);
-        public static int Max(int a, int b) => Math.Max(a, b);
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
         public static int FloorToInt(float f) => (int)MathF.Floor(f);
-        public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
         public static int RoundToInt(float f) => (int)MathF.Round(f, MidpointRounding.ToEven);
         public static float Round(float f) => MathF.Round(f, MidpointRounding.ToEven);
-        public static float Floor(float f) => MathF.Floor(f);
-        public static float Ceil(float f) => MathF.Ceiling(f);
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float InverseLerp(float a, float b, float v) => a == b ? 0f : Clamp01((v - a) / (b - a));
-        public static float Pow(float f, float p) => MathF.Pow(f, p);
-        public static float Log10(float f) => MathF.Log10(f);
         public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1e-6f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8);
     }
 
@@ -549,14 +505,9 @@ namespace UnityEngine
         public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-        public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
         public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-        public static Vector2 operator *(float d, Vector2 a) => new(a.x * d, a.y * d);
-        public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
         public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-        public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-        public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
         public bool Equals(Vector2 o) => this == o;
         public override bool Equals(object o) => o is Vector2 v && this == v;
         public override int GetHashCode() => HashCode.Combine(x, y);
@@ -570,16 +521,11 @@ namespace UnityEngine
         public Vector3(float x, float y) : this(x, y, 0) { }
         public static Vector3 zero => new(0, 0, 0);
         public static Vector3 one => new(1, 1, 1);
-        public static Vector3 up => new(0, 1, 0);
-        public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 Min(Vector3 a, Vector3 b) => new(Math.Min(a.x, b.x), Math.Min(a.y, b.y), Math.Min(a.z, b.z));
         public static Vector3 Max(Vector3 a, Vector3 b) => new(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-        public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
         public static bool operator ==(Vector3 a, Vector3 b) => a.x == b.x && a.y == b.y && a.z == b.z;
         public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
@@ -593,13 +539,9 @@ namespace UnityEngine
     {
         public int x, y;
         public Vector2Int(int x, int y) { this.x = x; this.y = y; }
-        public static Vector2Int zero => new(0, 0);
         public static float Distance(Vector2Int a, Vector2Int b) => MathF.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y));
-        public static Vector2Int operator +(Vector2Int a, Vector2Int b) => new(a.x + b.x, a.y + b.y);
-        public static Vector2Int operator -(Vector2Int a, Vector2Int b) => new(a.x - b.x, a.y - b.y);
         public static bool operator ==(Vector2Int a, Vector2Int b) => a.x == b.x && a.y == b.y;
         public static bool operator !=(Vector2Int a, Vector2Int b) => !(a == b);
-        public static implicit operator Vector2(Vector2Int v) => new(v.x, v.y);
         public bool Equals(Vector2Int o) => this == o;
         public override bool Equals(object o) => o is Vector2Int v && this == v;
         public override int GetHashCode() => HashCode.Combine(x, y);
@@ -634,20 +576,12 @@ namespace UnityEngine
             new() { s = new Vector3(a.s.x * b.s.x, a.s.y * b.s.y, a.s.z * b.s.z), t = a.MultiplyPoint3x4(b.t) };
     }
 
-    public struct Quaternion
-    {
-        public float x, y, z, w;
-        public static Quaternion identity => new() { w = 1 };
-    }
-
     public struct Color
     {
         public float r, g, b, a;
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
         public static Color white => new(1, 1, 1, 1);
-        public static Color black => new(0, 0, 0, 1);
-        public static Color clear => new(0, 0, 0, 0);
         public static bool operator ==(Color a, Color b) => a.r == b.r && a.g == b.g && a.b == b.b && a.a == b.a;
         public static bool operator !=(Color a, Color b) => !(a == b);
         public override bool Equals(object o) => o is Color c && this == c;
@@ -661,14 +595,11 @@ namespace UnityEngine
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new(xmin, ymin, xmax - xmin, ymax - ymin);
         public Vector2 size => new(width, height);
-        public Vector2 center => new(x + width / 2, y + height / 2);
         public float xMin => x; public float yMin => y; public float xMax => x + width; public float yMax => y + height;
     }
 
     public class RectOffset : Il2CppSystem.Object
     {
-        public RectOffset() { }
-        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
         public int left { get; set; }
         public int right { get; set; }
         public int top { get; set; }
@@ -688,24 +619,12 @@ namespace UnityEngine
 
 namespace UnityEngine
 {
-    public struct Vector4
-    {
-        public float x, y, z, w;
-        public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-    }
-
     public class Sprite : Object { }
-    public class Material : Object
-    {
-        public Color color { get; set; } = Color.white;
-    }
+    public class Material : Object { }
 }
 
 namespace UnityEngine.SceneManagement
 {
-    /// <summary>One scene: every live object belongs to it.</summary>
-    public static class SceneManager
-    {
-        public static int sceneCount => 1;
-    }
+    /// <summary>The plug-in imports this namespace but calls nothing in it.</summary>
+    public static class SceneManager { }
 }
