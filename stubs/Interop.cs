@@ -15,12 +15,10 @@ namespace Il2CppInterop.Runtime.InteropTypes
         public bool WasCollected => false;
 
         public Il2CppObjectBase() { Pointer = NewPointer(); }
-        public Il2CppObjectBase(IntPtr pointer) : this() { }
 
         internal static IntPtr NewPointer() => (IntPtr)System.Threading.Interlocked.Add(ref next, 0x10);
 
         public T TryCast<T>() where T : Il2CppObjectBase => this as T;
-        public T Cast<T>() where T : Il2CppObjectBase => this as T ?? throw new InvalidCastException(GetType().Name + " is not " + typeof(T).Name);
     }
 }
 
@@ -31,7 +29,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         protected readonly T[] items;
         public Il2CppArrayBase(T[] items) { this.items = items; }
         public int Length => items.Length;
-        public int Count => items.Length;
         public T this[int i] { get => items[i]; set => items[i] = value; }
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
@@ -41,12 +38,10 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     public class Il2CppReferenceArray<T> : Il2CppArrayBase<T>
     {
         public Il2CppReferenceArray(T[] items) : base(items) { }
-        public Il2CppReferenceArray(long length) : base(new T[length]) { }
     }
 
     public class Il2CppStructArray<T> : Il2CppArrayBase<T> where T : struct
     {
-        public Il2CppStructArray(T[] items) : base(items) { }
         public Il2CppStructArray(long length) : base(new T[length]) { }
     }
 }
@@ -74,18 +69,14 @@ namespace Il2CppInterop.Runtime
 
 namespace Il2CppInterop.Runtime.Injection
 {
-    public static class ClassInjector
-    {
-        public static void RegisterTypeInIl2Cpp<T>() { }
-    }
+    /// <summary>The plug-in imports this namespace but calls nothing in it.</summary>
+    public static class ClassInjector { }
 }
 
 namespace Il2CppSystem
 {
     public class Object : Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase
     {
-        public Object() { }
-        public Object(IntPtr pointer) : base(pointer) { }
         public Type GetIl2CppType() => new Type(GetType());
     }
 
@@ -94,7 +85,6 @@ namespace Il2CppSystem
         internal readonly SysType Managed;
         public Type(SysType managed) { Managed = managed; }
         public string Name => Managed.Name;
-        public string FullName => Managed.FullName;
         public override string ToString() => Managed.FullName;
     }
 }
@@ -118,15 +108,12 @@ namespace Il2CppSystem.Collections.Generic
         }
         internal readonly System.Collections.Generic.List<T> items = new();
         public List() { }
-        public List(IEnumerable<T> from) { items.AddRange(from); }
         public int Count => items.Count;
         public T this[int i] { get => items[i]; set => items[i] = value; }
         public void Add(T item) => items.Add(item);
         public void Insert(int i, T item) => items.Insert(i, item);
-        public bool Remove(T item) => items.Remove(item);
         public void RemoveAt(int i) => items.RemoveAt(i);
         public bool Contains(T item) => items.Contains(item);
-        public int IndexOf(T item) => items.IndexOf(item);
         public void Clear() => items.Clear();
         public T[] ToArray() => items.ToArray();
         public Enumerator GetEnumerator() => new(this);
@@ -142,18 +129,6 @@ namespace Il2CppSystem.Collections.Generic
         }
     }
 
-    public class HashSet<T> : Il2CppSystem.Object, IEnumerable<T>
-    {
-        readonly System.Collections.Generic.HashSet<T> items = new();
-        public int Count => items.Count;
-        public bool Add(T item) => items.Add(item);
-        public bool Remove(T item) => items.Remove(item);
-        public bool Contains(T item) => items.Contains(item);
-        public void Clear() => items.Clear();
-        public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
-    }
-
     /// <summary>Keeps its entries in insertion order, as the game's city tile map does.</summary>
     public class Dictionary<TKey, TValue> : Il2CppSystem.Object, IEnumerable<KeyValuePair<TKey, TValue>>
     {
@@ -163,7 +138,6 @@ namespace Il2CppSystem.Collections.Generic
         public void Add(TKey key, TValue value) => items.Add(key, value);
         public bool Remove(TKey key) => items.Remove(key);
         public bool ContainsKey(TKey key) => items.ContainsKey(key);
-        public bool TryGetValue(TKey key, out TValue value) => items.TryGetValue(key, out value);
         public void Clear() => items.Clear();
         public System.Collections.Generic.IEnumerable<TKey> Keys => items.Keys;
         public System.Collections.Generic.IEnumerable<TValue> Values => items.Values;

@@ -84,7 +84,6 @@ namespace BepInEx.Unity.IL2CPP
         public ManualLogSource Log { get; }
         public ConfigFile Config { get; }
         public abstract void Load();
-        public virtual bool Unload() => false;
 
         static UnityEngine.GameObject manager;
 
@@ -99,10 +98,8 @@ namespace BepInEx.Unity.IL2CPP
 
 namespace BepInEx.Unity.IL2CPP.Utils
 {
-    public static class CollectionExtensions
-    {
-        public static IEnumerable<T> WrapToIl2Cpp<T>(this IEnumerable<T> e) => e;
-    }
+    /// <summary>The plug-in imports this namespace but calls nothing in it.</summary>
+    public static class CollectionExtensions { }
 }
 
 namespace BepInEx.Unity.IL2CPP.Hook
@@ -139,7 +136,7 @@ namespace BepInEx.Unity.IL2CPP.Hook
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
+    public enum LogLevel { Error = 2, Warning = 4, Info = 16 }
 
     public class ManualLogSource
     {
@@ -147,10 +144,8 @@ namespace BepInEx.Logging
         public string SourceName { get; }
         public void Log(LogLevel level, object data) => Console.WriteLine($"[{level,-7}:{SourceName,10}] {data}");
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 
@@ -178,14 +173,13 @@ namespace BepInEx.Configuration
     public abstract class AcceptableValueBase
     {
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
     }
 
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
         public AcceptableValueList(params T[] acceptableValues) { AcceptableValues = acceptableValues; }
         public T[] AcceptableValues { get; }
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(a => a.Equals(v));
+        public bool IsValid(object value) => value is T v && AcceptableValues.Any(a => a.Equals(v));
         public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
     }
 
@@ -194,7 +188,6 @@ namespace BepInEx.Configuration
         public AcceptableValueRange(T minValue, T maxValue) { MinValue = minValue; MaxValue = maxValue; }
         public T MinValue { get; }
         public T MaxValue { get; }
-        public override bool IsValid(object value) => value is T v && v.CompareTo(MinValue) >= 0 && v.CompareTo(MaxValue) <= 0;
         public override object Clamp(object value) =>
             value is not T v ? MinValue : v.CompareTo(MinValue) < 0 ? MinValue : v.CompareTo(MaxValue) > 0 ? MaxValue : v;
     }
@@ -269,9 +262,6 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public int Count => entries.Count;
-        public ConfigEntryBase this[ConfigDefinition key] => entries[key];
-        public IEnumerable<ConfigDefinition> Keys => entries.Keys;
 
         public void Reload()
         {

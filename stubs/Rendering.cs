@@ -7,13 +7,12 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum FogMode { Linear = 1, Exponential = 2, ExponentialSquared = 3 }
+    public enum CameraClearFlags { Skybox = 1 }
+    public enum FogMode { ExponentialSquared = 3 }
 
     public class Camera : Behaviour
     {
         public static Il2CppReferenceArray<Camera> allCameras => new(FindObjectsOfType<Camera>().ToArray());
-        public static Camera main => allCameras.FirstOrDefault();
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; }
         public float nearClipPlane { get; set; } = 0.3f;
@@ -26,7 +25,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
-        public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         /// <summary>The object's position with the size that a world builder sets.</summary>
         public Vector3 size { get; set; } = Vector3.one;
         public Bounds bounds => new(transform.position, size);
@@ -70,7 +68,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum AmbientMode { Skybox = 0, Trilight = 1, Flat = 3, Custom = 4 }
+    public enum AmbientMode { Skybox = 0 }
 
     public class VolumeParameter<T> : Il2CppSystem.Object
     {
@@ -125,10 +123,10 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.HighDefinition
 {
-    public enum FogColorMode { ConstantColor = 0, SkyColor = 1 }
-    public enum ExposureMode { Fixed = 0, Automatic = 1, UsePhysicalCamera = 3 }
-    public enum SkyAmbientMode { Static = 0, Dynamic = 1 }
-    public enum TonemappingMode { None = 0, Neutral = 1, ACES = 2 }
+    public enum FogColorMode { SkyColor = 1 }
+    public enum ExposureMode { Fixed = 0 }
+    public enum SkyAmbientMode { Dynamic = 1 }
+    public enum TonemappingMode { None = 0 }
 
     public class Fog : VolumeComponent
     {
@@ -175,7 +173,7 @@ namespace UnityEngine.Rendering.HighDefinition
 
     public class HDAdditionalCameraData : MonoBehaviour
     {
-        public enum ClearColorMode { Sky = 0, Color = 1, None = 2 }
+        public enum ClearColorMode { Sky = 0 }
         public ClearColorMode clearColorMode { get; set; }
         public Color backgroundColorHDR { get; set; }
         public LayerMaskParameter volumeLayerMask { get; set; } = new(-1);
