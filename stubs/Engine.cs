@@ -394,7 +394,6 @@ namespace UnityEngine
         public static void RunFrame(float seconds = 1f / 60f)
         {
             Time.frameCount++;
-            Time.deltaTime = Time.unscaledDeltaTime = seconds;
             Time.unscaledTime += seconds;
             Time.time += seconds;
             Time.realtimeSinceStartup += seconds;
@@ -429,8 +428,6 @@ namespace UnityEngine
         public static int frameCount { get; internal set; }
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float deltaTime { get; internal set; } = 1f / 60f;
-        public static float unscaledDeltaTime { get; internal set; } = 1f / 60f;
         public static float realtimeSinceStartup { get; internal set; }
     }
 

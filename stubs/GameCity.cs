@@ -28,13 +28,13 @@ public sealed class CityWorld
     {
         var w = new CityWorld { root = new GameObject("City") };
         var go = w.root;
-        w.constructor = CityConstructor.Instance = go.AddComponent<CityConstructor>();
+        w.constructor = go.AddComponent<CityConstructor>();
         w.data = CityData.Instance = go.AddComponent<CityData>();
         w.controls = CityControls.Instance = go.AddComponent<CityControls>();
         w.buildings = CityBuildings.Instance = go.AddComponent<CityBuildings>();
-        w.tiles = CityBoundaryAndTiles.Instance = go.AddComponent<CityBoundaryAndTiles>();
-        w.blocks = CityBlocks.Instance = go.AddComponent<CityBlocks>();
-        w.assets = AssetLoader.Instance = go.AddComponent<AssetLoader>();
+        w.tiles = go.AddComponent<CityBoundaryAndTiles>();
+        w.blocks = go.AddComponent<CityBlocks>();
+        w.assets = go.AddComponent<AssetLoader>();
         w.toolbox = Toolbox.Instance = go.AddComponent<Toolbox>();
         CitizenCreator.Instance = go.AddComponent<CitizenCreator>();
         PathFinder.Instance = go.AddComponent<PathFinder>();
@@ -225,9 +225,8 @@ public sealed class CityWorld
     {
         Object.DestroyImmediate(root);
         foreach (var o in made) Object.DestroyImmediate(o);
-        CityConstructor.Instance = null; CityData.Instance = null; CityControls.Instance = null;
-        CityBuildings.Instance = null; CityBoundaryAndTiles.Instance = null; CityBlocks.Instance = null;
-        AssetLoader.Instance = null; Toolbox.Instance = null; CitizenCreator.Instance = null; PathFinder.Instance = null;
+        CityData.Instance = null; CityControls.Instance = null; CityBuildings.Instance = null;
+        Toolbox.Instance = null; CitizenCreator.Instance = null; PathFinder.Instance = null;
         GenerationController.Instance = null; MaterialsController.Instance = null; SideJobController.Instance = null;
         Game.Instance = null; SessionData.Instance = null;
     }

@@ -20,7 +20,6 @@ public class CityConstructor : MonoBehaviour
         generateStreets, generateInteriors, generatePathfinding, generateCitizens, generateCompanies,
         waitForPreFinalized, preFinalize, saveCity, loadSaveData, finalizePostSave, spawnPlayer, startGame, done
     }
-    public static CityConstructor Instance;
     public bool generateNew;
     public LoadState loadState;
 
@@ -30,11 +29,10 @@ public class CityConstructor : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)] public void FinalizePostSave() { }
 }
 
-public class CityEditorController : MonoBehaviour { public static CityEditorController Instance; }
+public class CityEditorController : MonoBehaviour { }
 
 public class AssetLoader : MonoBehaviour
 {
-    public static AssetLoader Instance;
     public Gen.List<BuildingPreset> allBuildingPresets = new();
 
     [MethodImpl(MethodImplOptions.NoInlining)] public Gen.List<BuildingPreset> GetAllBuildingPresets() => allBuildingPresets;
@@ -97,7 +95,7 @@ public class SideJobController : MonoBehaviour
     public static SideJobController Instance;
     public Gen.List<Citizen> candidates = new();
     public Il2CppSystem.Object rules = new();
-    public int lastScore, lastPassed;
+    public int lastPassed;
     // Answers MotivePass has worked out itself; drift moves each score by that count times drift, so
     // with drift set the same question gets another answer later in a pass.
     public static int computed;
@@ -145,7 +143,6 @@ public class SideJobController : MonoBehaviour
                 Marshal.WriteIntPtr(cells, rules.Pointer);
                 Marshal.WriteInt32(cells, IntPtr.Size, 0);
                 if (fn(Pointer, cells, c.Pointer, cells + IntPtr.Size, NativeMethodInfoPtr_MotivePass_Private_Boolean_Object_Citizen_byref_Int32_0) != 0) lastPassed++;
-                lastScore = Marshal.ReadInt32(cells, IntPtr.Size);
             }
         }
         finally { Marshal.FreeHGlobal(cells); }
@@ -219,7 +216,6 @@ public class Toolbox : MonoBehaviour
 
 public class CityBoundaryAndTiles : MonoBehaviour
 {
-    public static CityBoundaryAndTiles Instance;
     public Gen.Dictionary<Vector2Int, CityTile> cityTiles = new();
 }
 
@@ -231,7 +227,6 @@ public class CityBuildings : MonoBehaviour
 
 public class CityBlocks : MonoBehaviour
 {
-    public static CityBlocks Instance;
     public Gen.List<BlockController> blocksDirectory = new();
 }
 
@@ -267,7 +262,7 @@ public class CityTile : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public CitySaveData.CityTileCitySave GenerateSaveData() =>
-        new() { cityCoord = cityCoord, density = density, landValue = landValue };
+        new() { density = density, landValue = landValue };
 }
 
 public class NewTile : Il2CppSystem.Object
@@ -305,7 +300,7 @@ public class NewBuilding : MonoBehaviour
     public MaterialKey floorMatKey, ceilingMatKey, defaultWallKey;
     public Gen.Dictionary<int, NewFloor> floors = new();
     public Gen.Dictionary<int, Stairwell> stairwells = new();
-    public int materialUpdates, modelBuilds;
+    public int modelBuilds;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Setup(CityTile newGroundmap, BuildingPreset newpreset, bool setupExistingBuilding)
@@ -317,12 +312,11 @@ public class NewBuilding : MonoBehaviour
 
     public void SetFacing(Direction newFacing, bool updateStreet) => facing = newFacing;
     public void SetupModel() => modelBuilds++;
-    public void UpdateColourSchemeAndMaterials() => materialUpdates++;
+    public void UpdateColourSchemeAndMaterials() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public CitySaveData.BuildingCitySave GenerateSaveData() => new()
     {
-        buildingID = buildingID, preset = preset?.name, seed = seed, facing = (int)facing,
         designStyle = designStyle?.name, colourScheme = colourScheme?.name, extWallMaterial = extWallMaterial?.name,
     };
 
@@ -390,10 +384,10 @@ public class NewRoom : MonoBehaviour
     public RoomPreset preset;
     public RoomTypePreset roomType;
     public Gen.List<NewNode> nodes = new();
-    public int materialUpdates, materialRoll;
+    public int materialRoll;
 
     // The materials are rolled from the room id; the id rolled from is kept.
-    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateColourSchemeAndMaterials() { materialUpdates++; materialRoll = roomID; }
+    [MethodImpl(MethodImplOptions.NoInlining)] public void UpdateColourSchemeAndMaterials() => materialRoll = roomID;
 }
 
 public class FurnitureClusterLocation : Il2CppSystem.Object
@@ -513,13 +507,11 @@ public class CitySaveData : Il2CppSystem.Object
 {
     public class BuildingCitySave : Il2CppSystem.Object
     {
-        public int buildingID, facing;
-        public string preset, seed, designStyle, colourScheme, extWallMaterial;
+        public string designStyle, colourScheme, extWallMaterial;
     }
 
     public class CityTileCitySave : Il2CppSystem.Object
     {
-        public Vector2Int cityCoord;
         public BuildingPreset.Density density;
         public BuildingPreset.LandValue landValue;
     }

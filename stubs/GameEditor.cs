@@ -26,7 +26,7 @@ public sealed class Editor
     {
         var e = new Editor { menu = Menus.MainMenu() };
         e.scene = new GameObject("CityEditor");
-        CityEditorController.Instance = e.scene.AddComponent<CityEditorController>();
+        e.scene.AddComponent<CityEditorController>();
         e.input = e.scene.AddComponent<CityEditorInputController>();
         e.input.cameraPivot = new GameObject("CameraPivot").transform;
         e.input.cameraPivot.SetParent(e.scene.transform, false);
@@ -51,7 +51,6 @@ public sealed class Editor
         Object.DestroyImmediate(fog);
         Object.DestroyImmediate(scene);
         Object.DestroyImmediate(menu.transform.root.gameObject);
-        CityEditorController.Instance = null;
     }
 }
 

@@ -14,7 +14,6 @@ public sealed class GameInside
 {
     public Player player;
     public FirstPersonController walker;
-    public Camera camera;
     public ElevatorControlsController elevator;
     /// <summary>The sea (top at height 0.1), a far part of it in a copy of its material, and the basement water surface.</summary>
     public MeshRenderer sea, seaFar, basementWater;
@@ -32,7 +31,7 @@ public sealed class GameInside
         g.walker = p.AddComponent<FirstPersonController>();
         var cam = new GameObject("Main Camera");
         cam.transform.SetParent(p.transform, false);
-        g.camera = cam.AddComponent<Camera>();
+        cam.AddComponent<Camera>();
         cam.AddComponent<HDAdditionalCameraData>();
 
         // The panel's buttons, bottom floor first; each presses its own floor.

@@ -44,13 +44,11 @@ namespace BepInEx
     {
         public static string BepInExRootPath { get; private set; } = Path.Combine(Path.GetTempPath(), "BepInEx");
         public static string ConfigPath { get; private set; } = Path.Combine(Path.GetTempPath(), "BepInEx", "config");
-        public static string PluginPath { get; private set; } = Path.Combine(Path.GetTempPath(), "BepInEx", "plugins");
 
         public static void SetRoot(string root)
         {
             BepInExRootPath = root;
             ConfigPath = Path.Combine(root, "config");
-            PluginPath = Path.Combine(root, "plugins");
             Directory.CreateDirectory(ConfigPath);
         }
     }

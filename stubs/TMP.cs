@@ -18,7 +18,6 @@ namespace TMPro
     public class TMP_TextInfo : Il2CppSystem.Object
     {
         public int characterCount;
-        public int lineCount;
     }
 
     public class TMP_Text : MaskableGraphic
@@ -41,7 +40,7 @@ namespace TMPro
         /// <summary>The text with its rich-text tags left out.</summary>
         internal static string Visible(string s) => Regex.Replace(s ?? "", "<[^>]*>", "");
 
-        public TMP_TextInfo textInfo => new() { characterCount = Visible(text).Length, lineCount = Visible(text).Split('\n').Length };
+        public TMP_TextInfo textInfo => new() { characterCount = Visible(text).Length };
         /// <summary>A plain estimate: half the font size per character, 1.2 font sizes per line.</summary>
         public Vector2 GetPreferredValues(string s, float width, float height)
         {
