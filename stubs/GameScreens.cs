@@ -2,7 +2,7 @@
 // dropdowns, buttons), the city editor panel, the save list entries, the elevator panel and the
 // string table. Only the members the plug-in uses; methods it patches are plain and not inlined,
 // and methods it calls do the least their name promises. The screens are laid out in GameMenus.cs
-// and GameEditor.cs.
+// and GameEditor.cs, the elevator panel in GameInside.cs.
 using System;
 using System.Runtime.CompilerServices;
 using TMPro;

@@ -25,7 +25,7 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
-        /// <summary>The object's position with the size that a world builder sets.</summary>
+        /// <summary>Set by a world builder; the bounds are this size round the object's position.</summary>
         public Vector3 size { get; set; } = Vector3.one;
         public Bounds bounds => new(transform.position, size);
     }
