@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using BepInEx;
-using BepInEx.Configuration;
 using BepInEx.Unity.IL2CPP;
 using SoDCityDensity;
 using UnityEngine;
@@ -17,16 +16,6 @@ public class CityServicesTests
 {
     public CityServicesTests() => Loaded.Ensure();
 
-    /// <summary>Sets plug-in settings until disposed, then puts the old values back.</summary>
-    internal static IDisposable Set(params (ConfigEntryBase entry, object value)[] settings)
-    {
-        var old = settings.Select(s => (s.entry, s.entry.BoxedValue)).ToArray();
-        foreach (var (e, v) in settings) e.BoxedValue = v;
-        return new Undo(() => { foreach (var (e, v) in old) e.BoxedValue = v; });
-    }
-
-    sealed class Undo(Action undo) : IDisposable { public void Dispose() => undo(); }
-
     /// <summary>Generates a city, hands it to check, and tears it down.</summary>
     internal static void InCity(int side, Action<CityWorld> check, Action<CityWorld> interiors = null, Action<CityWorld> before = null)
     {
@@ -35,13 +24,10 @@ public class CityServicesTests
         finally { w.Destroy(); }
     }
 
-    /// <summary>The finds log written since mark.</summary>
-    internal static string Since(int mark) => Loaded.Log().Substring(mark);
-
     [Fact]
     public void PopulationAbove100PercentAddsBedPlacesAndKeepsTheWantedPeople()
     {
-        using var _ = Set((Plugin.PopulationLevel, "150%"));
+        using var _ = new Settings().Set(Plugin.PopulationLevel, "150%");
         int mark = Loaded.Log().Length;
         // 30 flats of 2 bed places: 1.5 x 60 = 90 people, 84 by the plug-in's count, which wants
         // 84 + 4 - 60 = 28 more bed places, and 90 / 88 keeps 90 people on them.
@@ -50,7 +36,7 @@ public class CityServicesTests
             Assert.Equal(88, w.data.residenceDirectory.ToArray().Sum(r => r.bedrooms.Count));
             Assert.Equal(90f / 88, w.data.populationMultiplier, 4);
             Assert.Equal(90, w.data.citizenDirectory.Count);
-            Assert.Contains("Population 150%: multiplier 1 -> 1.023, 88 bed places, expected about 84 people, 28 bed places added", Since(mark));
+            Assert.Contains("Population 150%: multiplier 1 -> 1.023, 88 bed places, expected about 84 people, 28 bed places added", Loaded.Since(mark));
         });
     }
 
@@ -61,22 +47,22 @@ public class CityServicesTests
         // At 100% the game's own multiplier stays: 2.5 x 60 bed places = 150 people, 90 of them
         // homeless; 16 companies of 8 positions employ 128.
         InCity(2, w => Assert.Contains("census after loading: 150 people (37.5 per tile), 90 homeless, 22 without a job, "
-            + "30 homes, 128 jobs (128 filled, 0 empty) at 16 companies, population setting 100%, multiplier 2.5\n", Since(mark).Replace("\r", "")),
+            + "30 homes, 128 jobs (128 filled, 0 empty) at 16 companies, population setting 100%, multiplier 2.5\n", Loaded.Since(mark).Replace("\r", "")),
             before: w => w.data.populationMultiplier = 2.5f);
-        Assert.Contains("residents after loading: 60 people have a home, 0 of them missing from their home's resident list, fullest home 2 people, 0 homes with more than 4", Since(mark));
+        Assert.Contains("residents after loading: 60 people have a home, 0 of them missing from their home's resident list, fullest home 2 people, 0 homes with more than 4", Loaded.Since(mark));
     }
 
     [Fact]
     public void MoreJobsScalesStaffPositionsWhileTheCityIsMadeAndPutsThemBack()
     {
-        using var _ = Set((Plugin.PopulationLevel, "200%"), (Plugin.MemoryWarnGb, 0f));
+        using var _ = new Settings().Set(Plugin.PopulationLevel, "200%").Set(Plugin.MemoryWarnGb, 0f);
         int mark = Loaded.Log().Length;
         InCity(2, w =>
         {
             // 16 companies, each with 4 roles of 2 -> 4 positions.
             Assert.Equal(16 * 16, w.data.jobsDirectory.Count);
             Assert.All(Roles(w), r => Assert.Equal((1, 2), (r.positionsMinimum, r.positionsMaximum)));
-            var log = Since(mark);
+            var log = Loaded.Since(mark);
             Assert.Contains("More Jobs x2: 4 staff roles in 1 company types scaled (highest positions 8 -> 16 in all)", log);
             Assert.Contains("More Jobs: 4 staff roles back to the game's numbers, city saved", log);
             Assert.Contains("WARNING: the game already uses", log);
@@ -139,7 +125,7 @@ public class CityServicesTests
                 int passed = sj.lastPassed;
                 Assert.Equal(people, Pass(sj));
                 Assert.Equal(passed, sj.lastPassed);
-                var log = Since(mark);
+                var log = Loaded.Since(mark);
                 Assert.Contains("faster job check: on", log);
                 Assert.Contains($"(parity check 3 of 3: 0 different of {asked - people} repeats, all matched, shortcut on from the next pass)", log);
             }
@@ -172,14 +158,14 @@ public class CityServicesTests
     [Fact]
     public void ExtraBasementsDeepenTheCityAndPutThePlansBack()
     {
-        using var _ = Set((Plugin.BasementExtra, "+2"));
+        using var _ = new Settings().Set(Plugin.BasementExtra, "+2");
         int mark = Loaded.Log().Length;
         InCity(2, w =>
         {
             Assert.All(w.buildings.buildingDirectory, b => Assert.Equal(-4, b.floors.Keys.Min()));
             Assert.All(w.presets, p => Assert.Equal(2, p.basementLayouts[0].floorsWithThisSetting));
             Assert.Equal(new Vector2(-2, -1), w.addressPresets.First(a => a.presetName == "PowerRoom").minMaxFloors);
-            var log = Since(mark);
+            var log = Loaded.Since(mark);
             Assert.Contains("Extra Basements +2: 11 building types get 2 more basement floors; deeper floors allowed for PowerRoom", log);
             Assert.Contains("Extra Basements: game basement plans back (11 building types, 1 address types), city saved", log);
         });
@@ -188,7 +174,7 @@ public class CityServicesTests
     [Fact]
     public void BasementWaterFollowsTheCitysExtraDepth()
     {
-        using var _ = Set((Plugin.BasementExtra, "+2"));
+        using var _ = new Settings().Set(Plugin.BasementExtra, "+2");
         // Two extra floors: lowest floor -2 -> -4, water 2 x 5.5 m below the game's level of -10.
         InCity(2, w =>
         {
@@ -206,12 +192,12 @@ public class CityServicesTests
     {
         var alleys = new[] { "Avenue 1", "Street 2", "Avenue 3" };
         int mark = Loaded.Log().Length;
-        using (Set((Plugin.Alleys, false)))
+        using (new Settings().Set(Plugin.Alleys, false))
             InCity(2, w =>
             {
                 Assert.All(alleys, n => Assert.True(w.streets[n].isBackstreet && !w.streets[n].isAlley));
                 w.constructor.LoadCityStartNewGame();
-                Assert.Contains("3 alleys were made backstreets in this city", Since(mark));
+                Assert.Contains("3 alleys were made backstreets in this city", Loaded.Since(mark));
             }, interiors: w => { foreach (var n in alleys) w.streets[n].SetAsAlley(); });
         // Alleys on: the game's own alley.
         InCity(2, w => Assert.True(w.streets["Avenue 1"].isAlley), interiors: w => w.streets["Avenue 1"].SetAsAlley());
@@ -221,14 +207,14 @@ public class CityServicesTests
     [InlineData("Spotless", 0f), InlineData("Clean", 0.2f), InlineData("Normal", 0.4f), InlineData("Grimy", 0.65f), InlineData("Filthy", 0.9f)]
     public void CleanlinessSetsTheGrimeOfANewCitysSurfaces(string level, float grime)
     {
-        using var _ = Set((Plugin.CleanLevel, level));
+        using var _ = new Settings().Set(Plugin.CleanLevel, level);
         int mark = Loaded.Log().Length;
         InCity(2, w =>
         {
             var mc = MaterialsController.Instance;
             Assert.All(w.buildings.buildingDirectory, b => Assert.Equal(grime, b.floorMatKey.grubiness, 4));
             Assert.All(w.buildings.buildingDirectory, b => Assert.Equal(0f, b.ceilingMatKey.grubiness));
-            Assert.Equal(level != "Normal", Since(mark).Contains($"Cleanliness {level}: 16 surfaces changed in the last city"));
+            Assert.Equal(level != "Normal", Loaded.Since(mark).Contains($"Cleanliness {level}: 16 surfaces changed in the last city"));
             // Once the city is made, keys keep the game's grime.
             Assert.Equal(0.4f, mc.GenerateMaterialKey(w.toolbox.allMaterialGroups[0], null, true, 0.4f).grubiness);
         }, interiors: w =>
@@ -245,12 +231,12 @@ public class CityServicesTests
     [Fact]
     public void CleanRichStreetsRefusesJunkOnRichStreetTiles()
     {
-        using var _ = Set((Plugin.CleanRichStreets, true));
+        using var _ = new Settings().Set(Plugin.CleanRichStreets, true);
         int mark = Loaded.Log().Length;
         int rich = 0;
         InCity(4, w =>
         {
-            var log = Since(mark);
+            var log = Loaded.Since(mark);
             Assert.Contains("Clean Rich Streets: 2 street junk groups kept off tiles with land value high or higher (Shanty, BurningBarrel)", log);
             Assert.Contains($"option Clean Rich Streets: {2 * rich} street junk pieces left out on rich streets", log);
         }, interiors: w =>
@@ -277,12 +263,12 @@ public class CityServicesTests
     [Fact]
     public void WealthByAreaTakesAnAddresssWealthFromItsTile()
     {
-        using var _ = Set((Plugin.AreaWealth, true));
+        using var _ = new Settings().Set(Plugin.AreaWealth, true);
         float[] floor = { 0.04f, 0.18f, 0.33f, 0.48f, 0.64f };
         int mark = Loaded.Log().Length, addresses = 0;
         InCity(4, w =>
         {
-            Assert.Contains($"option Wealth by Area: {addresses} homes and businesses took their wealth from their area", Since(mark));
+            Assert.Contains($"option Wealth by Area: {addresses} homes and businesses took their wealth from their area", Loaded.Since(mark));
             // Once the city is made, the game's value stays.
             var a = w.buildings.buildingDirectory[0].floors[0].addresses[0];
             a.CalculateLandValue();
@@ -304,7 +290,7 @@ public class CityServicesTests
     [Fact]
     public void PopulationScalesTheGamesMultiplierOnceAndLiftsItToTheMinimum()
     {
-        using var _ = Set((Plugin.PopulationLevel, "50%"), (Plugin.MinPeople, 0));
+        using var _ = new Settings().Set(Plugin.PopulationLevel, "50%").Set(Plugin.MinPeople, 0);
         InCity(2, w =>
         {
             var cc = CitizenCreator.Instance;
@@ -321,7 +307,7 @@ public class CityServicesTests
             int mark = Loaded.Log().Length;
             cc.Populate();
             Assert.Equal(46.5f / 60, w.data.populationMultiplier, 4);
-            Assert.Contains("multiplier 1 -> 0.775, 60 bed places, expected about 40 people, raised to reach the minimum of 40 people", Since(mark));
+            Assert.Contains("multiplier 1 -> 0.775, 60 bed places, expected about 40 people, raised to reach the minimum of 40 people", Loaded.Since(mark));
         });
     }
 
@@ -334,17 +320,17 @@ public class CityServicesTests
             var roles = Roles(w);
             (int, int)[] Now() => roles.Select(r => (r.positionsMinimum, r.positionsMaximum)).ToArray();
             var game = Now();
-            using (Set((Plugin.PopulationLevel, "200%"), (Plugin.MoreJobs, false))) w.constructor.GenerateNewCity();
+            using (new Settings().Set(Plugin.PopulationLevel, "200%").Set(Plugin.MoreJobs, false)) w.constructor.GenerateNewCity();
             Assert.Equal(game, Now());
             w.constructor.GenerateNewCity();
             Assert.Equal(game, Now());
-            using (Set((Plugin.PopulationLevel, "150%"))) w.constructor.GenerateNewCity();
+            using (new Settings().Set(Plugin.PopulationLevel, "150%")) w.constructor.GenerateNewCity();
             Assert.All(Now(), r => Assert.Equal((2, 3), r));
             // The city was never saved: the next one starts from the game's numbers.
             int mark = Loaded.Log().Length;
             w.constructor.GenerateNewCity();
             Assert.Equal(game, Now());
-            Assert.Contains("More Jobs: 4 staff roles back to the game's numbers, a new city started", Since(mark));
+            Assert.Contains("More Jobs: 4 staff roles back to the game's numbers, a new city started", Loaded.Since(mark));
         }
         finally { w.Destroy(); }
     }
@@ -372,7 +358,7 @@ public class CityServicesTests
                 Assert.Equal(asked, Pass(sj));
                 sj.drift = 0;
                 for (int i = 0; i < 3; i++) Assert.Equal(asked, Pass(sj));
-                var log = Since(mark);
+                var log = Loaded.Since(mark);
                 Assert.Contains("[JOBTIME] parity difference: rules", log);
                 Assert.Matches(@"parity check 1 of 3: [1-9]\d* different of \d+ repeats, shortcut OFF for this session", log);
             }
@@ -383,7 +369,7 @@ public class CityServicesTests
     [Fact]
     public void ExtraBasementsPutThePlansBackAfterAnError()
     {
-        using var _ = Set((Plugin.BasementExtra, "+2"));
+        using var _ = new Settings().Set(Plugin.BasementExtra, "+2");
         var w = CityWorld.Build(2, 2);
         int mark = Loaded.Log().Length;
         try
@@ -392,7 +378,7 @@ public class CityServicesTests
             Toolbox.Instance = null;
             w.constructor.GenerateNewCity();
             Assert.All(w.presets, p => Assert.Equal(2, p.basementLayouts[0].floorsWithThisSetting));
-            var log = Since(mark);
+            var log = Loaded.Since(mark);
             Assert.Contains("Extra Basements: game basement plans back (11 building types, 0 address types), error", log);
             Assert.Contains("Extra Basements could not start: NullReferenceException", log);
         }
@@ -406,7 +392,7 @@ public class CityServicesTests
         var water = w.controls.basementWaterTransform.gameObject;
         try
         {
-            using (Set((Plugin.Flooded, false))) w.constructor.LoadSaveGame();
+            using (new Settings().Set(Plugin.Flooded, false)) w.constructor.LoadSaveGame();
             Assert.Equal((-9999f, false), (w.controls.basementWaterLevel, water.activeSelf));
             w.constructor.LoadSaveGame();
             Assert.Equal((-10f, true), (w.controls.basementWaterLevel, water.activeSelf));

@@ -35,7 +35,7 @@ public class CityTilesRules
     [Fact]
     public void ReversedLimitsAreSwappedAndASecondPickDoesNotShiftAgain()
     {
-        using var s = new PickSettings().Set(Plugin.Shift, 1).Set(Plugin.MinDensity, "high").Set(Plugin.MaxDensity, "low")
+        using var s = new Settings().Set(Plugin.Shift, 1).Set(Plugin.MinDensity, "high").Set(Plugin.MaxDensity, "low")
             .Set(Plugin.MinLand, "high").Set(Plugin.MaxLand, "low");
         With(5, 5, (w, mark) =>
         {
@@ -46,7 +46,7 @@ public class CityTilesRules
                 Assert.Equal((Math.Clamp(d + 1, 1, 2), Math.Clamp(l, 1, 3)), after[c]);
             PickAgain(w);
             Assert.Equal(after, Values(w));
-            Assert.Contains("option Density pass: already applied to this city earlier, kept", Since(mark));
+            Assert.Contains("option Density pass: already applied to this city earlier, kept", Loaded.Since(mark));
             Done(w);
         });
     }
@@ -62,7 +62,7 @@ public class CityTilesRules
             City.Generate(w);
             foreach (var (c, (d, l)) in before)
                 Assert.Equal(side == 3 ? (Math.Max(d, 1), 2) : (Math.Min(d + (l >= 3 ? 1 : 0), 3), l), Values(w)[c]);
-            Assert.Contains($"new city {side}x{side} ({side * side} tiles, {(side == 3 ? "small" : "big")})", Since(mark));
+            Assert.Contains($"new city {side}x{side} ({side * side} tiles, {(side == 3 ? "small" : "big")})", Loaded.Since(mark));
         });
     }
 
@@ -86,7 +86,7 @@ public class CityTilesRules
             Assert.Equal(("Tower", "s2", "Red"), (b.preset.name, b.seed, b.colourScheme.name));
             Assert.Equal(("Park", null), (w.Tile(3, 3).building.preset.name, w.Tile(3, 3).building.colourScheme));
             Assert.Equal("BoundaryCorner", w.Tile(0, 0).building.preset.name);
-            var log = Since(mark);
+            var log = Loaded.Since(mark);
             Assert.Contains("Lock tile skipped at 0,0: that tile is on the city edge this time", log);
             Assert.Contains("Lock tile skipped at 2,1: building type Mansion is not loaded", log);
             Assert.Contains("Lock tile skipped at 9,9: no building was placed there this time", log);
@@ -164,7 +164,7 @@ public class CityTilesRules
     [Fact]
     public void ARepeatedPickNeverStacksAndSavePutsEveryValueBack()
     {
-        using var s = new PickSettings().Set(Plugin.EchelonStart, -4).Set(Plugin.Homeless, "Double").Set(Plugin.AllTypes, true);
+        using var s = new Settings().Set(Plugin.EchelonStart, -4).Set(Plugin.Homeless, "Double").Set(Plugin.AllTypes, true);
         With(5, 5, (w, mark) =>
         {
             var tower = w.Preset("Tower"); var park = w.Preset("Park");
@@ -181,7 +181,7 @@ public class CityTilesRules
     [Fact]
     public void SmallCitiesDemoteModdedRequiredTypesForThePick()
     {
-        using var s = new PickSettings().Set(Plugin.AllTypes, true);
+        using var s = new Settings().Set(Plugin.AllTypes, true);
         var modded = new BuildingPreset { name = "cb_Corner", minimum = 1 };
         try
         {
@@ -190,7 +190,7 @@ public class CityTilesRules
                 int during = -1;
                 City.Generate(w, (c, t) => { during = modded.minimum; return City.InTurn(c, t); });
                 Assert.Equal((0, 1), (during, modded.minimum));
-                Assert.Contains("[REQUIRED] 9 tiles for 10 wanted types: only the base game's required types stay required (CityHall, Diner, Hotel); optional for this city: cb_Corner", Since(mark));
+                Assert.Contains("[REQUIRED] 9 tiles for 10 wanted types: only the base game's required types stay required (CityHall, Diner, Hotel); optional for this city: cb_Corner", Loaded.Since(mark));
             });
         }
         finally { Object.DestroyImmediate(modded); }
@@ -199,12 +199,12 @@ public class CityTilesRules
     [Fact]
     public void BuildingsWithNoStreetAreCountedInTheEntrancesReport()
     {
-        using var s = new PickSettings().Set(Plugin.FaceCentre, true);
+        using var s = new Settings().Set(Plugin.FaceCentre, true);
         With(4, 4, (w, mark) =>
         {
             foreach (var t in w.tiles.cityTiles.Values) foreach (var o in t.outsideTiles) o.streetController = null;
             City.Generate(w);
-            Assert.Contains("option Entrances Face Centre: NO EFFECT, 16 buildings checked while their buildings were picked, before the streets were linked", Since(mark));
+            Assert.Contains("option Entrances Face Centre: NO EFFECT, 16 buildings checked while their buildings were picked, before the streets were linked", Loaded.Since(mark));
         });
     }
 
@@ -213,7 +213,7 @@ public class CityTilesRules
     [InlineData("Random")]
     public void LandmarkOrdersSpreadOutOrFollowTheSeed(string mode)
     {
-        using var s = new PickSettings().Set(Plugin.LandmarkMode, mode).Set(Plugin.LayoutSeed, "abc");
+        using var s = new Settings().Set(Plugin.LandmarkMode, mode).Set(Plugin.LayoutSeed, "abc");
         var orders = new List<List<Vector2Int>>();
         for (int i = 0; i < 2; i++)
             With(5, 5, (w, mark) =>
@@ -221,7 +221,7 @@ public class CityTilesRules
                 var order = new List<Vector2Int>();
                 City.Generate(w, (c, t) => { order.Add(t.cityCoord); return City.InTurn(c, t); });
                 orders.Add(order);
-                if (mode == "Random") Assert.Matches(@"Landmarks Random: 49 tiles in a new order \(.*, seed 'abc\|stand-in'\)", Since(mark));
+                if (mode == "Random") Assert.Matches(@"Landmarks Random: 49 tiles in a new order \(.*, seed 'abc\|stand-in'\)", Loaded.Since(mark));
             });
         Assert.Equal(orders[0], orders[1]);
         if (mode == "Spread")

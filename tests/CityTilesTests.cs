@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx;
-using BepInEx.Configuration;
 using SoDCityDensity;
 using UnityEngine;
 using Xunit;
@@ -14,14 +13,6 @@ using Object = UnityEngine.Object;
 using static Tests.PickCity;
 
 namespace Tests;
-
-/// <summary>Sets plug-in settings and puts the old values back on Dispose.</summary>
-sealed class PickSettings : IDisposable
-{
-    readonly List<(ConfigEntryBase e, object v)> old = new();
-    public PickSettings Set<T>(ConfigEntry<T> e, T v) { old.Add((e, e.BoxedValue)); e.Value = v; return this; }
-    public void Dispose() { for (int i = old.Count - 1; i >= 0; i--) old[i].e.BoxedValue = old[i].v; }
-}
 
 static class PickCity
 {
@@ -34,7 +25,6 @@ static class PickCity
         finally { w.Destroy(); }
     }
 
-    public static string Since(int mark) => Loaded.Log().Substring(mark);
     public static Dictionary<Vector2Int, (int d, int l)> Values(CityWorld w) =>
         w.tiles.cityTiles.Values.ToDictionary(t => t.cityCoord, t => ((int)t.density, (int)t.landValue));
 
@@ -72,7 +62,7 @@ public class CityTilesTests
     [Fact]
     public void DensityPassShiftsTilesAndBlockAverages()
     {
-        using var s = new PickSettings().Set(Plugin.Shift, 1).Set(Plugin.LandShift, -1);
+        using var s = new Settings().Set(Plugin.Shift, 1).Set(Plugin.LandShift, -1);
         With(5, 5, (w, mark) =>
         {
             var before = Values(w);
@@ -87,7 +77,7 @@ public class CityTilesTests
             }
             foreach (var b in w.blocks.blocksDirectory)
                 Assert.Equal(b.cityTiles.Average(t => (float)(int)t.density), b.averageDensity, 3);
-            var log = Since(mark);
+            var log = Loaded.Since(mark);
             Assert.Contains($"option Density pass: {changed} of 49 tiles changed", log);
             Assert.Contains("new city 5x5 (25 tiles): " + changed + " of 49 tiles changed", log);
         });
@@ -96,14 +86,14 @@ public class CityTilesTests
     [Fact]
     public void HeightGradientAndRichCentreGradeTilesFromTheCentre()
     {
-        using var s = new PickSettings().Set(Plugin.HeightGradient, true).Set(Plugin.RichCentre, true);
+        using var s = new Settings().Set(Plugin.HeightGradient, true).Set(Plugin.RichCentre, true);
         With(5, 5, (w, mark) =>
         {
             City.Generate(w);
             Assert.Equal((3, 4), ((int)w.Tile(3, 3).density, (int)w.Tile(3, 3).landValue));
             Assert.Equal((0, 0), ((int)w.Tile(0, 0).density, (int)w.Tile(0, 0).landValue));
             Assert.Equal("Tower", w.Tile(3, 3).building.preset.name);   // the tallest type at the centre
-            var log = Since(mark);
+            var log = Loaded.Since(mark);
             Assert.Contains("Layout shape: Height Gradient Rich Centre set", log);
             // Both results working: the centre above the edge.
             Assert.Contains("option Height Gradient: floors per building centre", log);
@@ -114,7 +104,7 @@ public class CityTilesTests
     [Fact]
     public void CentreLandmarksPickFromTheMiddleAndPutTheOrderBack()
     {
-        using var s = new PickSettings().Set(Plugin.LandmarkMode, "Centre");
+        using var s = new Settings().Set(Plugin.LandmarkMode, "Centre");
         With(5, 5, (w, mark) =>
         {
             var order = new List<Vector2Int>();
@@ -125,7 +115,7 @@ public class CityTilesTests
             foreach (var n in new[] { "CityHall", "Hotel" })
                 Assert.Contains(w.buildings.buildingDirectory.ToArray(), b => b.preset.name == n
                     && Vector2.Distance(new Vector2(b.cityTile.cityCoord.x, b.cityTile.cityCoord.y), new Vector2(3, 3)) <= 1.5f);
-            var log = Since(mark);
+            var log = Loaded.Since(mark);
             Assert.Contains("Landmarks Centre: 49 tiles in a new order (centre 3,3, first (3, 3), old first (0, 0))", log);
             Assert.Contains("Landmarks: tile order put back", log);
             Assert.Contains("option Landmarks Centre: must-haves at average", log);
@@ -135,7 +125,7 @@ public class CityTilesTests
     [Fact]
     public void SwapsMakeTheCentralPlazaAndVaryNeighbours()
     {
-        using var s = new PickSettings().Set(Plugin.CentralPlaza, true).Set(Plugin.VariedNeighbours, true);
+        using var s = new Settings().Set(Plugin.CentralPlaza, true).Set(Plugin.VariedNeighbours, true);
         With(5, 5, (w, mark) =>
         {
             // The game picks townhouses everywhere inside the ring.
@@ -147,7 +137,7 @@ public class CityTilesTests
                     if (x < 5) Assert.NotEqual(w.Tile(x, y).building.preset, w.Tile(x + 1, y).building.preset);
                     if (y < 5) Assert.NotEqual(w.Tile(x, y).building.preset, w.Tile(x, y + 1).building.preset);
                 }
-            var log = Since(mark);
+            var log = Loaded.Since(mark);
             Assert.Contains("option Central Plaza: Park on 3,3", log);
             Assert.Contains("option Varied Neighbours: 12 same-type neighbours swapped, 0 same-type pairs left", log);
             Assert.Contains("options check (building pick): 2 working, 1 no effect (Density pass)", log);
@@ -162,14 +152,14 @@ public class CityTilesTests
             City.Generate(w);
             var b = w.Tile(2, 2).building;
             Assert.Equal(("Tower", "lockseed", "Blue", "Brick"), (b.preset.name, b.seed, b.colourScheme?.name, b.extWallMaterial?.name));
-            Assert.Contains("option Lock tile: 1 locked tiles kept their building, 1 got their saved look, 0 skipped", Since(mark));
+            Assert.Contains("option Lock tile: 1 locked tiles kept their building, 1 got their saved look, 0 skipped", Loaded.Since(mark));
         }));
     }
 
     [Fact]
     public void EchelonsOffAndEchelonStartHoldDuringThePickOnly()
     {
-        using var s = new PickSettings().Set(Plugin.Echelons, false).Set(Plugin.EchelonStart, -4);
+        using var s = new Settings().Set(Plugin.Echelons, false).Set(Plugin.EchelonStart, -4);
         With(5, 5, (w, mark) =>
         {
             var tower = w.Preset("Tower");
@@ -181,7 +171,7 @@ public class CityTilesTests
             Assert.True(built.floors[8].isEchelons);
             Assert.False(built.floors[7].isEchelons);
             Assert.Equal((true, 12), (Game.Instance.allowEchelons, tower.echelonFloorStart));
-            var log = Since(mark);
+            var log = Loaded.Since(mark);
             Assert.Contains("option Echelon Start: Tower 12 -> 8", log);
             Assert.Contains("Echelon Floors: the game's own setting is back (on)", log);
         });
@@ -190,14 +180,14 @@ public class CityTilesTests
     [Fact]
     public void HomelessScalesTheMultiplierUntilSave()
     {
-        using var s = new PickSettings().Set(Plugin.Homeless, "Triple");
+        using var s = new Settings().Set(Plugin.Homeless, "Triple");
         With(5, 5, (w, mark) =>
         {
             float during = 0;
             City.Generate(w, (c, t) => { during = CityControls.Instance.homelessMultiplier; return City.InTurn(c, t); });
             Assert.Equal(3f, during);
             Assert.Equal(1f, w.controls.homelessMultiplier);
-            Assert.Contains("option Homeless: homeless per tile 1 -> 3 (Triple)", Since(mark));
+            Assert.Contains("option Homeless: homeless per tile 1 -> 3 (Triple)", Loaded.Since(mark));
         });
     }
 
@@ -206,7 +196,7 @@ public class CityTilesTests
     [Fact]
     public void EntrancesTurnToTheStreetNearestTheCentre()
     {
-        using var s = new PickSettings().Set(Plugin.FaceCentre, true);
+        using var s = new Settings().Set(Plugin.FaceCentre, true);
         With(5, 5, (w, mark) =>
         {
             City.Generate(w);
@@ -222,7 +212,7 @@ public class CityTilesTests
             Assert.Equal(NewBuilding.Direction.minusY, w.Tile(3, 3).building.facing);
             var south = w.Tile(3, 1).building;
             Assert.Equal((NewBuilding.Direction.plusY, "Street 2"), (south.facing, south.street.name));
-            var log = Since(mark);
+            var log = Loaded.Since(mark);
             Assert.Contains("[ENTRANCES] Diner 3,1 turned minusY -> plusY (faces the centre), street Street 1 -> Street 2", log);
             Assert.Contains($"[ENTRANCES] after the pathfinding map: 24 buildings checked, {turned} turned towards the centre", log);
             Assert.Contains($"option Entrances Face Centre: {turned} entrances turned to the centre", log);
@@ -242,7 +232,7 @@ public class CityTilesTests
                 Assert.Equal("abc-20x10", ui.seed);
                 Assert.True(w.toolbox.ParseShareCode("Town.7x7." + ui.seed, out _, out int x, out int y, out var seed));
                 Assert.Equal((22, 12, "abc-20x10"), (x, y, seed));
-                var log = Since(mark);
+                var log = Loaded.Since(mark);
                 Assert.Contains("share code size tag: seed 'abc' -> 'abc-20x10'", log);
                 Assert.Contains("share code: size 20x10 read from the seed", log);
             }
@@ -253,14 +243,14 @@ public class CityTilesTests
     [Fact]
     public void TallyAndOptionAuditFollowTheSavedCity()
     {
-        using var s = new PickSettings().Set(Plugin.LandmarkMode, "Centre").Set(Plugin.Homeless, "Double");
+        using var s = new Settings().Set(Plugin.LandmarkMode, "Centre").Set(Plugin.Homeless, "Double");
         With(5, 5, (w, mark) =>
         {
             City.Generate(w, buildTime: 2.5f);
             Engine.RunFor(2f);
             var counts = w.buildings.buildingDirectory.ToArray().Where(b => !b.preset.boundary && !b.preset.boundaryCorner)
                 .GroupBy(b => b.preset.name).OrderByDescending(g => g.Count()).ThenBy(g => g.Key).Select(g => g.Key + " " + g.Count());
-            var log = Since(mark);
+            var log = Loaded.Since(mark);
             Assert.Contains($"buildings in 5x5: 25 ({string.Join(", ", counts)})", log);
             Assert.Contains("must-have buildings, tile and distance from the centre 3,3: ", log);
             Assert.Contains("[OPTAUDIT] Landmarks = Centre: working: must-haves at average", log);
@@ -287,7 +277,7 @@ public class CityTilesTests
                 Assert.All(rolled.floors.Values, f => Assert.Equal((f.addresses[0].id + 107919) % 2 == 0 ? "Modern" : "Classic", f.addresses[0].designStyle.name));
                 Assert.Equal(rolled.buildingID * 100, rolled.floors[0].addresses[0].id);
                 Assert.Equal((7 + 107919, 7), (room.materialRoll, room.roomID));
-                var log = Since(mark);
+                var log = Loaded.Since(mark);
                 Assert.Contains("given Classic (1 so far)", log);
                 Assert.Contains($"Building interiors: building {rolled.buildingID} re-roll 1", log);
             }, "Interiors Town");

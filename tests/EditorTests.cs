@@ -20,14 +20,14 @@ public sealed class EditorTests : IDisposable
 {
     static readonly string LocksFile = Path.Combine(Paths.ConfigPath, "alnotra.sod.citydensity.locks.txt");
     static readonly string BuildingsFile = Path.Combine(Paths.ConfigPath, "alnotra.sod.citydensity.buildings.txt");
-    readonly (BepInEx.Configuration.ConfigEntryBase entry, object value)[] settings;
+    readonly Settings settings;
     readonly CityWorld w;
     Editor e;
 
     public EditorTests()
     {
         Loaded.Ensure();
-        settings = Plugin.Alleys.ConfigFile.Select(kv => (kv.Value, kv.Value.BoxedValue)).ToArray();
+        settings = Settings.All();
         w = City.Generate(4, 4);
     }
 
@@ -35,7 +35,7 @@ public sealed class EditorTests : IDisposable
     {
         e?.Close();
         w.Destroy();
-        foreach (var (entry, value) in settings) if (!Equals(entry.BoxedValue, value)) entry.BoxedValue = value;
+        settings.Dispose();
         Forget();
         File.Delete(LocksFile);
         File.Delete(BuildingsFile);

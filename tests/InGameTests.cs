@@ -60,13 +60,6 @@ namespace Tests
             return w.Place(w.Tile(x, 1), p);
         }
 
-        static void Set<T>(BepInEx.Configuration.ConfigEntry<T> e, T value, Action run)
-        {
-            var old = e.Value;
-            e.Value = value;
-            try { run(); } finally { e.Value = old; }
-        }
-
         static string[] Names(Transform t, bool activeOnly = false) =>
             Enumerable.Range(0, t.childCount).Select(t.GetChild).Where(c => !activeOnly || c.gameObject.activeSelf).Select(c => c.name).ToArray();
 
@@ -99,7 +92,7 @@ namespace Tests
             var shallow = Deep(2, 3);
             // Off: nothing is added.
             inside.Enter(deep5, -1, 0f);
-            Set(Plugin.ElevatorBasementButtons, false, inside.elevator.OnEnable);
+            using (new Settings().Set(Plugin.ElevatorBasementButtons, false)) inside.elevator.OnEnable();
             Assert.DoesNotContain(Names(strip), n => n.StartsWith("CD_B"));
             // A building no deeper than B2 needs none.
             inside.Enter(shallow, 0, 0f);
@@ -167,11 +160,11 @@ namespace Tests
             inside.Enter(deep, floor ?? 0, height);
             if (floor == null) inside.player.currentRoom = null;
             PierBuilder.Rescues = 0;
-            Set(Plugin.DeepBasements, deepBasements, () =>
+            using (new Settings().Set(Plugin.DeepBasements, deepBasements))
             {
                 Assert.Equal(outOfWorld, inside.walker.PlayerOutOfWorldCheck());
                 PierBuilder.BackOnThePier();
-            });
+            }
             Assert.Equal(pierRescue ? 1 : 0, PierBuilder.Rescues);
         }
 
@@ -219,7 +212,7 @@ namespace Tests
             session.startedGame = true;
             Engine.RunFor(0.6f);
             Assert.False(inside.sea.enabled);
-            Set(Plugin.HideSeaInBasements, false, () => Engine.RunFor(0.6f));
+            using (new Settings().Set(Plugin.HideSeaInBasements, false)) Engine.RunFor(0.6f);
             Assert.True(inside.sea.enabled);
         }
 

@@ -10,6 +10,7 @@ using System.Runtime.ExceptionServices;
 using System.Linq;
 using System.Threading;
 using BepInEx;
+using BepInEx.Configuration;
 using BepInEx.Unity.IL2CPP;
 using SoDCityDensity;
 using Xunit;
@@ -47,6 +48,27 @@ public sealed class Loaded
 
     /// <summary>The finds log as it stands.</summary>
     public static string Log() => File.Exists(Finds) ? File.ReadAllText(Finds) : "";
+
+    /// <summary>The finds log written since mark, a length of it taken earlier.</summary>
+    public static string Since(int mark) => Log().Substring(mark);
+}
+
+/// <summary>Plug-in settings put back on Dispose: those set through it, or every one when made by All.</summary>
+internal sealed class Settings : IDisposable
+{
+    readonly List<(ConfigEntryBase entry, object value)> old = new();
+
+    /// <summary>Every plug-in setting as it is now.</summary>
+    public static Settings All()
+    {
+        Loaded.Ensure();
+        var s = new Settings();
+        foreach (var kv in Plugin.DiagnosticLog.ConfigFile) s.old.Add((kv.Value, kv.Value.BoxedValue));
+        return s;
+    }
+
+    public Settings Set<T>(ConfigEntry<T> e, T v) { old.Add((e, e.BoxedValue)); e.Value = v; return this; }
+    public void Dispose() { for (int i = old.Count - 1; i >= 0; i--) old[i].entry.BoxedValue = old[i].value; }
 }
 
 /// <summary>The game's main thread: Load runs on it, and so does what a test hands to it.</summary>

@@ -1,4 +1,4 @@
-// The stand-in game's new city menu opened for a test, with the size settings and the plug-in's
+// The stand-in game's new city menu opened for a test, with every plug-in setting and the plug-in's
 // start flag put back and the menu's canvas destroyed when the test ends.
 using System;
 using System.Collections.Generic;
@@ -10,9 +10,7 @@ namespace Tests;
 internal sealed class MenuSession : IDisposable
 {
     static readonly FieldInfo StartApplied = typeof(Picker).GetField("startApplied", BindingFlags.NonPublic | BindingFlags.Static);
-    readonly int side = Plugin.MaxSide.Value, w = Plugin.MaxWidth.Value, h = Plugin.MaxHeight.Value, start = Plugin.StartSide.Value;
-    readonly bool remember = Plugin.RememberSize.Value;
-    readonly string last = Plugin.LastSize.Value;
+    readonly Settings settings = Settings.All();
     readonly object applied = StartApplied.GetValue(null);
     readonly List<MainMenuController> menus = new();
 
@@ -42,8 +40,7 @@ internal sealed class MenuSession : IDisposable
     public void Dispose()
     {
         menus.ForEach(Close);
-        Plugin.MaxSide.Value = side; Plugin.MaxWidth.Value = w; Plugin.MaxHeight.Value = h; Plugin.StartSide.Value = start;
-        Plugin.RememberSize.Value = remember; Plugin.LastSize.Value = last;
+        settings.Dispose();
         StartApplied.SetValue(null, applied);
     }
 }

@@ -19,10 +19,7 @@ namespace Tests;
 /// </summary>
 internal sealed class OptionsMenu : IDisposable
 {
-    static readonly ConfigEntryBase[] Settings = typeof(Plugin).GetFields(BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
-        .Where(f => typeof(ConfigEntryBase).IsAssignableFrom(f.FieldType)).Select(f => (ConfigEntryBase)f.GetValue(null)).ToArray();
-    readonly object[] saved = Settings.Select(e => e.BoxedValue).ToArray();
-    readonly MenuSession sizes = new();
+    readonly MenuSession session = new();
     internal readonly MainMenuController Menu;
 
     internal OptionsMenu(string[] cities = null, Action<MainMenuController> before = null)
@@ -34,7 +31,7 @@ internal sealed class OptionsMenu : IDisposable
     }
 
     /// <summary>Every plug-in setting's value, to see that nothing changed.</summary>
-    internal static string Values() => string.Join(";", Settings.Select(e => e.BoxedValue));
+    internal static string Values() => string.Join(";", Plugin.DiagnosticLog.ConfigFile.Select(kv => kv.Value.BoxedValue));
 
     internal Transform Column => Menu.citySizeDropdown.transform.parent;
     internal Transform Page => Menu.transform.root.Find("CityOptionsLeftPanel");
@@ -49,8 +46,7 @@ internal sealed class OptionsMenu : IDisposable
     public void Dispose()
     {
         MenuSession.Close(Menu);
-        sizes.Dispose();
-        for (int i = 0; i < Settings.Length; i++) Settings[i].BoxedValue = saved[i];
+        session.Dispose();
     }
 }
 
