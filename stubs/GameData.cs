@@ -521,8 +521,7 @@ namespace UnityStandardAssets.Characters.FirstPerson
 {
     public class FirstPersonController : MonoBehaviour
     {
-        public float outOfWorldHeight = -50f;
-        // Out of the world when below the lowest height the game allows.
-        [MethodImpl(MethodImplOptions.NoInlining)] public bool PlayerOutOfWorldCheck() => transform.position.y < outOfWorldHeight;
+        // Out of the world when below the lowest height the game allows, -50.
+        [MethodImpl(MethodImplOptions.NoInlining)] public bool PlayerOutOfWorldCheck() => transform.position.y < -50f;
     }
 }
