@@ -185,7 +185,6 @@ public class PrototypeDebugPanel : MonoBehaviour
     public int generations;
 
     /// <summary>A map with buildings is cleared first (its buildings go); on an empty map a generation is counted.</summary>
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnGenerateBuildingsButton()
     {
         var cb = CityBuildings.Instance;
@@ -234,7 +233,6 @@ public class ElevatorControlsController : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnEnable() { }
 
-    [MethodImpl(MethodImplOptions.NoInlining)]
     public void PressNumberButton(int floor) => pressedFloor = floor;
 }
 
