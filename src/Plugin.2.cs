@@ -335,6 +335,9 @@ public sealed class Plugin : BasePlugin
             TryPatch(h, typeof(SizeEditorKeep), "size picker keep in the city editor");
             TryPatch(h, typeof(SizeMenuPaste), "size picker share code");
         }
+        // The option rows' list picks pass through the same dropdown hook.
+        else if (SwitchRows.Value)
+            TryPatch(h, typeof(SizePick), "switch rows lists");
         TryPatch(h, typeof(NoAlleys), "alley switch");
         TryPatch(h, typeof(WaterOnSave), "basement water (saved games)");
         TryPatch(h, typeof(WaterOnNewGame), "basement water (new games)");
