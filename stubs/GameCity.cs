@@ -46,6 +46,9 @@ public sealed class CityWorld
         w.data.seed = seed;
         w.data.cityName = cityName;
         w.data.citySize = new Vector2(width + 2, height + 2);
+        // The next city's settings, the menu's where one is open, say this city.
+        var next = RestartSafeController.Instance ?? go.AddComponent<RestartSafeController>();
+        (next.seed, next.cityName, next.cityX, next.cityY) = (seed, cityName, width + 2, height + 2);
         foreach (var (n, s) in new[] { ("Small", 5), ("Medium", 7), ("Large", 9) })
             w.controls.citySizes.Add(new CityControls.CitySize { name = n, v2 = new Vector2(s, s) });
         var water = new GameObject("BasementWater");
@@ -183,7 +186,7 @@ public sealed class CityWorld
             var floor = new GameObject(f < 0 ? "B" + -f : "Floor " + f).AddComponent<NewFloor>();
             floor.transform.SetParent(b.transform, false);
             floor.floor = f; floor.floorName = floor.name;
-            floor.isEchelons = b.preset.buildingFeaturesEchelonFloors && f >= b.preset.echelonFloorStart;
+            floor.isEchelons = Game.Instance.allowEchelons && b.preset.buildingFeaturesEchelonFloors && f >= b.preset.echelonFloorStart;
             b.floors.Add(f, floor);
             var a = floor.gameObject.AddComponent<NewAddress>();
             a.building = b; a.floor = floor; a.thisAsAddress = a; a.id = b.buildingID * 100 + f;

@@ -23,7 +23,16 @@ public class CityConstructor : MonoBehaviour
     public bool generateNew;
     public LoadState loadState;
 
-    [MethodImpl(MethodImplOptions.NoInlining)] public void GenerateNewCity() { generateNew = true; }
+    // The next city's seed and size (with the ring) become the city's own.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void GenerateNewCity()
+    {
+        generateNew = true;
+        var next = RestartSafeController.Instance;
+        if (next == null || CityData.Instance == null) return;
+        CityData.Instance.seed = next.seed;
+        CityData.Instance.citySize = new Vector2(next.cityX, next.cityY);
+    }
     [MethodImpl(MethodImplOptions.NoInlining)] public void LoadSaveGame() { generateNew = false; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void LoadCityStartNewGame() { generateNew = false; }
     [MethodImpl(MethodImplOptions.NoInlining)] public void FinalizePostSave() { }
@@ -308,11 +317,39 @@ public class NewBuilding : MonoBehaviour
         cityTile = newGroundmap;
         preset = newpreset;
         if (newGroundmap != null) newGroundmap.building = this;
+        UpdateColourSchemeAndMaterials();
     }
 
     public void SetFacing(Direction newFacing, bool updateStreet) => facing = newFacing;
     public void SetupModel() => modelBuilds++;
-    public void UpdateColourSchemeAndMaterials() { }
+
+    // The lobby's grime as the game makes it, the same in every building.
+    const float LobbyGrime = 0.4f;
+
+    // Stand-in look: the seed picks the colour scheme, the outside wall and the lobby's wall, floor
+    // and ceiling from the loaded presets; the lobby's keys are made of those with the game's grime.
+    public void UpdateColourSchemeAndMaterials()
+    {
+        int hash = 0;
+        foreach (char c in seed) hash = hash * 31 + c;
+        var roll = new System.Random(hash);
+        T Pick<T>(System.Collections.Generic.IList<T> from) where T : class => from.Count > 0 ? from[roll.Next(from.Count)] : null;
+        MaterialGroupPreset Of(MaterialGroupPreset.MaterialType type)
+        {
+            var list = new System.Collections.Generic.List<MaterialGroupPreset>();
+            foreach (var m in Toolbox.Instance.allMaterialGroups) if (m.materialType == type) list.Add(m);
+            return Pick(list);
+        }
+        colourScheme = Pick<ColourSchemePreset>((ColourSchemePreset[])Resources.FindObjectsOfTypeAll<ColourSchemePreset>());
+        extWallMaterial = Of(MaterialGroupPreset.MaterialType.Wall);
+        defaultWallMaterial = Of(MaterialGroupPreset.MaterialType.Wall);
+        floorMaterial = Of(MaterialGroupPreset.MaterialType.Floor);
+        ceilingMaterial = Of(MaterialGroupPreset.MaterialType.Ceiling);
+        var mc = MaterialsController.Instance;
+        floorMatKey = mc.GenerateMaterialKey(floorMaterial, colourScheme, true, LobbyGrime);
+        ceilingMatKey = mc.GenerateMaterialKey(ceilingMaterial, colourScheme, true, LobbyGrime);
+        defaultWallKey = mc.GenerateMaterialKey(defaultWallMaterial, colourScheme, true, LobbyGrime);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public CitySaveData.BuildingCitySave GenerateSaveData() => new()

@@ -14,7 +14,7 @@ public static partial class Menus
     /// <summary>
     /// The main menu on its canvas, with the event system that keeps the selection, the settings for
     /// the next city (5x5, 7x7 with the ring) and, where the game has none yet, its toolbox and size
-    /// table. Every screen below goes under it.
+    /// table with the basement water. Every screen below goes under it.
     /// </summary>
     public static MainMenuController MainMenu()
     {
@@ -30,6 +30,9 @@ public static partial class Menus
             CityControls.Instance = Part<CityControls>(canvas);
             foreach (var side in new[] { 3, 5, 7, 9 })
                 CityControls.Instance.citySizes.Add(new CityControls.CitySize { name = side + "x" + side, v2 = new Vector2(side + 2, side + 2) });
+            var water = new GameObject("BasementWater");
+            water.transform.SetParent(CityControls.Instance.transform, false);
+            CityControls.Instance.basementWaterTransform = water.transform;
         }
         return menu;
     }

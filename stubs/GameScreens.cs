@@ -31,8 +31,15 @@ public class MainMenuController : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start() { }
 
+    /// <summary>Shows the screen: the new city panel and Load City's screen, where laid out, show for their own and hide for the other's.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SetMenuComponent(Component newComponent) => currentComponent = new MenuComponent { component = newComponent };
+    public void SetMenuComponent(Component newComponent)
+    {
+        currentComponent = new MenuComponent { component = newComponent };
+        if (newComponent != Component.NewCity && newComponent != Component.CitySettings) return;
+        transform.Find("NewCity")?.gameObject.SetActive(newComponent == Component.NewCity);
+        transform.Find("SelectCity")?.gameObject.SetActive(newComponent == Component.CitySettings);
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LoadCityInfo(System.IO.FileInfo fileInfo) { }

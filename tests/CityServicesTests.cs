@@ -209,23 +209,17 @@ public class CityServicesTests
     {
         using var _ = new Settings().Set(Plugin.CleanLevel, level);
         int mark = Loaded.Log().Length;
+        MaterialKey keyless = null;
         InCity(2, w =>
         {
-            var mc = MaterialsController.Instance;
-            Assert.All(w.buildings.buildingDirectory, b => Assert.Equal(grime, b.floorMatKey.grubiness, 4));
-            Assert.All(w.buildings.buildingDirectory, b => Assert.Equal(0f, b.ceilingMatKey.grubiness));
-            Assert.Equal(level != "Normal", Loaded.Since(mark).Contains($"Cleanliness {level}: 16 surfaces changed in the last city"));
+            // The game's grime is 0.4 on each building's lobby floor, ceiling and walls; a key made
+            // without grime is left alone.
+            Assert.All(w.buildings.buildingDirectory, b => Assert.All(new[] { b.floorMatKey, b.ceilingMatKey, b.defaultWallKey }, k => Assert.Equal(grime, k.grubiness, 4)));
+            Assert.Equal(0f, keyless.grubiness);
+            Assert.Equal(level != "Normal", Loaded.Since(mark).Contains($"Cleanliness {level}: 48 surfaces changed in the last city"));
             // Once the city is made, keys keep the game's grime.
-            Assert.Equal(0.4f, mc.GenerateMaterialKey(w.toolbox.allMaterialGroups[0], null, true, 0.4f).grubiness);
-        }, interiors: w =>
-        {
-            var mc = MaterialsController.Instance;
-            foreach (var b in w.buildings.buildingDirectory)
-            {
-                b.floorMatKey = mc.GenerateMaterialKey(w.toolbox.allMaterialGroups[0], null, true, 0.4f);
-                b.ceilingMatKey = mc.GenerateMaterialKey(w.toolbox.allMaterialGroups[1], null, false);
-            }
-        });
+            Assert.Equal(0.4f, MaterialsController.Instance.GenerateMaterialKey(w.toolbox.allMaterialGroups[0], null, true, 0.4f).grubiness);
+        }, interiors: w => keyless = MaterialsController.Instance.GenerateMaterialKey(w.toolbox.allMaterialGroups[1], null, false));
     }
 
     [Fact]

@@ -84,7 +84,8 @@ public class CityTilesRules
             City.Generate(w);
             var b = w.Tile(1, 1).building;
             Assert.Equal(("Tower", "s2", "Red"), (b.preset.name, b.seed, b.colourScheme.name));
-            Assert.Equal(("Park", null), (w.Tile(3, 3).building.preset.name, w.Tile(3, 3).building.colourScheme));
+            var park = w.Tile(3, 3).building;
+            Assert.Equal(("Park", "b" + park.buildingID), (park.preset.name, park.seed));
             Assert.Equal("BoundaryCorner", w.Tile(0, 0).building.preset.name);
             var log = Loaded.Since(mark);
             Assert.Contains("Lock tile skipped at 0,0: that tile is on the city edge this time", log);
@@ -150,14 +151,10 @@ public class CityTilesRules
     {
         With(5, 5, (w, mark) =>
         {
-            var ui = new GameObject("RestartSafe").AddComponent<RestartSafeController>();
-            try
-            {
-                ui.cityX = cityX; ui.cityY = cityY; ui.seed = seed;
-                w.constructor.GenerateNewCity();
-                Assert.Equal(tagged, ui.seed);
-            }
-            finally { Object.DestroyImmediate(ui.gameObject); }
+            var ui = RestartSafeController.Instance;
+            ui.cityX = cityX; ui.cityY = cityY; ui.seed = seed;
+            w.constructor.GenerateNewCity();
+            Assert.Equal(tagged, w.data.seed);
         });
     }
 

@@ -168,8 +168,7 @@ public class CityTilesTests
             Assert.Equal((false, 8), (allowed, start));
             var built = w.Tile(4, 2).building;
             Assert.Equal("Tower", built.preset.name);
-            Assert.True(built.floors[8].isEchelons);
-            Assert.False(built.floors[7].isEchelons);
+            Assert.DoesNotContain(built.floors.Values, f => f.isEchelons);
             Assert.Equal((true, 12), (Game.Instance.allowEchelons, tower.echelonFloorStart));
             var log = Loaded.Since(mark);
             Assert.Contains("option Echelon Start: Tower 12 -> 8", log);
@@ -224,19 +223,15 @@ public class CityTilesTests
     {
         With(5, 5, (w, mark) =>
         {
-            var ui = new GameObject("RestartSafe").AddComponent<RestartSafeController>();
-            try
-            {
-                ui.cityX = 22; ui.cityY = 12; ui.seed = "abc";
-                w.constructor.GenerateNewCity();
-                Assert.Equal("abc-20x10", ui.seed);
-                Assert.True(w.toolbox.ParseShareCode("Town.7x7." + ui.seed, out _, out int x, out int y, out var seed));
-                Assert.Equal((22, 12, "abc-20x10"), (x, y, seed));
-                var log = Loaded.Since(mark);
-                Assert.Contains("share code size tag: seed 'abc' -> 'abc-20x10'", log);
-                Assert.Contains("share code: size 20x10 read from the seed", log);
-            }
-            finally { Object.DestroyImmediate(ui.gameObject); }
+            var ui = RestartSafeController.Instance;
+            ui.cityX = 22; ui.cityY = 12; ui.seed = "abc";
+            w.constructor.GenerateNewCity();
+            Assert.Equal(new Vector2(22, 12), w.data.citySize);
+            Assert.True(w.toolbox.ParseShareCode("Town.7x7." + w.data.seed, out _, out int x, out int y, out var seed));
+            Assert.Equal((22, 12, "abc-20x10"), (x, y, seed));
+            var log = Loaded.Since(mark);
+            Assert.Contains("share code size tag: seed 'abc' -> 'abc-20x10'", log);
+            Assert.Contains("share code: size 20x10 read from the seed", log);
         });
     }
 

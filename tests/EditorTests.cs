@@ -118,19 +118,28 @@ public sealed class EditorTests : IDisposable
         Open();
         var tile = w.Tile(2, 2);
         var b = tile.building;
-        b.floorMatKey = new MaterialKey(); b.ceilingMatKey = new MaterialKey(); b.defaultWallKey = new MaterialKey();
-        var (land, density, seed, models) = (tile.landValue, tile.density, b.seed, b.modelBuilds);
+        var (land, density, seed, colours) = (tile.landValue, tile.density, b.seed, b.colourScheme);
         e.buildingEdit.SelectBuilding(tile);
         Click("BuildingLookPickButton");
         Assert.Equal("Close", Text("BuildingLookChangeButton"));
-        for (int mode = 0; mode < 12; mode++) Click("BuildingLookValue" + mode);
+        Click("BuildingLookValue0");
+        Click("BuildingLookValue1");
+        // Random Look: a new seed, and the colours the building works out from it (a seed may give
+        // the same ones, so a few tries).
+        for (int i = 0; i < 8 && b.colourScheme == colours; i++) Click("BuildingLookValue2");
+        Assert.NotEqual(colours, b.colourScheme);
+        (colours, var models) = (b.colourScheme, b.modelBuilds);
+        for (int mode = 3; mode < 12; mode++) Click("BuildingLookValue" + mode);
         Assert.Equal(((int)land + 1) % 5, (int)tile.landValue);
         Assert.Equal(((int)density + 1) % 4, (int)tile.density);
         Assert.NotEqual(seed, b.seed);
-        Assert.Equal(models + 4, b.modelBuilds);
-        Assert.Equal(("Classic", "Blue", "Brick"), (b.designStyle.name, b.colourScheme.name, b.extWallMaterial.name));
-        Assert.Equal(("Brick", "Tiles", "Plaster", 0.25f), (b.defaultWallMaterial.name, b.floorMaterial.name, b.ceilingMaterial.name, b.floorMatKey.grubiness));
-        Assert.Equal("Mostly Clean", Text("BuildingLookValue11"));
+        Assert.Equal(models + 3, b.modelBuilds);
+        Assert.Equal(("Classic", "Brick"), (b.designStyle.name, b.extWallMaterial.name));
+        Assert.NotEqual(colours, b.colourScheme);
+        Assert.Equal(("Brick", "Tiles", "Plaster"), (b.defaultWallMaterial.name, b.floorMaterial.name, b.ceilingMaterial.name));
+        // Cleanliness: one step on from the game's grime (0.4, Dirty) on all three lobby keys.
+        Assert.All(new[] { b.floorMatKey, b.ceilingMatKey, b.defaultWallKey }, k => Assert.Equal(0.75f, k.grubiness));
+        Assert.Equal("Very Dirty", Text("BuildingLookValue11"));
         Assert.Matches(@"^Stand-in City\|2\|2\|Classic\|[1-9][0-9]*$", Lines(BuildingsFile));
 
         Click("BuildingLookRandom0");

@@ -20,9 +20,10 @@ public class MenuControlsTests
         var screen = list.transform.parent;
         var row = screen.Find("FloodedBasementsLoadToggle").GetComponent<ToggleController>();
         Assert.Equal(list.transform.GetSiblingIndex() + 1, row.transform.GetSiblingIndex());
-        screen.gameObject.SetActive(false);
+        m.Menu.SetMenuComponent(MainMenuController.Component.NewCity);
         Engine.RunFor(0.3f);
-        screen.gameObject.SetActive(true);
+        m.Menu.SetMenuComponent(MainMenuController.Component.CitySettings);
+        Assert.False(m.Column.parent.gameObject.activeSelf);
         Engine.RunFor(0.3f);
         Button on = row.onButton.button, off = row.offButton.button;
         Assert.Same(on, list.dropdown.navigation.selectOnDown);
@@ -36,6 +37,7 @@ public class MenuControlsTests
         OptionsMenu.Press(off.transform);
         Assert.False(Plugin.Flooded.Value);
         Assert.True(OptionsMenu.Saved("FloodedBasements = false"));
+        Assert.False(CityControls.Instance.basementWaterTransform.gameObject.activeSelf);
     }
 
     [Fact]
@@ -47,10 +49,10 @@ public class MenuControlsTests
         Assert.True(m.Page.gameObject.activeSelf);
         m.Menu.SetMenuComponent(MainMenuController.Component.CitySettings);
         Assert.False(m.Page.gameObject.activeSelf);
-        Assert.Equal(MainMenuController.Component.PauseMenu, m.Menu.currentComponent.component);
+        Assert.Equal((MainMenuController.Component.PauseMenu, true), (m.Menu.currentComponent.component, m.Column.parent.gameObject.activeSelf));
         Assert.Equal("Open", OptionsMenu.Text(m.Open));
         m.Menu.SetMenuComponent(MainMenuController.Component.CitySettings);
-        Assert.Equal(MainMenuController.Component.CitySettings, m.Menu.currentComponent.component);
+        Assert.Equal((MainMenuController.Component.CitySettings, false), (m.Menu.currentComponent.component, m.Column.parent.gameObject.activeSelf));
     }
 
     [Fact]
@@ -107,7 +109,6 @@ public class MenuControlsTests
         });
         var screen = m.Menu.selectCityDropdown.transform.parent;
         var on = screen.Find("FloodedBasementsLoadToggle").GetComponent<ToggleController>().onButton;
-        m.Column.parent.gameObject.SetActive(false);
         m.Menu.SetMenuComponent(MainMenuController.Component.CitySettings);
         Assert.Same(on.button, below.navigation.selectOnUp);
         Assert.Same(below, on.button.navigation.selectOnDown);
