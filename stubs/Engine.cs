@@ -295,7 +295,7 @@ namespace UnityEngine
         internal Transform parentRef;
         internal List<Transform> children = new();
 
-        public Vector3 localPosition { get; set; }
+        public virtual Vector3 localPosition { get; set; }
         public Vector3 localScale { get; set; } = Vector3.one;
         public Vector3 position
         {
@@ -357,13 +357,33 @@ namespace UnityEngine
         public Vector2 anchorMax { get; set; } = new(0.5f, 0.5f);
         public Vector2 pivot { get; set; } = new(0.5f, 0.5f);
         public Vector2 sizeDelta { get; set; } = new(100, 100);
-        public Vector2 anchoredPosition
+        /// <summary>Kept as set; the local position follows it from the anchors' point in the parent.</summary>
+        public Vector2 anchoredPosition { get; set; }
+        public override Vector3 localPosition
         {
-            get => new(localPosition.x, localPosition.y);
-            set => localPosition = new Vector3(value.x, value.y, localPosition.z);
+            get { var a = AnchorPoint(); return new(a.x + anchoredPosition.x, a.y + anchoredPosition.y, base.localPosition.z); }
+            set { var a = AnchorPoint(); anchoredPosition = new(value.x - a.x, value.y - a.y); base.localPosition = value; }
         }
-        /// <summary>Plain layout: the rect follows sizeDelta.</summary>
-        public Rect rect => new(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
+        /// <summary>
+        /// Plain layout: the rect follows sizeDelta, and, where the anchors are apart, that share of
+        /// the parent's rect.
+        /// </summary>
+        public Rect rect
+        {
+            get
+            {
+                var size = sizeDelta + Vector2.Scale(anchorMax - anchorMin, ParentRect().size);
+                return new(-pivot.x * size.x, -pivot.y * size.y, size.x, size.y);
+            }
+        }
+        Rect ParentRect() => parentRef is RectTransform p ? p.rect : new(0, 0, 0, 0);
+        /// <summary>The point between the anchors at the pivot's fractions, in the parent's rect.</summary>
+        Vector2 AnchorPoint()
+        {
+            var p = ParentRect();
+            return new(p.x + p.width * (anchorMin.x + (anchorMax.x - anchorMin.x) * pivot.x),
+                       p.y + p.height * (anchorMin.y + (anchorMax.y - anchorMin.y) * pivot.y));
+        }
         public Vector2 offsetMin
         {
             get => anchoredPosition - Vector2.Scale(sizeDelta, pivot);

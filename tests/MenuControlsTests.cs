@@ -92,6 +92,10 @@ public class MenuControlsTests
         foreach (var row in new[] { "PresetsRow", "CitySizeInfo", "TargetPeopleRow", "MoreCityOptionsToggle" })
             Assert.Equal(48, m.Column.Find(row).GetComponent<LayoutElement>().preferredHeight);
         Assert.Equal(height - 48, column.sizeDelta.y);
+        // Stretched rows too: the Exact people title ends 6 short of its buttons, a left panel title before them.
+        static float Edge(Transform t, bool right) => t.position.x + (right ? ((RectTransform)t).rect.xMax : ((RectTransform)t).rect.xMin);
+        Assert.Equal(Edge(m.Column.Find("TargetPeopleRow/Buttons/Act0"), false) - 6, Edge(m.Column.Find("TargetPeopleRow/LabelText"), true), 3);
+        Assert.True(Edge(m.Page.Find("RandomBuildingsToggle/LabelText"), true) < Edge(m.Page.Find("RandomBuildingsToggle/ToggleStrip/Pick0"), false));
     }
     [Fact]
     public void TheLoadRowGoesBetweenTheListAndWhatWasBelowItAndIsLeftAloneWhileHidden()
