@@ -168,6 +168,11 @@ public class OptionRowsTests
         Assert.StartsWith($"Exact people {normal + 100:#,0} (about ", OptionsMenu.Text(people.Find("LabelText")));
         OptionsMenu.Press(people.Find("Buttons/Act0"));
         Assert.Equal(0, Plugin.TargetPeople.Value);
+
+        // Fit to safe works out the safe size from this PC's memory, so it is never 0x0.
+        int mark = Loaded.Log().Length;
+        OptionsMenu.Press(m.Row("CitySizeInfo/StepButtons/Step0"));
+        Assert.Matches(@"Fit to safe: 10x10 .*\(safe up to [1-9]\d*x", Loaded.Since(mark));
     }
     [Fact]
     public void OnlyOurRowsWriteSettingsAndAListWritesOnlyANewPick()
