@@ -14,7 +14,7 @@ typedef struct
 int32_t GlobalMemoryStatusEx(MEMORYSTATUSEX *m)
 {
     struct sysinfo s;
-    if (m == 0 || m->dwLength != sizeof *m || sysinfo(&s) != 0) return 0;
+    if (m->dwLength != sizeof *m || sysinfo(&s) != 0) return 0;
     m->ullTotalPhys = (uint64_t)s.totalram * s.mem_unit;
     return 1;
 }
