@@ -982,7 +982,7 @@ static class CityOptions
                 Plugin.Flooded.Value = isOn;
                 Plugin.Find("Flooded Basements " + S);
                 // Only this switch takes effect at once. The reason given is "switch changed", so
-                // ApplyWater adds no extra-basement shift.
+                // ApplyWater keeps the extra-basement shift last applied.
                 ApplyWater("switch changed");
                 break;
             case "SkipCreatorToggle":
@@ -1082,9 +1082,11 @@ static class CityOptions
                 haveLevel = true;
             }
             bool on = Plugin.Flooded.Value;
-            // Each city's own shift, from its extra basement floors, on the city's own water level.
+            // Each city's own shift, from its extra basement floors, on the city's own water level;
+            // the switch keeps the shift last applied.
             int extra = why == "city finished loading" ? BasementDepth.CityExtra() : 0;
-            float shift = why == "city finished loading" ? BasementDepth.Shift(cc, extra) : 0f;
+            float shift = why == "city finished loading" ? BasementDepth.Shift(cc, extra)
+                : why == "switch changed" ? -5.5f * BasementDepth.Current : 0f;
             if (extra != 0)
                 Plugin.Find($"Extra Basements: this city has {extra} extra basement floors, water and "
                             + $"lowest floor moved {-shift:0.#} m down");

@@ -182,6 +182,12 @@ public class CityServicesTests
             Assert.Equal(-21f, w.controls.basementWaterLevel);
             Assert.Equal(-11f, w.controls.basementWaterTransform.localPosition.y);
             Assert.True(w.controls.basementWaterTransform.gameObject.activeSelf);
+            // Flooded Basements off and on again: the water comes back at the city's level.
+            using var m = new OptionsMenu();
+            var flooded = m.Row("FloodedBasementsToggle");
+            OptionsMenu.Press(flooded.Find("ToggleStrip/Pick1"));
+            OptionsMenu.Press(flooded.Find("ToggleStrip/Pick0"));
+            Assert.Equal((-21f, true), (w.controls.basementWaterLevel, w.controls.basementWaterTransform.gameObject.activeSelf));
         });
     }
 
