@@ -186,6 +186,8 @@ namespace SoDCityDensity
             passes++;
             double ms = ticks * 1000.0 / Stopwatch.Frequency;
             var note = mode;
+            // A difference turns the shortcut off even in a pass too small to count as a check.
+            if (differed > 0) failed = true;
             // Example: while verifying, a pass of 1200 questions with 300 repeats and no
             // differences counts as check 1 of 3. After the third such pass, the next Begin turns
             // verifying off and memory answers start.

@@ -361,6 +361,16 @@ public class CityServicesTests
                 var log = Loaded.Since(mark);
                 Assert.Contains("[JOBTIME] parity difference: rules", log);
                 Assert.Matches(@"parity check 1 of 3: [1-9]\d* different of \d+ repeats, shortcut OFF for this session", log);
+                // A difference in a pass too small to count as a check turns it off as well.
+                NewJobCheckSession();
+                var full = sj.candidates;
+                sj.candidates = new();
+                foreach (var c in w.data.citizenDirectory) { sj.candidates.Add(c); sj.candidates.Add(c); }
+                sj.drift = 1;
+                Pass(sj);
+                (sj.candidates, sj.drift) = (full, 0);
+                for (int i = 0; i < 3; i++) Pass(sj);
+                Assert.Equal(asked, Pass(sj));
             }
             finally { NewJobCheckSession(); }
         });
