@@ -425,8 +425,8 @@ namespace SoDCityDensity
 
         /// <summary>
         /// why both appears in the log line and selects the work done: only "city saved" also
-        /// undoes the Homeless and Echelon Start changes. The office, company, AllTypes and hall
-        /// limits are written back on every call.
+        /// undoes the Homeless and Echelon Start changes. The office, company and hall limits are
+        /// written back on every call, and the AllTypes ones on every call but RaiseHalls' own.
         /// </summary>
         internal static void Restore(string why)
         {
@@ -451,7 +451,8 @@ namespace SoDCityDensity
                 try { kv.Item1.maximumNumber = kv.Item2; } catch { }
             rooms.Clear();
             firms.Clear();
-            AllTypes.Restore();
+            // RaiseHalls runs right after AllTypes.Raise, whose raise stays for the pick.
+            if (why != "before a new pick" && why != "error") AllTypes.Restore();
             // The hall message is logged only when limits were actually raised, so calls with
             // nothing to undo stay quiet apart from the work above.
             if (raised.Count == 0) return;
