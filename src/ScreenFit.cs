@@ -1,7 +1,7 @@
 /*
  * Once a second while in the menu, finds the column holding the city editor toggle and shortens
  * this mod's rows in it to 80% of their height. It then takes the total off the column and its
- * parent panel. Each column is handled once, keyed by its native pointer in done. A failure pauses
+ * parent panel. Each column is shortened once, keyed by its native pointer in done. A failure pauses
  * the check for a minute.
  */
 using System.Collections.Generic;
@@ -45,7 +45,7 @@ internal static class ScreenFit
 				}
 			}
 			// done.Add is false for a column already handled, so the shrink is never applied twice
-			// to the same column.
+			// to the same column; a column with nothing shortened is let go again below.
 			if (column == null || !done.Add (column.Pointer)) return;
 			// Each of our rows is shortened by 20%, found by name inside
 			// the column; the total is taken off the column and panel.
@@ -73,6 +73,8 @@ internal static class ScreenFit
 			}
 			if (shortened <= 0)
 			{
+				// Tried again on a later poll, once the rows are laid out.
+				done.Remove (column.Pointer);
 				Plugin.Find ($"[FIT] Generate City: none of our rows found to shorten");
 				return;
 			}

@@ -168,6 +168,12 @@ public class MenuControlsTests
             Assert.DoesNotContain("[ROWS] LandmarksDropdown ", Loaded.Log()[from..]);
 
             SessionData.Instance.startedGame = false;
+            // Rows not laid out yet on the first poll are cut on a later one.
+            var ours = new[] { "PresetsRow", "CitySizeInfo", "TargetPeopleRow", "MoreCityOptionsToggle" }
+                .Select(n => (row: (RectTransform)m.Column.Find(n), size: ((RectTransform)m.Column.Find(n)).sizeDelta)).ToArray();
+            foreach (var (row, size) in ours) (row.GetComponent<LayoutElement>().preferredHeight, row.sizeDelta) = (-1, new Vector2(size.x, 0));
+            Engine.RunFor(1.2f);
+            foreach (var (row, size) in ours) (row.GetComponent<LayoutElement>().preferredHeight, row.sizeDelta) = (60, size);
             OptionsMenu.Press(m.Open);
             Engine.RunFor(2.4f);
             Assert.Contains("[ROWS] LandmarksDropdown ", Loaded.Log()[from..]);
