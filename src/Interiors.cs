@@ -30,6 +30,10 @@ namespace SoDCityDensity
         /// changed; they only thin out log lines.
         /// </summary>
         private static int applied, kept, shifted;
+        /// <summary>
+        /// Set when the file could not be read into the cache, so Save leaves the file as it is.
+        /// </summary>
+        private static bool unread;
 
         /// <summary>
         /// An entry with Style "Auto" and Salt 0 changes nothing, and Save leaves it out of the
@@ -71,9 +75,10 @@ namespace SoDCityDensity
         {
             if (all != null) return all;
             // The table is assigned before reading, so a read error keeps the lines parsed so far
-            // and does not retry until the cache is dropped.
+            // and does not retry until the cache is dropped; Save then does not write.
             all = new Dictionary<string, Dictionary<(int, int), Entry>>(
                 System.StringComparer.OrdinalIgnoreCase);
+            unread = false;
             try
             {
                 string path = FilePath;
@@ -97,6 +102,7 @@ namespace SoDCityDensity
             }
             catch (System.Exception e)
             {
+                unread = true;
                 Plugin.Find("Building interiors file could not be read: " +
                             e.GetType().Name + " " + e.Message);
             }
@@ -119,7 +125,12 @@ namespace SoDCityDensity
                         if (b.Value.Style != "Auto" || b.Value.Salt != 0)
                             lines.Add(city.Key.Replace("|", "/") + "|" + b.Key.Item1 + "|" +
                                       b.Key.Item2 + "|" + b.Value.Style + "|" + b.Value.Salt);
-                // Replaces the whole file each time.
+                // Replaces the whole file each time, but never one whose entries were not read.
+                if (unread)
+                {
+                    Plugin.Find("Building interiors file could not be written: it could not be read");
+                    return;
+                }
                 System.IO.File.WriteAllLines(FilePath, lines);
             }
             catch (System.Exception e)

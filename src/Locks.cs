@@ -38,6 +38,10 @@ namespace SoDCityDensity
         /// </summary>
         private static Dictionary<string, Dictionary<(int, int), Entry>> all;
         /// <summary>
+        /// Set when the file could not be read into all, so Save leaves the file as it is.
+        /// </summary>
+        private static bool unread;
+        /// <summary>
         /// Cache of found Unity objects, keyed by type name plus object name.
         /// </summary>
         private static readonly Dictionary<string, UnityEngine.Object> byName = new Dictionary<string, UnityEngine.Object>();
@@ -59,9 +63,10 @@ namespace SoDCityDensity
         private static Dictionary<string, Dictionary<(int, int), Entry>> All()
         {
             // The file is read only once per session. After that, the in-memory dictionary is the
-            // only source.
+            // only source, and Save does not write over a file that could not be read.
             if (all != null) return all;
             all = new Dictionary<string, Dictionary<(int, int), Entry>>();
+            unread = false;
             try
             {
                 if (File.Exists(FilePath))
@@ -80,7 +85,7 @@ namespace SoDCityDensity
                     }
                 }
             }
-            catch (Exception e) { Plugin.Find("tile locks could not be read: " + e.Message); }
+            catch (Exception e) { unread = true; Plugin.Find("tile locks could not be read: " + e.Message); }
             return all;
         }
 
@@ -93,6 +98,11 @@ namespace SoDCityDensity
                     foreach (KeyValuePair<(int, int), Entry> t in c.Value)
                         lines.Add(c.Key.Replace("|", "/") + "|" + t.Key.Item1 + "|" + t.Key.Item2 + "|" +
                                   t.Value.Type + "|" + t.Value.Seed + "|" + t.Value.Colours + "|" + t.Value.Wall);
+                if (unread)
+                {
+                    Plugin.Find("tile locks could not be saved: the file could not be read");
+                    return;
+                }
                 File.WriteAllLines(FilePath, lines);
             }
             catch (Exception e) { Plugin.Find("tile locks could not be saved: " + e.Message); }

@@ -191,6 +191,24 @@ public sealed class EditorTests : IDisposable
     // ---------------- the rules under them ----------------
 
     [Fact]
+    public void AnEditAfterTheInteriorsAndLocksFilesCouldNotBeReadLeavesTheFilesAsTheyAre()
+    {
+        Forget();
+        File.WriteAllLines(BuildingsFile, new[] { "Other Town|1|1|Classic|0" });
+        File.WriteAllLines(LocksFile, new[] { "Other Town|1|1|Park|7|Warm|Brick" });
+        using (new FileStream(BuildingsFile, FileMode.Open, FileAccess.Read, FileShare.None))
+        using (new FileStream(LocksFile, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            Open();
+            e.buildingEdit.SelectBuilding(w.Tile(2, 2));
+            Click("BuildingLookPickButton");
+        }
+        Click("BuildingLookValue6");
+        Click("BuildingLookLock1");
+        Assert.Equal(("Other Town|1|1|Classic|0", "Other Town|1|1|Park|7|Warm|Brick"), (Lines(BuildingsFile), Lines(LocksFile)));
+    }
+
+    [Fact]
     public void ReopeningTheEditorAddsNoRowsTwiceSetsThemFromTheSettingsAndAnOptionChangeKeepsTheSize()
     {
         Open();
