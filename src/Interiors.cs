@@ -49,15 +49,16 @@ namespace SoDCityDensity
             System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "alnotra.sod.citydensity.buildings.txt");
 
         /// <summary>
-        /// Gives the trimmed city name, or "" when there is no CityData instance, the name is
-        /// blank, or reading it throws; Get answers null for "".
+        /// Gives the trimmed city name with each '|' as '/', as the file stores it, or "" when
+        /// there is no CityData instance, the name is blank, or reading it throws; Get answers
+        /// null for "".
         /// </summary>
         internal static string City()
         {
             try
             {
                 var n = CityData.Instance?.cityName;
-                return string.IsNullOrWhiteSpace(n) ? "" : n.Trim();
+                return string.IsNullOrWhiteSpace(n) ? "" : n.Trim().Replace("|", "/");
             }
             catch { return ""; }
         }

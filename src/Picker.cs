@@ -275,8 +275,8 @@ internal sealed class Picker
         SetSize(w + dw, h + dh);
     }
 
-    /// Biggest square side this PC handles comfortably. 0 means even the
-    /// smallest side does not fit.
+    /// Biggest square side this PC handles comfortably, with its estimated
+    /// people. 0 means even the smallest side does not fit.
     internal static (int side, int people) SafeSize()
     {
         // Sides are tried from smallest upward. The first side that is not Fine ends the
@@ -291,7 +291,7 @@ internal sealed class Picker
             if (r.Level != CityCost.Level.Fine) break;
             best = side;
         }
-        return (best, best);
+        return (best, best > 0 ? Estimate(best * best) : 0);
     }
 
     /// Most people this PC handles comfortably at this size, up to 400000,

@@ -38,9 +38,9 @@ namespace SoDCityDensity
             try
             {
                 if (!Plugin.CleanRichStreets.Value || PlannerCheck.PlannedCity()) return;
-                // Empty entries are dropped, and each name is trimmed where it is compared, so "a,
-                // b" matches "a" and "b".
-                var names = Plugin.GritNames.Value.Split(',', StringSplitOptions.RemoveEmptyEntries);
+                // Each name is trimmed and empty entries are dropped, so "a, b, " matches "a" and
+                // "b".
+                var names = Plugin.GritNames.Value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                 var found = new List<string>();
                 var all = Toolbox.Instance.allFurnitureClusters;
                 for (var i = 0; i < all.Count; i++)
