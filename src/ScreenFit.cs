@@ -45,12 +45,13 @@ internal static class ScreenFit
 				}
 			}
 			// done.Add is false for a column already handled, so the shrink is never applied twice
-			// to the same column; a column with nothing shortened is let go again below.
+			// to the same column; one whose rows are not laid out yet is let go again below.
 			if (column == null || !done.Add (column.Pointer)) return;
 			// Each of our rows is shortened by 20%, found by name inside
 			// the column; the total is taken off the column and panel.
 			var shortened = 0f;
 			var which = new List<string>();
+			var waiting = false;
 			foreach (var name in Ours)
 			{
 				var rect = column.Find (name)?.GetComponent<RectTransform>();
@@ -61,7 +62,7 @@ internal static class ScreenFit
 					?? rect.gameObject.AddComponent<LayoutElement>();
 				var already = layout.preferredHeight > 0
 					? layout.preferredHeight : rect.rect.height;
-				if (already <= 1) continue; // not laid out yet
+				if (already <= 1) { waiting = true; continue; } // not laid out yet
 				// Example: a 60-unit row becomes 48, adding 12 to the total.
 				var wanted = Mathf.Round (already * Keep);
 				layout.preferredHeight = wanted;
@@ -73,8 +74,8 @@ internal static class ScreenFit
 			}
 			if (shortened <= 0)
 			{
-				// Tried again on a later poll, once the rows are laid out.
-				done.Remove (column.Pointer);
+				// A row not laid out yet is tried again on a later poll.
+				if (waiting) done.Remove (column.Pointer);
 				Plugin.Find ($"[FIT] Generate City: none of our rows found to shorten");
 				return;
 			}
