@@ -12,6 +12,9 @@ public class MenuControlsTests
 {
     public MenuControlsTests() => Loaded.Ensure();
 
+    /// <summary>The plug-in's rows in the new city column that row fitting cuts.</summary>
+    static readonly string[] OurRows = { "PresetsRow", "CitySizeInfo", "TargetPeopleRow", "MoreCityOptionsToggle" };
+
     [Fact]
     public void TheLoadCitySwitchWritesFloodedAndIsLinkedForTheControllerWhenShown()
     {
@@ -91,7 +94,7 @@ public class MenuControlsTests
         Engine.RunFor(1.2f);
         Assert.Equal("Open", words.text);
         Assert.Contains("[ROWS] MoreCityOptionsToggle 600x", Loaded.Log());
-        foreach (var row in new[] { "PresetsRow", "CitySizeInfo", "TargetPeopleRow", "MoreCityOptionsToggle" })
+        foreach (var row in OurRows)
             Assert.Equal(48, m.Column.Find(row).GetComponent<LayoutElement>().preferredHeight);
         Assert.Equal(height - 48, column.sizeDelta.y);
         // Stretched rows too: the Exact people title ends 6 short of its buttons, a left panel title before them.
@@ -169,8 +172,7 @@ public class MenuControlsTests
 
             SessionData.Instance.startedGame = false;
             // Rows not laid out yet on the first poll are cut on a later one.
-            var ours = new[] { "PresetsRow", "CitySizeInfo", "TargetPeopleRow", "MoreCityOptionsToggle" }
-                .Select(n => (row: (RectTransform)m.Column.Find(n), size: ((RectTransform)m.Column.Find(n)).sizeDelta)).ToArray();
+            var ours = OurRows.Select(n => (RectTransform)m.Column.Find(n)).Select(r => (row: r, size: r.sizeDelta)).ToArray();
             foreach (var (row, size) in ours) (row.GetComponent<LayoutElement>().preferredHeight, row.sizeDelta) = (-1, new Vector2(size.x, 0));
             Engine.RunFor(1.2f);
             foreach (var (row, size) in ours) (row.GetComponent<LayoutElement>().preferredHeight, row.sizeDelta) = (60, size);
