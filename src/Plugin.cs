@@ -1,589 +1,474 @@
 /*
- * Hooks game code through Harmony postfixes and a polled probe, each reporting through
- * Plugin.Find. When the elevator panel is enabled, ElevatorButtons copies the B2 button for every
- * deeper floor that the player's current building reaches, and wires each copy to its own floor.
- * After the pathfinding map is compiled while a new city is generated, FacingPatch calls
- * Facing.Pass. That pass turns each building to the side with a street beside it that points most
- * nearly at the city centre, and Report later sums up its counters and rearms it for the next
- * city. HazeProbe.Poll has to be called again and again, and dumps fog, camera and volume state
- * once in the editor and once in play, each after a delay.
+ * Loads the plugin in two stages. First it binds every setting to the BepInEx config file, with
+ * its default and its allowed values. Then it checks which companion plugins are loaded and
+ * applies each group of game patches through TryPatch, so a group that throws is only recorded in
+ * Failed while the rest still load. Three settings (SizePicker, SizeInShareCode and
+ * ShowSwitchRows) are read only once here, to decide whether their patch groups are applied at
+ * all, so changing them takes effect on the next start. The static config fields are internal so
+ * other code in the assembly can read them, and all binding happens before any patch is applied.
+ * Find is the shared log sink: with the diagnostic log on it writes to the console and to a
+ * timestamped file, otherwise it passes on only problem messages.
  */
-using BepInEx;
-using BepInEx.Unity.IL2CPP;
-using Il2CppInterop.Runtime.InteropTypes.Arrays;
-using Il2CppInterop.Runtime.Injection;
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Reflection;
+using System.Runtime.InteropServices;
+using BepInEx;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using BepInEx.Unity.IL2CPP;
+using HarmonyLib;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+using TMPro;
+using Il2CppInterop.Runtime.Injection;
 
 namespace SoDCityDensity;
 
-// Adds buttons for the basement floors below B2 to the elevator panel when it is enabled.
-// Each one is a copy of the B2 button, kept in the panel under the name 'CD_B<n>' and
-// reused the next time the panel is shown.
-[HarmonyLib.HarmonyPatch(typeof(ElevatorControlsController), nameof(ElevatorControlsController.OnEnable))]
-static class ElevatorButtons
+/// <summary>
+/// The two soft dependencies make BepInEx load those plugins first when they are installed, without
+/// requiring them, so the plugin list that Load checks already contains them.
+/// </summary>
+[BepInPlugin(Guid, "City Size: Density, Population and More", Ver)]
+[BepInDependency("DensityMod", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency("alnotra.sod.essentialshops", BepInDependency.DependencyFlags.SoftDependency)]
+public sealed class Plugin : BasePlugin
 {
     /// <summary>
-    /// Runs after the panel's own OnEnable, so the game's buttons already exist; any failure is
-    /// caught and logged, so the panel still opens.
+    /// Used both as the plugin id in the attribute and as the Harmony instance id, so every patch
+    /// applied in Load is grouped under it.
     /// </summary>
-    static void Postfix(ElevatorControlsController __instance)
+    internal const string Guid = "alnotra.sod.citydensity";
+    internal const string Ver = "1.0.0";
+    /// <summary>
+    /// Set first thing in Load. Find and TryPatch both log through it, so they depend on Load
+    /// having started.
+    /// </summary>
+    internal static ManualLogSource L = null!;
+    /// <summary>
+    /// Full path of the finds log under the BepInEx root folder, set in Load. Find appends to it
+    /// only while the diagnostic log is on.
+    /// </summary>
+    static string finds = "";
+    internal static ConfigEntry<bool> SizeBox = null!;
+    internal static ConfigEntry<bool> ShowHelp = null!;
+    internal static ConfigEntry<int>  EchelonStart = null!;
+    /// <summary>
+    /// 0 turns this off and the Population percentage is used instead.
+    /// </summary>
+    internal static ConfigEntry<int>  TargetPeople = null!;
+    internal static ConfigEntry<bool> AllTypes = null!;
+    internal static ConfigEntry<bool> SpreadSame = null!;
+    internal static ConfigEntry<bool> EditorClearAir = null!;
+    internal static ConfigEntry<string> Preset = null!;
+    internal static ConfigEntry<string> MyPreset = null!;
+    internal static ConfigEntry<string> Homeless = null!;
+    internal static ConfigEntry<int> MaxSide = null!, MaxWidth = null!, MaxHeight = null!, StartSide = null!;
+    internal static ConfigEntry<bool> RememberSize = null!, MoreJobs = null!, FasterJobCheck = null!, EditorTileRows = null!, EditorBuildingLook = null!;
+    internal static ConfigEntry<float> MemoryWarnGb = null!, ListScroll = null!;
+    internal static ConfigEntry<string> LastSize = null!;
+    internal static ConfigEntry<bool> DensityOn = null!;
+    /// <summary>
+    /// The density and land value limits are stored as level names, not numbers, and each is held
+    /// to its list of names when it is bound.
+    /// </summary>
+    internal static ConfigEntry<string> MinDensity = null!, MaxDensity = null!, MinLand = null!, MaxLand = null!;
+    internal static ConfigEntry<int> Shift = null!, LandShift = null!;
+    internal static ConfigEntry<int> BigCityTiles = null!, DowntownBoost = null!, SmallCityTiles = null!;
+    internal static ConfigEntry<bool> SmallCityEven = null!, LogPresets = null!, Echelons = null!, SizeInCode = null!, ExtraCityHalls = null!, HeightGradient = null!,
+        RichCentre = null!, CentralPlaza = null!, NightlifeStreet = null!, PlazaSwap = null!, PlazaSwapIndustry = null!, PlazaSwapTownhouse = null!,
+        VariedNeighbours = null!, FaceCentre = null!, RandomBuildings = null!;
+    internal static ConfigEntry<string> PlazaNames = null!, NightNames = null!, CentreFirst = null!, LandmarkMode = null!, LayoutSeed = null!;
+    internal static ConfigEntry<int> CityHallTiles = null!;
+    internal static ConfigEntry<int> MinPeople = null!;
+    internal static ConfigEntry<string> BasementExtra = null!;
+    internal static ConfigEntry<bool> DeepHomes = null!;
+    internal static ConfigEntry<string> CleanLevel = null!, GritNames = null!, GritFreeFrom = null!, PopulationLevel = null!;
+    internal static ConfigEntry<bool> CleanRichStreets = null!, AreaWealth = null!;
+    internal static ConfigEntry<bool> DiagnosticLog = null!;
+    /// <summary>
+    /// Filled once in Load from the loaded plugin list, and all three stay false if that lookup
+    /// throws. Only OtherDensityModPresent changes what Load does: it decides whether the size
+    /// picker groups are applied.
+    /// </summary>
+    internal static bool OtherDensityModPresent, ShopsPresent, ControlRoomPresent;
+    internal static ConfigEntry<bool> Flooded = null!;
+    internal static ConfigEntry<bool> Alleys = null!;
+    internal static ConfigEntry<bool> SwitchRows = null!;
+    internal static ConfigEntry<bool> DeepBasements = null!;
+    internal static ConfigEntry<float> DeepLimit = null!;
+    internal static ConfigEntry<bool> HideSeaInBasements = null!;
+    internal static ConfigEntry<bool> ElevatorBasementButtons = null!;
+    /// <summary>
+    /// The same Harmony instance that Load patches with. It is published partway through Load,
+    /// before the pier hook and switch row groups, so other code in the assembly can reach it.
+    /// </summary>
+    internal static Harmony H = null!;
+    /// <summary>
+    /// Names of the patch groups whose PatchAll threw, in the order they were tried. Load reports
+    /// their count and names once every group has been tried.
+    /// </summary>
+    internal static readonly List<string> Failed = new();
+    const bool DevLog = false;
+
+    public override void Load()
     {
+        // Assigned before anything else because Find and TryPatch, used further down, log through
+        // L.
+        L = Log;
+        finds = System.IO.Path.Combine(Paths.BepInExRootPath, "SoDCityDensity-finds.log");
+        // Read only once, right before the size groups are applied, so switching it takes effect
+        // on the next start. When the other density mod is present, the value stays as set but the
+        // size groups are skipped anyway.
+        SizeBox = Config.Bind("Size", "SizePicker", true,
+            "Replaces the size list in the new city menu with two lists, Width and Height, that work with a controller "
+          + "(A opens a list, the D-pad picks). Each entry shows the playable side first and the side with the outer "
+          + "ring in parentheses. The smallest side is 2: a side of 1 gets no tiles and generation stalls. "
+          + "Turned off on its own when the other density mod (DensityMod) is installed, since it has its own size box.");
+        // MaxWidth and MaxHeight override MaxSide per axis. At their default of 0 both fall back
+        // to MaxSide, so a 20 by 20 limit applies unless one of them is set.
+        MaxWidth = Config.Bind("Size", "MaxWidth", 0,
+            "Largest Width the lists and the - and + buttons offer. 0 = use MaxSide. Any number works; cities above 16 per side are experimental.");
+        MaxHeight = Config.Bind("Size", "MaxHeight", 0,
+            "Largest Height the lists and the - and + buttons offer. 0 = use MaxSide. Any number works; cities above 16 per side are experimental.");
+        MaxSide = Config.Bind("Size", "MaxSide", 20,
+            "Largest width or height the lists offer. Big cities need a lot of memory: a 10x10 city used about 11 GB while loading, so sides above 10 are untested.");
+        ListScroll = Config.Bind("Size", "ListScrollSpeed", 40f,
+            "How far the size and option lists move per mouse wheel or trackpad step.");
+        EditorTileRows = Config.Bind("Editor", "TileLandValueAndDensity", true,
+            "City Editor: Tile Land Value and Tile Density lists in the building panel, for the selected tile.");
+        EditorBuildingLook = Config.Bind("Editor", "BuildingLook", true,
+            "City Editor: Re-roll Look, Style, Colours, Wall, Interiors, Re-roll Interiors, Lobby Walls, Lobby Floor, Lobby Ceiling and Cleanliness for the selected building, under the Land/Density row. Interiors choices are kept in alnotra.sod.citydensity.buildings.txt next to this file.");
+        MoreJobs = Config.Bind("City", "MoreJobsWithPopulation", true,
+            "Above 100% Population, companies in new cities get more staff positions in step with the people, so about as many work as in a normal city.");
+        FasterJobCheck = Config.Bind("City", "FasterJobCheck", true,
+            "Big cities: right after you arrive, the side job check answers its repeated questions from memory, so the game settles sooner. Who gets which job does not change. Stands down when Faster Loading already does this.");
+        MemoryWarnGb = Config.Bind("Size", "MemoryWarningGB", 5f,
+            "A warning is logged when a new city is started while the game already uses more memory than this (restart first).");
+        RememberSize = Config.Bind("Size", "RememberLastSize", true,
+            "The new city screen opens at the Width and Height picked last time (StartSize is used until a size has been picked).");
+        LastSize = Config.Bind("Size", "LastSize", "", "The last Width x Height picked on the new city screen (written by the mod).");
+        StartSide = Config.Bind("Size", "StartSize", 2,
+            "Width and height the new city screen starts with every time it opens (2 = 2x2, the smallest city). 0 keeps the last size picked. The City Editor always keeps its own size.");
+        DensityOn = Config.Bind("Density", "Enabled", true,
+            "Shapes the density and land value of a new city right before its buildings are chosen. Off = the game's own values are kept (the size picker still works).");
+        // AcceptableValueList holds the entry to these four names, so code that reads the value
+        // only has to handle them. The names run from lowest to highest.
+        MinDensity = Config.Bind("Density", "MinDensity", "low", new ConfigDescription(
+            "Lowest density any tile may have. Density decides how tall and crowded the buildings on a tile are.",
+            new AcceptableValueList<string>("low", "medium", "high", "veryHigh")));
+        MaxDensity = Config.Bind("Density", "MaxDensity", "veryHigh", new ConfigDescription(
+            "Highest density any tile may have.", new AcceptableValueList<string>("low", "medium", "high", "veryHigh")));
+        MinLand = Config.Bind("Density", "MinLandValue", "veryLow", new ConfigDescription(
+            "Lowest land value any tile may have. Land value decides how rich or poor an area is.",
+            new AcceptableValueList<string>("veryLow", "low", "medium", "high", "veryHigh")));
+        MaxLand = Config.Bind("Density", "MaxLandValue", "veryHigh", new ConfigDescription(
+            "Highest land value any tile may have.", new AcceptableValueList<string>("veryLow", "low", "medium", "high", "veryHigh")));
+        // Four density names allow at most three steps, hence the range -3 to 3: a shift of +3
+        // lifts low to veryHigh, and -3 takes veryHigh down to low.
+        Shift = Config.Bind("Density", "DensityShift", 0, new ConfigDescription(
+            "Moves the density of every tile up (more apartment towers) or down (lower, quieter buildings) by this many steps, before the limits above.",
+            new AcceptableValueRange<int>(-3, 3)));
+        // Five land value names allow four steps, hence -4 to 4: a shift of -4 takes veryHigh down
+        // to veryLow.
+        LandShift = Config.Bind("Density", "LandValueShift", 0, new ConfigDescription(
+            "Moves the land value of every tile up (richer) or down (poorer) by this many steps, before the limits above.",
+            new AcceptableValueRange<int>(-4, 4)));
+        // Going by these two descriptions, with the defaults a 4x4 city of 16 playable tiles is
+        // neither big (36 or more) nor small (9 or fewer).
+        BigCityTiles = Config.Bind("Mix", "BigCityTiles", 36,
+            "A city with at least this many playable tiles counts as big (6x6 = 36).");
+        DowntownBoost = Config.Bind("Mix", "BigCityDowntownBoost", 1, new ConfigDescription(
+            "In big cities, tiles with high or very high land value get this many extra density steps, so the centre fills with apartment towers and more people live there. 0 = off.",
+            new AcceptableValueRange<int>(0, 3)));
+        SmallCityTiles = Config.Bind("Mix", "SmallCityTiles", 9,
+            "A city with this many playable tiles or fewer counts as small (3x3 = 9).");
+        SmallCityEven = Config.Bind("Mix", "SmallCityEvenLand", true,
+            "In small cities every tile gets medium land value and at least medium density, so the few plots go to ordinary homes and shops instead of a mansion next to a slum. The limits and shifts under Density still apply afterwards.");
+        Flooded = Config.Bind("City", "FloodedBasements", true,
+            "On = the game's flooded lowest basements. Off = no water there. The water is not stored in the city, so this applies to every city loaded while it is off, new or saved. Also on the new city screen as an On/Off row.");
+        Alleys = Config.Bind("City", "Alleys", true,
+            "On = the game makes some narrow streets into alleys. Off = those become backstreets instead (same street layout, backstreet look). Only affects cities generated while it is off. Also on the new city screen as an On/Off row.");
+        SizeInCode = Config.Bind("Size", "SizeInShareCode", true,
+            "On = a new city with a size the game does not have gets its size added to the end of its seed (for example -3x20), so its share code brings the size along. Off = seeds are left as typed (share codes of such cities then give the game's smallest size).");
+        // The allowed values come from Cleanliness.Levels, so the names the config accepts always
+        // match that array. Population, ExtraBasements and Landmarks below work the same way with
+        // their own arrays.
+        CleanLevel = Config.Bind("City", "Cleanliness", "Normal", new ConfigDescription(
+            "How grimy walls, floors and ceilings are in new cities. Normal = as the game makes them. Spotless and Clean take grime away, Grimy and Filthy add to it. Only cities generated afterwards change.",
+            new AcceptableValueList<string>(Cleanliness.Levels)));
+        CleanRichStreets = Config.Bind("City", "CleanRichStreets", false,
+            "On = new cities get no shacks, burning barrels, street junk or litter piles on the streets of rich areas (land value GritFreeFrom or higher). Off = as the game places them.");
+        GritFreeFrom = Config.Bind("City", "GritFreeFrom", "high", new ConfigDescription(
+            "Lowest land value that counts as a rich area for Clean Rich Streets.",
+            new AcceptableValueList<string>("veryLow", "low", "medium", "high", "veryHigh")));
+        GritNames = Config.Bind("City", "GritNames", "Shanty,BurningBarrel,StreetJunk,StaticLitter",
+            "Street furniture groups kept out of rich areas, by part of their name, comma separated.");
+        AreaWealth = Config.Bind("City", "WealthByArea", false,
+            "On = homes and businesses in new cities take their wealth from their area's land value (a rich block is rich from the ground floor up), instead of mostly from how high up they are. Furniture, finishes and residents follow it. Off = as the game does it.");
+        PopulationLevel = Config.Bind("City", "Population", "100%", new ConfigDescription(
+            "How many people new cities get, compared with the game (100%). Above 100% homes fill up and more people are homeless or without a job; above 100% homes get extra bed places (crowded flats) so everyone can be housed; big cities at 200% or 300% take much longer to build.",
+            new AcceptableValueList<string>(Population.Levels)));
+        DeepHomes = Config.Bind("City", "DeepBasementHomesAndShops", false,
+            "Off = the extra basement floors hold only what the game puts in deep basements; flats, slums and dealers stay on the game's own basement floors. On = they may move down too (two test cities with this on stalled while the game created the citizens).");
+        BasementExtra = Config.Bind("City", "ExtraBasements", "Normal", new ConfigDescription(
+            "Extra basement floors for every building in new cities (+8 takes a two-basement building down to B10). Saved cities keep their own depth; Flooded Basements water moves to the deepest floor.",
+            new AcceptableValueList<string>(BasementDepth.Levels)));
+        // With the default of 10, even a tiny city at a low Population percentage keeps ten
+        // people, and 0 removes that floor, per the description.
+        MinPeople = Config.Bind("City", "MinimumPeople", 10,
+            "A low Population setting never goes below this many people, so a small city still has someone to murder, someone to do it, and staff. 0 = no minimum (a 2x2 city at 10% would get nobody).");
+        Echelons = Config.Bind("City", "EchelonFloors", true,
+            "On = the tallest towers get their Echelon floors as in the game (luxury floors behind a laser screen). Off = new cities build those floors as ordinary floors. Only cities generated afterwards change.");
+        LandmarkMode = Config.Bind("City", "Landmarks", "Game", new ConfigDescription(
+            "Where the buildings every city must have (city hall, hotel, diner and the other must-have types) go in new cities. Game = as the game does it (mostly at the edge). Centre = near the centre. Spread = spread over the whole city. Random = anywhere, from LayoutSeed.",
+            new AcceptableValueList<string>(Landmarks.Modes)));
+        CentreFirst = Config.Bind("City", "CentreFirst", "CityHall,Hotel",
+            "Landmarks Centre: building types (by part of their name, comma separated) that get the tiles nearest the centre first, after the plaza.");
+        LayoutSeed = Config.Bind("City", "LayoutSeed", "",
+            "Seed for Landmarks Random. Empty = the city's own seed, so the same share code gives the same layout.");
+        HeightGradient = Config.Bind("City", "HeightGradient", false,
+            "On = new cities are tall in the centre and low at the edge (tile density by distance from the centre). The Density settings still apply on top.");
+        RichCentre = Config.Bind("City", "RichCentre", false,
+            "On = new cities are rich in the centre and poor at the edge (tile land value by distance from the centre). The Density settings still apply on top.");
+        CentralPlaza = Config.Bind("City", "CentralPlaza", false,
+            "On = the tile nearest the centre of a new city gets a park (a building type named like PlazaNames).");
+        PlazaNames = Config.Bind("City", "PlazaNames", "Park",
+            "Central Plaza: building types whose name contains one of these, comma separated.");
+        TargetPeople = Config.Bind("City", "TargetPeople", 0,
+            "New cities: aim for about this many citizens instead of a Population percentage (0 = off, use Population). The percentage it needs is worked out from the size and shown next to it.");
+        AllTypes = Config.Bind("City", "AtLeastOneOfEach", false,
+            "On = a new city gets at least one of every building type where the size allows (for test cities). Types that do not fit are listed in the finds log.");
+        SpreadSame = Config.Bind("City", "SpreadSameType", false,
+            "On = a second building of the same type avoids the tiles right next to (and diagonal to) one of its kind when another type fits there. Clusters found are listed in the finds log.");
+        EditorClearAir = Config.Bind("City", "EditorClearAir", true,
+            "On = the haze in the City Editor is pushed far back (the fog stays on, it only starts much further away). Put back when the editor closes.");
+        PlazaSwap = Config.Bind("City", "PlazaSwap", false,
+            "On = in a new city, every Park and Park + Amenities after the first of its type becomes a Shopping Plaza, up to the plaza limit (the plazas the game placed count too). Needs the shopping plaza building type to be loaded.");
+        PlazaSwapIndustry = Config.Bind("City", "PlazaSwapIndustry", false,
+            "With PlazaSwap on: Mixed Industrial after the first also becomes a plaza. Fewer jobs.");
+        PlazaSwapTownhouse = Config.Bind("City", "PlazaSwapTownhouse", false,
+            "With PlazaSwap on: Townhouse after the first also becomes a plaza. Fewer homes.");
+        NightlifeStreet = Config.Bind("City", "NightlifeStreet", false,
+            "On = the middle row of tiles in a new city gets bars and clubs where they are allowed (building types named like NightNames). Must-have buildings stay.");
+        NightNames = Config.Bind("City", "NightNames", "Bar,Club,Jazz,Lounge,Diner",
+            "Night-life Street: building types whose name contains one of these, comma separated.");
+        VariedNeighbours = Config.Bind("City", "VariedNeighbours", false,
+            "On = two buildings of the same type do not stand side by side in new cities (the second becomes another allowed type). Must-have buildings stay.");
+        RandomBuildings = Config.Bind("City", "RandomBuildings", false,
+            "On = every tile of a new city (or a map made in the City Editor) gets a random building type allowed in its district, from LayoutSeed or the city's seed. The must-have buildings are still placed. With Landmarks = Random they go anywhere too.");
+        FaceCentre = Config.Bind("City", "EntrancesFaceCentre", false,
+            "On = building entrances in new cities face the city centre where a street runs along that side; elsewhere the game's choice (the busiest street) is kept.");
+        ExtraCityHalls = Config.Bind("City", "ExtraCityHalls", false,
+            "On = big new cities get more than one city hall, one per CityHallTiles playable tiles. Cases are handed in at the first one; the others are full city halls with their own staff. Off = one city hall, as in the game.");
+        // The range keeps the tile count per city hall between 4 and 400. At 25, a 10x10 city of
+        // 100 tiles gets four halls, as the description states.
+        CityHallTiles = Config.Bind("City", "CityHallTiles", 25, new ConfigDescription(
+            "Extra City Halls: one city hall per this many playable tiles (25 = a 5x5 city has one, a 10x10 city four).",
+            new AcceptableValueRange<int>(4, 400)));
+        // This is a bool field, and there is also a patch class with the same name. Inside Plugin,
+        // the bare name in an expression means this field.
+        DeepBasements = Config.Bind("City", "DeepBasements", true,
+            "The game moves the player away (or knocks them out) when they are below a height of -50, as if they had fallen out of the world. Buildings with many basement floors reach that depth. On = while the player is inside a basement room, that rescue waits until DeepBasementLimit.");
+        // The default of -300 lies 250 units below the game's -50 rescue height named in
+        // DeepBasements, so inside a basement room the rescue waits that much longer.
+        DeepLimit = Config.Bind("City", "DeepBasementLimit", -300f,
+            "Lowest height a player in a basement room may reach before the game's own rescue runs.");
+        HideSeaInBasements = Config.Bind("City", "HideSeaInBasements", true,
+            "The sea surface reaches under the city and shows through the walls of basements below sea level. On = it is not drawn while the player is in such a basement.");
+        ElevatorBasementButtons = Config.Bind("City", "ElevatorBasementButtons", true,
+            "The elevator panel only has buttons down to B2. On = buildings with deeper basements get buttons B3, B4 and so on for every floor their elevator serves.");
+        EchelonStart = Config.Bind("City", "EchelonStartShift", 0, new ConfigDescription(
+            "New cities: Echelon floors start this many floors higher (+) or lower (-) than each building type's own start floor (0 = the game's).",
+            new AcceptableValueRange<int>(-4, 4)));
+        Homeless = Config.Bind("City", "Homeless", "Game", new ConfigDescription(
+            "New cities: homeless people compared with the game (None, Half, Game, Double, Triple).",
+            new AcceptableValueList<string>(SoDCityDensity.Homeless.Levels)));
+        Preset = Config.Bind("City", "Preset", "Vanilla", "Last preset picked on the Generate City screen (Vanilla, Sparse, Dense Core, Towers, Harbour, My preset).");
+        // Stored as one string of eight semicolon-separated fields in the fixed order listed,
+        // rather than as separate entries.
+        MyPreset = Config.Bind("City", "MyPreset", "", "Saved by pressing My preset twice: width;height;density;land;population;height gradient;rich centre;landmarks.");
+        ShowHelp = Config.Bind("City", "ShowHelpText", true,
+            "Shows a short line beside each city option saying what it does (the Help button on the options panel turns it on and off).");
+        SwitchRows = Config.Bind("City", "ShowSwitchRows", true,
+            "Shows Flooded Basements and Alleys as On/Off rows on the new city screen.");
+        DiagnosticLog = Config.Bind("Debug", "DiagnosticLog", false,
+            "On = writes the detailed test log (SoDCityDensity-finds.log next to this file) and runs the measuring checks (map floors, haze, button text). Only needed when reporting a problem.");
+        LogPresets = Config.Bind("Debug", "LogBuildingTypes", false,
+            "Writes every building type with its density range, land value range and limits to the finds log once per new city. Research data for the building mix.");
+
+        // The chainloader lookup is guarded, so a failure leaves all three flags false and Load
+        // goes on. The size picker is then applied as if the other density mod were absent.
         try
         {
-            // Does nothing when the setting is off or the panel has no button list; without a
-            // button named B2 there is nothing to copy either.
-            if (!Plugin.ElevatorBasementButtons.Value || __instance.buttons == null)
-            {
-                return;
-            }
-            // the B2 button is the prototype for the new ones
-            UnityEngine.RectTransform proto = null;
-            foreach (UnityEngine.RectTransform b in __instance.buttons)
-            {
-                if (b != null && b.name == "B2")
-                {
-                    proto = b;
-                    break;
-                }
-            }
-            if (proto == null)
-            {
-                return;
-            }
-            // the floors below B2 reached by the stairwells of the player's current building
-            var wanted = new SortedSet<int>();
-            // Floors come only from the building the player is in right now; with no player or no
-            // building the set stays empty, and the loop below then hides every added button.
-            NewBuilding tower = Player.Instance != null ? Player.Instance.currentBuilding : null;
-            if (tower?.stairwells != null)
-            {
-                foreach (var pair in tower.stairwells)
-                {
-                    if (pair.Value?.elevatorFloors == null)
-                    {
-                        continue;
-                    }
-                    foreach (var f in pair.Value.elevatorFloors)
-                    {
-                        // Floor keys are negative below ground, so a key of -4 is taken here and
-                        // later named CD_B4; the SortedSet drops keys repeated across stairwells
-                        // and yields them deepest first, e.g. -5, -4, -3.
-                        if (f.Key < -2)
-                        {
-                            wanted.Add(f.Key);
-                        }
-                    }
-                }
-            }
-            // Added buttons are children of B2's parent, so Find and the name prefix below only
-            // ever see buttons in this panel.
-            UnityEngine.Transform panel = proto.parent;
-            int made = 0;
-            int shown = 0;
-            // hide the buttons added earlier; only the ones this building needs are shown again
-            for (int i = 0; i < panel.childCount; i++)
-            {
-                UnityEngine.Transform c = panel.GetChild(i);
-                // Runs before the wanted floors are shown, so a button made for a deeper building
-                // stays hidden in a shallower one.
-                if (c.name.StartsWith("CD_B"))
-                {
-                    c.gameObject.SetActive(false);
-                }
-            }
-            foreach (int floor in wanted)
-            {
-                string name = "CD_B" + (-floor);
-                // A button made on an earlier OnEnable of this panel is reused rather than copied
-                // again, so opening the panel many times does not stack duplicates.
-                UnityEngine.Transform existing = panel.Find(name);
-                UnityEngine.GameObject b;
-                if (existing == null)
-                {
-                    // a copy of the B2 button sits in the same place and behaves the same
-                    b = UnityEngine.Object.Instantiate(proto.gameObject, panel, false);
-                    b.name = name;
-                    // The listener captures these per-button copies, so each button presses its
-                    // own floor; the CD_B4 button calls PressNumberButton(-4).
-                    int go = floor;
-                    ElevatorControlsController ctl = __instance;
-                    // replace the copied click handlers with one that presses this floor
-                    foreach (UnityEngine.UI.Button ub in b.GetComponentsInChildren<UnityEngine.UI.Button>(true))
-                    {
-                        // A fresh event keeps none of the handlers copied from B2, so only the
-                        // listener added next runs on click.
-                        ub.onClick = new UnityEngine.UI.Button.ButtonClickedEvent();
-                        ub.onClick.AddListener((System.Action)(() =>
-                        {
-                            try { ctl.PressNumberButton(go); }
-                            catch (Exception e) { Plugin.Find("elevator button failed: " + e.Message); }
-                        }));
-                    }
-                    // stop the auto text from resetting the label, then label the button
-                    foreach (MenuAutoTextController amt in b.GetComponentsInChildren<MenuAutoTextController>(true))
-                    {
-                        amt.enabled = false;
-                    }
-                    // Only the first text component found, inactive ones included, gets the label;
-                    // a copy without one keeps the text it was copied with.
-                    TMPro.TextMeshProUGUI tx = b.GetComponentInChildren<TMPro.TextMeshProUGUI>(true);
-                    if (tx != null)
-                    {
-                        tx.text = "B" + -floor;
-                    }
-                    made++;
-                }
-                else
-                {
-                    b = existing.gameObject;
-                }
-                // New and reused buttons are both activated here, which undoes the hiding above
-                // for the floors this building has.
-                b.SetActive(true);
-                // Moves the button into the child slot that B2 holds at this moment, so it always
-                // ends up directly next to B2 in the panel's child order.
-                b.transform.SetSiblingIndex(proto.GetSiblingIndex());
-                shown++;
-            }
-            // Logs only when at least one deep floor is shown; made counts the copies created on
-            // this call and shown counts every active one, e.g. a reused B3 plus a new B4 gives 2
-            // (1 new), floors -4,-3.
-            if (shown > 0)
-            {
-                Plugin.Find(string.Format("elevator panel: {0} basement buttons below B2 ({1} new), floors {2}", shown, made, string.Join(",", wanted)));
-            }
+            // The keys of this dictionary are plugin GUIDs, and the soft dependencies on the class
+            // make sure those plugins, when installed, are already in it.
+            var plugins = IL2CPPChainloader.Instance.Plugins;
+            OtherDensityModPresent = plugins.ContainsKey("DensityMod");
+            ShopsPresent = plugins.ContainsKey("alnotra.sod.essentialshops");
+            // Any id containing "controlroom", compared without regard to letter case, sets the
+            // flag. In this file it is used only in the load summary.
+            ControlRoomPresent = System.Linq.Enumerable.Any(plugins.Keys,
+                k => k.IndexOf("controlroom", System.StringComparison.OrdinalIgnoreCase) >= 0);
         }
-        catch (Exception e)
+        catch { }
+        // A single Harmony instance under the plugin id applies every group, in the order below.
+        // Each group goes through TryPatch, so one that throws does not stop the ones after it.
+        var h = new Harmony(Guid);
+        // These groups are applied whatever their settings say. The size, share code and switch
+        // row groups are the only ones skipped entirely when their setting is off at start.
+        TryPatch(h, typeof(PickStart), "density pass and layout options (building pick)");
+        TryPatch(h, typeof(SwapsSetup), "layout options (building swaps)");
+        TryPatch(h, typeof(FacingPatch), "entrances face centre");
+        TryPatch(h, typeof(PadArrows), "controller arrows on button rows");
+        TryPatch(h, typeof(LandmarksRestore), "layout options (put back)");
+        TryPatch(h, typeof(NewCityPatch), "new city");
+        // DensityMod adds its own size box, so two size boxes would stack. The density pass and every other city option still work next to it.
+        if (SizeBox.Value && !OtherDensityModPresent)
         {
-            Plugin.Find("elevator buttons could not be added: " + e.GetType().Name + " " + e.Message);
+            TryPatch(h, typeof(SizeMenu), "size picker");
+            TryPatch(h, typeof(SizeEditor), "size picker in the city editor");
+            TryPatch(h, typeof(SizePick), "size picker lists");
+            TryPatch(h, typeof(SizeWrapNext), "size picker wrap next");
+            TryPatch(h, typeof(SizeWrapPrev), "size picker wrap previous");
+            TryPatch(h, typeof(SizeMenuKeep), "size picker keep");
+            TryPatch(h, typeof(SizeEditorKeep), "size picker keep in the city editor");
+            TryPatch(h, typeof(SizeMenuPaste), "size picker share code");
         }
-    }
-}
-
-// Turns building entrances towards the middle of the city. The pass runs once per
-// generated city, after the pathfinding map has been compiled.
-[HarmonyLib.HarmonyPatch(typeof(PathFinder), nameof(PathFinder.CompilePathFindingMap))]
-static class FacingPatch
-{
-    /// <summary>
-    /// Runs on every compile of the pathfinding map; Pass itself decides whether this call is the
-    /// one for a newly generated city.
-    /// </summary>
-    static void Postfix() { Facing.Pass("after the pathfinding map"); }
-}
-
-static class Facing
-{
-    /// <summary>
-    /// Counters for the current city, cleared by Reset; logged caps the per-building lines that
-    /// Line writes.
-    /// </summary>
-    static int turned, kept, reverted, logged;
-    static int early;
-    /// <summary>
-    /// The CityConstructor is found once and then reused, so Generating does not search the scene
-    /// on every call.
-    /// </summary>
-    static CityConstructor cached;
-    /// <summary>
-    /// Set once a pass has run, so later compiles of the map in the same city leave the entrances
-    /// alone; cleared by NewCity and Report.
-    /// </summary>
-    static bool donePass;
-    internal static void Reset() { turned = kept = reverted = logged = early = 0; }
-    /// <summary>
-    /// Unlike Reset, this also rearms the pass, which suits the start of a new city.
-    /// </summary>
-    internal static void NewCity() { Reset(); donePass = false; }
-
-    // true while a new city is being generated
-    static bool Generating()
-    {
-        // WasCollected catches a wrapper whose native object was collected, so a stale constructor
-        // is searched for again.
-        if (cached == null || cached.WasCollected)
+        // The option rows' list picks pass through the same dropdown hook.
+        else if (SwitchRows.Value)
+            TryPatch(h, typeof(SizePick), "switch rows lists");
+        TryPatch(h, typeof(NoAlleys), "alley switch");
+        TryPatch(h, typeof(WaterOnSave), "basement water (saved games)");
+        TryPatch(h, typeof(WaterOnNewGame), "basement water (new games)");
+        TryPatch(h, typeof(WaterOnGenerate), "basement water (new cities)");
+        TryPatch(h, typeof(WaterAfterFinalize), "basement water (after loading)");
+        // typeof only looks for types, so this resolves to the DeepBasements patch class, not the
+        // config field of the same name.
+        TryPatch(h, typeof(DeepBasements), "deep basements");
+        TryPatch(h, typeof(EchelonOnGenerate), "Echelon floors switch");
+        TryPatch(h, typeof(EchelonLaserScreen), "Echelon laser screens");
+        // Both share code groups are applied or skipped together, depending on SizeInShareCode at
+        // start.
+        if (SizeInCode.Value)
         {
-            cached = UnityEngine.Object.FindObjectOfType<CityConstructor>();
+            TryPatch(h, typeof(SizeTagOnGenerate), "size in share codes");
+            TryPatch(h, typeof(SizeTagOnParse), "size from share codes");
         }
-        // With no CityConstructor in the scene this returns false, and Pass then does nothing.
-        return cached != null && cached.generateNew;
+        TryPatch(h, typeof(OpenListLinks), "open list controller links");
+        TryPatch(h, typeof(CleanlinessOnGenerate), "cleanliness (new city)");
+        TryPatch(h, typeof(CleanlinessKey), "cleanliness");
+        TryPatch(h, typeof(CleanlinessReport), "cleanliness report");
+        TryPatch(h, typeof(RichStreetsOnGenerate), "clean rich streets (new city)");
+        TryPatch(h, typeof(RichStreetsPlace), "clean rich streets");
+        TryPatch(h, typeof(RichStreetsReport), "clean rich streets report");
+        TryPatch(h, typeof(AreaWealthPatch), "wealth by area");
+        TryPatch(h, typeof(AreaWealthReport), "wealth by area report");
+        TryPatch(h, typeof(PopulationPatch), "population");
+        TryPatch(h, typeof(BasementDepthOnGenerate), "extra basements");
+        TryPatch(h, typeof(JobsOnGenerate), "more jobs");
+        TryPatch(h, typeof(JobsRestore), "more jobs (put back)");
+        // JobCheck.Init runs before its patch group is applied and is called whatever
+        // FasterJobCheck is set to. It sits outside TryPatch, so an exception from it is not
+        // recorded in Failed and ends Load there.
+        JobCheck.Init();
+        TryPatch(h, typeof(JobCheckPatch), "faster job check");
+        TryPatch(h, typeof(CitySizeLabel), "Select City size line");
+        TryPatch(h, typeof(SaveSizeLabel), "Load Game size line");
+        TryPatch(h, typeof(SelectedCitySize), "Select City size line (picked)");
+        TryPatch(h, typeof(CityListEntries), "Select City list sizes");
+        TryPatch(h, typeof(TileEditSelect), "City Editor tile rows");
+        TryPatch(h, typeof(TileEditReset), "City Editor tile rows (clear)");
+        TryPatch(h, typeof(TileEditSaved), "City Editor tile rows (save check)");
+        TryPatch(h, typeof(BuildingLookSelect), "City Editor building look");
+        TryPatch(h, typeof(BuildingLookReset), "City Editor building look (clear)");
+        TryPatch(h, typeof(BuildingLookSaved), "City Editor building look (save check)");
+        
+        TryPatch(h, typeof(InteriorsSetStyle), "building interiors (style)");
+        TryPatch(h, typeof(InteriorsAddressRoll), "building interiors (re-roll styles)");
+        TryPatch(h, typeof(InteriorsRoomRoll), "building interiors (re-roll rooms)");
+        TryPatch(h, typeof(BasementDepthRestore), "extra basements (put back)");
+        TryPatch(h, typeof(PopulationCensus), "census");
+        // Published here, after the editor, interiors and census groups. The remaining groups are
+        // still applied through the same h.
+        H = h;
+        TryPatch(h, typeof(PierHookOnGenerate), "pier rescue hook (new cities)");
+        TryPatch(h, typeof(PierHookOnLoad), "pier rescue hook (saved games)");
+        TryPatch(h, typeof(PierHookOnNewGame), "pier rescue hook (new games)");
+        // ShowSwitchRows decides at start whether the row and page groups are applied. A second
+        // check further down adds the load row links group for the same setting, after the
+        // elevator and menu groups.
+        if (SwitchRows.Value)
+        {
+            TryPatch(h, typeof(OptionRows), "switch rows");
+            TryPatch(h, typeof(OptionToggle), "switch rows toggle");
+            TryPatch(h, typeof(PageButtonOn), "more options page button");
+            TryPatch(h, typeof(PageButtonOff), "more options page button (off)");
+        }
+        TryPatch(h, typeof(ElevatorButtons), "elevator basement buttons");
+        TryPatch(h, typeof(MenuScreenOpened), "menu screen opened");
+        if (SwitchRows.Value)
+        {
+            TryPatch(h, typeof(KeepLoadRowLinks), "load city row controller links");
+        }
+        // The components are added after every patch group has been tried, whether or not any
+        // failed.
+        AddComponent<Watcher>();
+        AddComponent<BasementView>();
+        // With the diagnostic log off, Find forwards only text that contains lowercase "failed" or
+        // "could not". This warning and the summary below match neither, so they appear only in
+        // the test log, while each failure has already been printed as an error by TryPatch.
+        if (Failed.Count > 0)
+            Find("WARNING: " + Failed.Count + " part(s) did not load and do nothing: " + string.Join(", ", Failed));
+        // Example: with SizePicker on and the other density mod installed, the summary prints the
+        // size picker as off with its reason, matching the condition used to skip the size groups.
+        Find(Ver + " loaded" + (Failed.Count > 0 ? " WITH " + Failed.Count + " FAILED PATCHES" : "")
+            + ". Size picker " + (SizeBox.Value ? (OtherDensityModPresent ? "off (DensityMod has its own size box)" : "on") : "off")
+            + ", density pass " + (DensityOn.Value ? "on" : "off") + ", flooded basements " + (Flooded.Value ? "on" : "off") + ", alleys " + (Alleys.Value ? "on" : "off") + ", Echelon floors " + (Echelons.Value ? "on" : "off")
+            + ". Other mods: DensityMod " + (OtherDensityModPresent ? "yes" : "no") + ", Essential Shops " + (ShopsPresent ? "yes" : "no") + ", Control Room Fix " + (ControlRoomPresent ? "yes" : "no"));
     }
 
-    // The street beside a building in the direction (dx,dy). Only outside tiles ahead of the
-    // building's tile in that direction count, and only within the cone where the distance
-    // along the direction is at least the distance to the side. Of the nearest such tiles,
-    // the street owning the most of them wins; count returns how many that was.
-    static StreetController StreetBeside(NewBuilding b, int dx, int dy, out int count)
-    {
-        count = 0;
-        // Only the outside tiles of the building's own city tile are searched, so a street counts
-        // only if it lies on them.
-        var set = b.cityTile.outsideTiles;
-        if (set == null)
-        {
-            return null;
-        }
-        UnityEngine.Vector3Int c = b.globalTileCoords;
-        int best = int.MaxValue;
-        var past = new List<(StreetController s, int d)>();
-        foreach (NewTile t in set)
-        {
-            if (t == null || t.streetController == null)
-            {
-                continue;
-            }
-            int x = t.globalTileCoord.x - c.x;                    // tiles from the building's tile
-            int y = t.globalTileCoord.y - c.y;
-            // For direction (1,0), a tile at offset (2,1) has along 2 and side 1 and is kept,
-            // while one at (1,2) has along 1, below side 2, and is dropped; for (0,-1) along is
-            // -y, so tiles with a smaller y count as ahead.
-            int along = dx != 0 ? x * dx : y * dy;
-            int side = dx != 0 ? System.Math.Abs(y) : System.Math.Abs(x);
-            if (along <= 0 || along < side)                       // behind the building, or further to the side than ahead
-            {
-                continue;
-            }
-            // Every candidate is kept with its distance, because the nearest distance, best, is
-            // known only after the loop.
-            past.Add((t.streetController, along));
-            if (along < best)
-            {
-                best = along;
-            }
-        }
-        if (past.Count == 0)
-        {
-            return null;
-        }
-        StreetController mine = null;
-        int most = 0;
-        // Only candidates at the smallest along distance are counted, grouped by native pointer so
-        // that tiles of one street count together; on a tie the group met first in the tile set
-        // wins, because a later group must beat most strictly.
-        foreach (System.Linq.IGrouping<IntPtr, (StreetController s, int d)> g in past.Where(p => p.d == best).GroupBy(p => p.s.Pointer))
-        {
-            int n = g.Count();
-            if (n > most)
-            {
-                most = n;
-                mine = g.First().s;
-            }
-        }
-        // count holds the number of nearest tiles of the winning street, or 0 together with a null
-        // street when no tile fits.
-        count = most;
-        return mine;
-    }
-    static void Line(string s)
-    {
-        // Lines are counted across the whole pass since the last Reset; the pass summary goes to
-        // Plugin.Find directly and is never capped.
-        if (logged < 60)            // a city has hundreds of buildings; do not spam the log file
-        {
-            logged++;
-            Plugin.Find(s);
-        }
-    }
-    internal static void Pass(string when)
-    {
-        // Returns at once when the setting is off, when the pass has already run, or when no new
-        // city is being generated.
-        if (!Plugin.FaceCentre.Value || donePass || !Generating())
-        {
-            return;
-        }
-        try
-        {
-            CityData city = CityData.Instance;
-            CityBuildings cb = UnityEngine.Object.FindObjectOfType<CityBuildings>();
-            if (city == null || cb?.buildingDirectory == null)
-            {
-                return;
-            }
-            // Set only once the city data and the building directory exist, so a call that finds
-            // either missing leaves the pass for a later compile.
-            donePass = true;
-            // The centre is in tile coordinates: a city 5 tiles wide gives 2, the middle tile,
-            // while one 4 tiles wide gives 1.5, between tiles, so no building there matches the
-            // centre check below.
-            float cx = (city.citySize.x - 1) / 2f;
-            float cy = (city.citySize.y - 1) / 2f;
-            int skipped = 0;
-            int considered = 0;
-            // the four facing directions, in the order of NewBuilding.Direction
-            int[] fdx = { 0, -1, 0, 1 };
-            int[] fdy = { -1, 0, 1, 0 };
-            foreach (NewBuilding b in cb.buildingDirectory)
-            {
-                // Boundary presets and buildings with no city tile are skipped and not counted at
-                // all.
-                if (b == null || b.preset == null || b.preset.boundary || b.preset.boundaryCorner || b.cityTile == null)
-                {
-                    continue;
-                }
-                UnityEngine.Vector2Int cc = b.cityTile.cityCoord;
-                float x = cx - cc.x;
-                float y = cy - cc.y;
-                if (UnityEngine.Mathf.Abs(x) < 0.01f && UnityEngine.Mathf.Abs(y) < 0.01f)
-                {
-                    kept++;           // on the centre tile there is no direction towards the centre
-                    continue;
-                }
-                considered++;
-                var order = new List<int>(4) { 0, 1, 2, 3 };
-                // Sorts the four directions by how far each points toward the centre, largest dot
-                // product first. For a centre of (2,2) and a building at (0,1), x is 2 and y is 1,
-                // so the scores are 2 for (1,0), 1 for (0,1), -1 for (0,-1) and -2 for (-1,0),
-                // giving the order 3, 2, 0, 1. List.Sort is not stable, so equal scores, as on a
-                // diagonal, may come in either order.
-                order.Sort((a, z) => (fdx[z] * x + fdy[z] * y).CompareTo(fdx[a] * x + fdy[a] * y));
-                int pick = -1;
-                StreetController street = null;
-                int got = 0;
-                // Takes the first direction in that order with a street beside it, so a building
-                // with no street on its centre side may end up facing away from the centre.
-                foreach (int p in order)
-                {
-                    street = StreetBeside(b, fdx[p], fdy[p], out got);
-                    if (street != null)
-                    {
-                        pick = p;
-                        break;
-                    }
-                }
-                NewBuilding.Direction was = b.facing;
-                StreetController oldStreet = b.street;
-                if (pick < 0)
-                {
-                    // Counted as skipped (and in early, for Report) and as kept, so the kept
-                    // total in the summary includes these buildings.
-                    skipped++; early++;
-                    kept++;
-                    Line($"[ENTRANCES] {b.preset.name} {cc.x},{cc.y} kept {was}: no street beside it on any side");
-                    continue;
-                }
-                // A building that already faces the picked side is left untouched, and its street
-                // stays unchanged too.
-                if ((int)was == pick)
-                {
-                    kept++;
-                    continue;
-                }
-                try
-                {
-                    // The street is assigned after SetFacing, and the facing is then read back, so
-                    // a call that left it unchanged is treated as a failure and undone below.
-                    b.SetFacing((NewBuilding.Direction)pick, true);
-                    b.street = street;
-                    if ((int)b.facing != pick)
-                    {
-                        throw new Exception("facing did not change");
-                    }
-                    turned++;
-                    Line($"[ENTRANCES] {b.preset.name} {cc.x},{cc.y} turned {was} -> {b.facing} ({(pick == order[0] ? "faces the centre" : "nearest street side to the centre")}), street {oldStreet?.name ?? "none"} -> {street.name}");
-                }
-                catch (Exception e)
-                {
-                    // Restores the old facing and street; any failure while restoring is
-                    // swallowed, so the loop goes on with the next building.
-                    try { b.SetFacing(was, true); b.street = oldStreet; } catch { }
-                    reverted++;
-                    Line($"[ENTRANCES] {b.preset.name} {cc.x},{cc.y} REVERTED to {was}: {e.Message}");
-                }
-            }
-            Plugin.Find(string.Format(
-                "[ENTRANCES] {0}: {1} buildings checked, {2} turned towards the centre, {3} kept (already right, or centre tile), {4} with no street on any side, {5} reverted",
-                when, considered, turned, kept, skipped, reverted));
-        }
-        catch (Exception e)
-        {
-            Plugin.Find("[ENTRANCES] pass failed: " + e.GetType().Name + " " + e.Message);
-        }
-    }
     /// <summary>
-    /// Hands the counters to Results.Add, with success meaning at least one entrance turned, then
-    /// clears them and rearms the pass for the next city.
+    /// With DiagnosticLog on, each message goes to the console with a [DENSITY] prefix and is
+    /// appended to the finds file with a local timestamp. Otherwise only messages that report a
+    /// problem are passed on, as warnings.
     /// </summary>
-    internal static void Report()
+    internal static void Find(string s)
     {
-        if (Plugin.FaceCentre.Value)
+        // A null DiagnosticLog means the settings are not bound yet, so messages from that early
+        // point are logged in full rather than dropped.
+        if (DiagnosticLog == null || DiagnosticLog.Value)
         {
-            Results.Add(
-                "Entrances Face Centre",
-                turned > 0,
-                turned > 0
-                    ? $"{turned} entrances turned to the centre, {kept} kept, {reverted} reverted"
-                    : turned + kept == 0
-                        ? "the game did not work out any entrance while this city was made"
-                        : early == kept
-                            ? $"{kept} buildings checked while their buildings were picked, before the streets were linked to the tiles (no street known on any side yet), so nothing could be turned safely"
-                            : $"{kept} buildings checked, none had a street on its centre side (or already faced it); {early} had no street data yet",
-                true);
-        }
-        Reset();
-        donePass = false;
-    }
-}
-
-// Logs the fog, camera and volume settings once in the editor and once in play mode,
-// so the haze over the city can be diagnosed.
-static class HazeProbe
-{
-    /// <summary>
-    /// These flags are only ever set, never cleared, so each dump happens at most once per run.
-    /// </summary>
-    static bool editorDone = false, playDone = false;
-    static float next = 0; static float editorAt = -1f, playAt = -1f;     // delayed dump: lighting presets arrive a few seconds after the editor opens
-
-    // checks once a second whether a dump is due
-    internal static void Poll()
-    {
-        // unscaledTime keeps running while the game is paused or time-scaled, so neither these
-        // checks nor the delays below stall.
-        if (UnityEngine.Time.unscaledTime < next)
-        {
-            return;
-        }
-        next = UnityEngine.Time.unscaledTime + 1.0f;
-        try
-        {
-            SessionData sd = SessionData.Instance;
-            bool editing = sd != null && sd.isCityEdit;
-            bool playing = sd != null && sd.startedGame && !editing;
-            // The first due tick in the editor only arms the timer, and a later tick at or after
-            // that time dumps; if editing is first seen at 100.3 s, the dump comes at the first
-            // check from 108.3 s on.
-            if (editing && !editorDone)
-            {
-                if (editorAt < 0) { editorAt = UnityEngine.Time.unscaledTime + 8f; }   // lighting presets arrive a few seconds after the editor opens
-                else if (UnityEngine.Time.unscaledTime >= editorAt) { editorDone = true; Dump("editor"); }
-            }
-            // Leaving edit mode before the dump disarms the timer, so the full delay starts again
-            // when editing resumes.
-            if (!editing) { editorAt = -1f; }
-            if (playing && !playDone)
-            {
-                // Play works the same way as the editor, with a 15 second delay.
-                if (playAt < 0) { playAt = UnityEngine.Time.unscaledTime + 15f; }
-                else if (UnityEngine.Time.unscaledTime >= playAt) { playDone = true; Dump("play"); }
-            }
-            if (!playing) { playAt = -1f; }
-        }
-        catch (Exception e) { editorDone = playDone = true; Plugin.Find("[HAZE] measure failed: " + e.GetType().Name + " " + e.Message); }
-    }
-    /// <summary>
-    /// Each message is prefixed with the tag and the phase, "editor" or "play".
-    /// </summary>
-    static void L(string where, string s) => Plugin.Find("[HAZE] " + where + " | " + s);
-    static void Dump(string w)
-    {
-        // The global RenderSettings fog and ambient values are logged first, before any camera or
-        // volume.
-        L(w, string.Format("RenderSettings fog {0}, mode {1}, colour {2}, density {3}, start {4}, end {5}, ambient {6} {7}",
-            UnityEngine.RenderSettings.fog, UnityEngine.RenderSettings.fogMode, UnityEngine.RenderSettings.fogColor,
-            UnityEngine.RenderSettings.fogDensity, UnityEngine.RenderSettings.fogStartDistance,
-            UnityEngine.RenderSettings.fogEndDistance, UnityEngine.RenderSettings.ambientMode,
-            UnityEngine.RenderSettings.ambientLight));
-        // cameras, then volumes
-        foreach (UnityEngine.Camera c in UnityEngine.Camera.allCameras)
-        {
-            if (c == null) { continue; }
-            string hd = "";
-            // A camera whose HD data cannot be read is still logged, only without the HD part.
-            try
-            {
-                UnityEngine.Rendering.HighDefinition.HDAdditionalCameraData d = c.GetComponent<UnityEngine.Rendering.HighDefinition.HDAdditionalCameraData>();
-                if (d != null)
-                {
-                    hd = string.Format(", HD clear {0}, bg {1}, volume layers {2}, anchor {3}",
-                        d.clearColorMode, d.backgroundColorHDR, d.volumeLayerMask.value,
-                        d.volumeAnchorOverride != null ? d.volumeAnchorOverride.name : "camera");
-                }
-            }
+            L.LogInfo("[DENSITY] " + s);
+            // Each message is appended as one line, with the file opened and closed on every call.
+            // Any I/O error is swallowed, so logging never throws into the caller.
+            try { System.IO.File.AppendAllText(finds,
+                System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss ") + s + System.Environment.NewLine); }
             catch { }
-            L(w, string.Format("camera '{0}' on {1}, clear {2}, bg {3}, near {4}, far {5}, depth {6}, mask {7}, pos {8}{9}",
-                c.name, c.enabled, c.clearFlags, c.backgroundColor, c.nearClipPlane, c.farClipPlane, c.depth,
-                c.cullingMask, c.transform.position, hd));
+            return;
         }
-        foreach (UnityEngine.Rendering.Volume v in UnityEngine.Object.FindObjectsOfType<UnityEngine.Rendering.Volume>())
-        {
-            if (v == null) { continue; }
-            // Reading profile when no instance exists would create one, so the shared profile is
-            // read instead.
-            var vp = v.HasInstantiatedProfile() ? v.profile : v.sharedProfile;
-            L(w, string.Format("volume '{0}' on {1}, global {2}, weight {3}, priority {4}, layer {5}, profile '{6}'",
-                v.name, v.enabled && v.gameObject.activeInHierarchy, v.isGlobal, v.weight, v.priority,
-                v.gameObject.layer, vp != null ? vp.name : "none"));
-            // A volume without a profile still gets its own line, but has no components to list.
-            if (vp == null) { continue; }
-            foreach (UnityEngine.Rendering.VolumeComponent vc in vp.components)
-            {
-                if (vc == null) { continue; }
-                string extra = "";
-                // Each component is tried against the listed HDRP types; other types are logged
-                // with only their type name and active flag.
-                var fog = vc.TryCast<UnityEngine.Rendering.HighDefinition.Fog>();
-                if (fog != null)
-                {
-                    extra = ": enabled " + Ov(fog.enabled.overrideState, fog.enabled.value)
-                        + ", mean free path " + Ov(fog.meanFreePath.overrideState, fog.meanFreePath.value)
-                        + ", base height " + Ov(fog.baseHeight.overrideState, fog.baseHeight.value)
-                        + ", max height " + Ov(fog.maximumHeight.overrideState, fog.maximumHeight.value)
-                        + ", max distance " + Ov(fog.maxFogDistance.overrideState, fog.maxFogDistance.value)
-                        + ", tint " + Ov(fog.tint.overrideState, fog.tint.value)
-                        + ", colour mode " + Ov(fog.colorMode.overrideState, fog.colorMode.value)
-                        + ", colour " + Ov(fog.color.overrideState, fog.color.value)
-                        + ", albedo " + Ov(fog.albedo.overrideState, fog.albedo.value)
-                        + ", volumetric " + Ov(fog.enableVolumetricFog.overrideState, fog.enableVolumetricFog.value)
-                        + ", depth extent " + Ov(fog.depthExtent.overrideState, fog.depthExtent.value);
-                }
-                var ex = vc.TryCast<UnityEngine.Rendering.HighDefinition.Exposure>();
-                if (ex != null)
-                {
-                    // The exposure limits are printed as bare values, without the override mark
-                    // that Ov adds.
-                    extra = string.Format(": mode {0}, fixed {1}, compensation {2}, limit {3}..{4}",
-                        Ov(ex.mode.overrideState, ex.mode.value), Ov(ex.fixedExposure.overrideState, ex.fixedExposure.value),
-                        Ov(ex.compensation.overrideState, ex.compensation.value), ex.limitMin.value, ex.limitMax.value);
-                }
-                var ve = vc.TryCast<UnityEngine.Rendering.HighDefinition.VisualEnvironment>();
-                if (ve != null)
-                {
-                    extra = string.Format(": sky {0}, ambient mode {1}",
-                        ve.skyType.value, ve.skyAmbientMode.value);
-                }
-                var tm = vc.TryCast<UnityEngine.Rendering.HighDefinition.Tonemapping>();
-                if (tm != null)
-                {
-                    extra = ": mode " + Ov(tm.mode.overrideState, tm.mode.value);
-                }
-                var ca = vc.TryCast<UnityEngine.Rendering.HighDefinition.ColorAdjustments>();
-                if (ca != null)
-                {
-                    extra = string.Format(": post exposure {0}, contrast {1}, saturation {2}, filter {3}",
-                        Ov(ca.postExposure.overrideState, ca.postExposure.value),
-                        ca.contrast.value, ca.saturation.value, ca.colorFilter.value);
-                }
-                // One line per component, under the name of the profile it belongs to.
-                L(w, string.Format("   '{0}' {1} active {2}{3}", vp.name,
-                    vc.GetIl2CppType().Name, vc.active, extra));
-            }
-        }
-        // what the session object thinks
-        try
-        {
-            SessionData sd = SessionData.Instance;
-            UnityEngine.Rendering.HighDefinition.Fog sf = sd != null ? sd.volFog : null;
-            L(w, "session fog object " + (sf != null ? sf.name : "none"));
-        }
-        catch (Exception e) { L(w, "session fog object unreadable: " + e.Message); }
+        // Test log off: only problem reports reach the BepInEx console.
+        if (s.Contains("failed") || s.Contains("could not"))
+            L.LogWarning(s);
     }
+
     /// <summary>
-    /// Puts a value in parentheses when its override flag is off, so a density of 0.5 that is not
-    /// overridden reads (0.5), and reads 0.5 when it is overridden.
+    /// Applies the Harmony patches declared in one class and turns an exception into a recorded
+    /// failure, so each group loads or fails on its own. The what argument is the readable name
+    /// used in Failed and in both log lines.
     /// </summary>
-    static string Ov<T>(bool overrideState, T value) => overrideState ? $"{value}" : $"({value})";
+    static void TryPatch(Harmony h, System.Type t, string what)
+    {
+        // PatchAll(Type) applies only the patch attributes of the class it is given, which is why
+        // each group is passed separately.
+        try { h.PatchAll(t); }
+        catch (System.Exception e)
+        {
+            // A failure is logged twice: always as an error on the console, and through Find into
+            // the test log when that log is on.
+            Failed.Add(what);
+            L.LogError($"[DENSITY] PATCH FAILED: {what}: {e.GetType().Name} {e.Message}");
+            Find("PATCH FAILED, this part does nothing: " + what + ": " + e.GetType().Name + " " + e.Message);
+        }
+    }
 }
