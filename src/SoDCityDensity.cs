@@ -41,7 +41,7 @@ internal static class DeepBasements
 	private static float nextLog;
 
 	/// <summary>
-	/// Example with DeepLimit -200: y -80 in a room on floor -2 gives flag true, so __result is
+	/// Example with DeepLimit -200: y -80 in a room on floor -2 gives deepBasement true, so __result is
 	/// false and the original is skipped. y -80 on floor 0, or y -250, lets the original run. A NaN
 	/// height also always reaches the original.
 	/// </summary>
@@ -58,18 +58,18 @@ internal static class DeepBasements
 			{
 				return true;
 			}
-			Player instance = Player.Instance;
-			NewRoom currentRoom = ((instance != null) ? instance.currentRoom : null);
+			Player player = Player.Instance;
+			NewRoom currentRoom = ((player != null) ? player.currentRoom : null);
 			// A room with no floor counts as floor 0, so it is never treated as a basement.
-			int num = ((currentRoom != null && currentRoom.floor != null) ? currentRoom.floor.floor : 0);
-			bool flag = currentRoom != null && num < 0 && y >= Plugin.DeepLimit.Value;
+			int floor = ((currentRoom != null && currentRoom.floor != null) ? currentRoom.floor.floor : 0);
+			bool deepBasement = currentRoom != null && floor < 0 && y >= Plugin.DeepLimit.Value;
 			// Unscaled time keeps the 10 s throttle running while the game is paused.
 			if (Time.unscaledTime >= nextLog)
 			{
 				nextLog = Time.unscaledTime + 10f;
-				Plugin.Find(string.Format("player at height {0:0.#} (game limit {1:0}) in {2}: ", y, GameLow, (currentRoom == null) ? "no room" : $"'{currentRoom.name}' floor {num}") + (flag ? "deep basement, left where they are" : "the game's out-of-world rescue runs"));
+				Plugin.Find(string.Format("player at height {0:0.#} (game limit {1:0}) in {2}: ", y, GameLow, (currentRoom == null) ? "no room" : $"'{currentRoom.name}' floor {floor}") + (deepBasement ? "deep basement, left where they are" : "the game's out-of-world rescue runs"));
 			}
-			if (!flag)
+			if (!deepBasement)
 			{
 				return true;
 			}
@@ -90,15 +90,15 @@ internal static class DeepBasements
 	internal static bool InBasement(out string where)
 	{
 		where = "no room";
-		Player instance = Player.Instance;
-		NewRoom val = ((instance != null) ? instance.currentRoom : null);
-		if (val == null)
+		Player player = Player.Instance;
+		NewRoom room = ((player != null) ? player.currentRoom : null);
+		if (room == null)
 		{
 			return false;
 		}
-		int num = ((val.floor != null) ? val.floor.floor : 0);
-		where = $"'{val.name}' floor {num}";
-		return num < 0;
+		int floor = ((room.floor != null) ? room.floor.floor : 0);
+		where = $"'{room.name}' floor {floor}";
+		return floor < 0;
 	}
 }
 
@@ -159,8 +159,8 @@ internal static class PierRescue
 			if (Time.unscaledTime >= nextLog)
 			{
 				nextLog = Time.unscaledTime + 30f;
-				Player instance = Player.Instance;
-				Plugin.Find($"player below the sea surface at height {((instance != null) ? instance.transform.position.y : 0f):0.#} in {where}: deep basement, pier rescue skipped");
+				Player player = Player.Instance;
+				Plugin.Find($"player below the sea surface at height {((player != null) ? player.transform.position.y : 0f):0.#} in {where}: deep basement, pier rescue skipped");
 			}
 			// False skips BackOnThePier for this call.
 			return false;
@@ -269,8 +269,7 @@ internal static class EchelonSwitch
 			{
 				cached = Object.FindObjectOfType<CityConstructor>();
 			}
-			CityConstructor val = cached;
-			if (val != null && val.generateNew && (int)val.loadState < 19 && !force)
+			if (cached != null && cached.generateNew && (int)cached.loadState < 19 && !force)
 			{
 				return;
 			}
@@ -408,8 +407,8 @@ internal static class EditorAir
 	{
 		try
 		{
-			SessionData instance = SessionData.Instance;
-			return instance != null && instance.isCityEdit;
+			SessionData session = SessionData.Instance;
+			return session != null && session.isCityEdit;
 		}
 		catch
 		{
@@ -458,9 +457,9 @@ internal static class EditorAir
 			{
 				Camera();
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				Plugin.Find("editor camera check failed: " + ex2.GetType().Name + " " + ex2.Message);
+				Plugin.Find("editor camera check failed: " + ex.GetType().Name + " " + ex.Message);
 				camChecked = true;
 			}
 		}
@@ -503,62 +502,62 @@ internal static class EditorAir
 	/// </summary>
 	private static void Camera()
 	{
-		CityBuildings val = Object.FindObjectOfType<CityBuildings>();
-		int num = ((val != null && val.buildingDirectory != null) ? val.buildingDirectory.Count : 0);
-		if (num != lastCount)
+		CityBuildings buildings = Object.FindObjectOfType<CityBuildings>();
+		int count = ((buildings != null && buildings.buildingDirectory != null) ? buildings.buildingDirectory.Count : 0);
+		if (count != lastCount)
 		{
-			lastCount = num;
+			lastCount = count;
 			stableTicks = 0;
 			camChecked = false;
 		}
-		else if (!camChecked && num != 0 && ++stableTicks >= 2)
+		else if (!camChecked && count != 0 && ++stableTicks >= 2)
 		{
 			camChecked = true;
-			// flag stays true until the first live building sets both corners of the x/y/z
+			// noBuilding stays true until the first live building sets both corners of the x/y/z
 			// bounding box.
-			bool flag = true;
-			Vector3 val2 = default(Vector3);
-			Vector3 val3 = default(Vector3);
-			Il2CppSystem.Collections.Generic.List<NewBuilding>.Enumerator enumerator = val.buildingDirectory.GetEnumerator();
+			bool noBuilding = true;
+			Vector3 min = default(Vector3);
+			Vector3 max = default(Vector3);
+			Il2CppSystem.Collections.Generic.List<NewBuilding>.Enumerator enumerator = buildings.buildingDirectory.GetEnumerator();
 			while (enumerator.MoveNext())
 			{
 				NewBuilding current = enumerator.Current;
 				if (!(current == null))
 				{
 					Vector3 position = current.transform.position;
-					if (flag)
+					if (noBuilding)
 					{
-						val3 = (val2 = position);
-						flag = false;
+						max = (min = position);
+						noBuilding = false;
 					}
 					else
 					{
-						val2 = Vector3.Min(val2, position);
-						val3 = Vector3.Max(val3, position);
+						min = Vector3.Min(min, position);
+						max = Vector3.Max(max, position);
 					}
 				}
 			}
-			if (flag)
+			if (noBuilding)
 			{
 				return;
 			}
-			Vector3 val4 = (val2 + val3) / 2f;
-			CityEditorInputController val5 = Object.FindObjectOfType<CityEditorInputController>();
-			Transform val6 = ((val5 != null) ? val5.cameraPivot : null);
-			if (val6 == null)
+			Vector3 centre = (min + max) / 2f;
+			CityEditorInputController input = Object.FindObjectOfType<CityEditorInputController>();
+			Transform pivot = ((input != null) ? input.cameraPivot : null);
+			if (pivot == null)
 			{
-				Plugin.Find($"City Editor view: {num} buildings, centre {val4.x:0},{val4.z:0}; camera pivot not found");
+				Plugin.Find($"City Editor view: {count} buildings, centre {centre.x:0},{centre.z:0}; camera pivot not found");
 				return;
 			}
-			Vector3 position2 = val6.position;
+			Vector3 pivotPosition = pivot.position;
 			// The test uses x and z only, with a 30 unit margin. Example: a city at x 0..500 and a
 			// pivot at x 540 is outside, so the pivot moves to the centre, x 250, and keeps its
 			// height.
-			bool flag2 = position2.x < val2.x - 30f || position2.x > val3.x + 30f || position2.z < val2.z - 30f || position2.z > val3.z + 30f;
-			Plugin.Find($"City Editor view: {num} buildings, city {val2.x:0}..{val3.x:0} x {val2.z:0}..{val3.z:0}, centre {val4.x:0},{val4.z:0}; camera pivot {position2.x:0},{position2.y:0},{position2.z:0}{(flag2 ? ", OUTSIDE the city: moved over the centre" : ", inside the city")}");
-			if (flag2)
+			bool outside = pivotPosition.x < min.x - 30f || pivotPosition.x > max.x + 30f || pivotPosition.z < min.z - 30f || pivotPosition.z > max.z + 30f;
+			Plugin.Find($"City Editor view: {count} buildings, city {min.x:0}..{max.x:0} x {min.z:0}..{max.z:0}, centre {centre.x:0},{centre.z:0}; camera pivot {pivotPosition.x:0},{pivotPosition.y:0},{pivotPosition.z:0}{(outside ? ", OUTSIDE the city: moved over the centre" : ", inside the city")}");
+			if (outside)
 			{
-				val6.position = new Vector3(val4.x, position2.y, val4.z);
+				pivot.position = new Vector3(centre.x, pivotPosition.y, centre.z);
 			}
 		}
 	}
@@ -574,24 +573,24 @@ internal static class EditorAir
 			nextFind = Time.unscaledTime + 3f;
 			// Keys are native pointers, so the same fog found again, here or twice by AllFogs, is
 			// never multiplied a second time.
-			HashSet<nint> hashSet = new HashSet<nint>();
-			foreach (var item2 in held)
+			HashSet<nint> seen = new HashSet<nint>();
+			foreach (var entry in held)
 			{
-				Fog item = item2.fog;
-				if (item != null && !item.WasCollected)
+				Fog fog = entry.fog;
+				if (fog != null && !fog.WasCollected)
 				{
-					hashSet.Add(item.Pointer);
+					seen.Add(fog.Pointer);
 				}
 			}
-			foreach (Fog item3 in AllFogs())
+			foreach (Fog fog in AllFogs())
 			{
-				if (hashSet.Add(item3.Pointer))
+				if (seen.Add(fog.Pointer))
 				{
 					// The old state is recorded before Override, which changes both the override
 					// flag and the value.
-					held.Add((item3, item3.meanFreePath.overrideState, item3.meanFreePath.value));
-					Plugin.Find($"City Editor haze: fog '{item3.name}' enabled {item3.enabled.value}, mean free path {item3.meanFreePath.value:0} -> {item3.meanFreePath.value * 10f:0}, max distance {item3.maxFogDistance.value:0}, volumetric {item3.enableVolumetricFog.value}");
-					item3.meanFreePath.Override(item3.meanFreePath.value * 10f);
+					held.Add((fog, fog.meanFreePath.overrideState, fog.meanFreePath.value));
+					Plugin.Find($"City Editor haze: fog '{fog.name}' enabled {fog.enabled.value}, mean free path {fog.meanFreePath.value:0} -> {fog.meanFreePath.value * 10f:0}, max distance {fog.maxFogDistance.value:0}, volumetric {fog.enableVolumetricFog.value}");
+					fog.meanFreePath.Override(fog.meanFreePath.value * 10f);
 				}
 			}
 			thin = true;
@@ -604,15 +603,15 @@ internal static class EditorAir
 	/// </summary>
 	private static void Release()
 	{
-		foreach (var item in held)
+		foreach (var entry in held)
 		{
-			Fog item2 = item.fog;
-			bool item3 = item.ov;
-			float item4 = item.val;
-			if (item2 != null && !item2.WasCollected)
+			Fog fog = entry.fog;
+			bool overrideState = entry.ov;
+			float meanFreePath = entry.val;
+			if (fog != null && !fog.WasCollected)
 			{
-				item2.meanFreePath.value = item4;
-				item2.meanFreePath.overrideState = item3;
+				fog.meanFreePath.value = meanFreePath;
+				fog.meanFreePath.overrideState = overrideState;
 			}
 		}
 		Plugin.Find($"City Editor closed: haze back as it was ({held.Count} fogs)");
@@ -631,26 +630,26 @@ internal static class EditorAir
 			}
 			// Reading volume.profile with no instance would make a copy of the shared profile, so
 			// sharedProfile is read in that case.
-			VolumeProfile val = (volume.HasInstantiatedProfile() ? volume.profile : volume.sharedProfile);
-			if (val == null)
+			VolumeProfile profile = (volume.HasInstantiatedProfile() ? volume.profile : volume.sharedProfile);
+			if (profile == null)
 			{
 				continue;
 			}
-			enumerator = val.components.GetEnumerator();
+			enumerator = profile.components.GetEnumerator();
 			while (enumerator.MoveNext())
 			{
-				Fog val2 = enumerator.Current?.TryCast<Fog>();
-				if (!(val2 == null))
+				Fog fog = enumerator.Current?.TryCast<Fog>();
+				if (!(fog == null))
 				{
-					yield return val2;
+					yield return fog;
 				}
 			}
 		}
 		// The session's own volFog is yielded as well, even if a volume also holds it.
-		SessionData instance = SessionData.Instance;
-		if (instance != null && instance.volFog != null && !instance.volFog.WasCollected)
+		SessionData session = SessionData.Instance;
+		if (session != null && session.volFog != null && !session.volFog.WasCollected)
 		{
-			yield return instance.volFog;
+			yield return session.volFog;
 		}
 	}
 }
@@ -679,8 +678,8 @@ internal static class EditorFog
 		next = Time.unscaledTime + 1f;
 		try
 		{
-			SessionData instance = SessionData.Instance;
-			if (instance == null || !instance.isCityEdit || !Plugin.EditorClearAir.Value)
+			SessionData session = SessionData.Instance;
+			if (session == null || !session.isCityEdit || !Plugin.EditorClearAir.Value)
 			{
 				Restore();
 				return;
@@ -691,27 +690,27 @@ internal static class EditorFog
 				return;
 			}
 			Volume[] array = Object.FindObjectsOfType<Volume>();
-			foreach (Volume val in array)
+			foreach (Volume volume in array)
 			{
-				if (val == null || !(val.name == "CityEditor"))
+				if (volume == null || !(volume.name == "CityEditor"))
 				{
 					continue;
 				}
-				VolumeProfile val2 = (val.HasInstantiatedProfile() ? val.profile : val.sharedProfile);
-				if (val2 == null)
+				VolumeProfile profile = (volume.HasInstantiatedProfile() ? volume.profile : volume.sharedProfile);
+				if (profile == null)
 				{
 					continue;
 				}
-				Il2CppSystem.Collections.Generic.List<VolumeComponent>.Enumerator enumerator = val2.components.GetEnumerator();
+				Il2CppSystem.Collections.Generic.List<VolumeComponent>.Enumerator enumerator = profile.components.GetEnumerator();
 				while (enumerator.MoveNext())
 				{
-					Fog val3 = enumerator.Current?.TryCast<Fog>();
-					if (val3 != null)
+					Fog found = enumerator.Current?.TryCast<Fog>();
+					if (found != null)
 					{
-						fog = val3;
-						oldOv = val3.enableVolumetricFog.overrideState;
-						oldVal = val3.enableVolumetricFog.value;
-						val3.enableVolumetricFog.Override(false);
+						fog = found;
+						oldOv = found.enableVolumetricFog.overrideState;
+						oldVal = found.enableVolumetricFog.value;
+						found.enableVolumetricFog.Override(false);
 						Plugin.Find("[HAZE] City Editor: volume 'CityEditor' volumetric fog " + (oldOv ? oldVal.ToString() : "(not set, main fog's on)") + " -> off (only this value, back when the editor closes)");
 						return;
 					}
@@ -775,10 +774,10 @@ internal static class EditorName
 		}
 		try
 		{
-			string cityName2 = RestartSafeController.Instance?.cityName;
-			if (!string.IsNullOrWhiteSpace(cityName2))
+			string cityName = RestartSafeController.Instance?.cityName;
+			if (!string.IsNullOrWhiteSpace(cityName))
 			{
-				return cityName2;
+				return cityName;
 			}
 		}
 		catch
@@ -796,89 +795,87 @@ internal static class EditorName
 	{
 		try
 		{
-			ButtonController val2 = null;
-			foreach (TextMeshProUGUI val in panel.GetComponentsInChildren<TextMeshProUGUI>(true))
+			ButtonController nameButton = null;
+			foreach (TextMeshProUGUI label in panel.GetComponentsInChildren<TextMeshProUGUI>(true))
 			{
-				if (!(val == null) && val.text != null && val.text.Trim().Equals("City Name", StringComparison.OrdinalIgnoreCase) && !(val.transform.parent == null))
+				if (!(label == null) && label.text != null && label.text.Trim().Equals("City Name", StringComparison.OrdinalIgnoreCase) && !(label.transform.parent == null))
 				{
-					val2 = val.transform.parent.GetComponentInChildren<ButtonController>(true);
-					if (val2 != null)
+					nameButton = label.transform.parent.GetComponentInChildren<ButtonController>(true);
+					if (nameButton != null)
 					{
 						break;
 					}
 				}
 			}
-			if (val2 == null)
+			if (nameButton == null)
 			{
-				string text = Current();
-				foreach (TextMeshProUGUI val3 in panel.GetComponentsInChildren<TextMeshProUGUI>(true))
+				string currentName = Current();
+				foreach (TextMeshProUGUI candidate in panel.GetComponentsInChildren<TextMeshProUGUI>(true))
 				{
 					// When the current name is empty, this fallback cannot match anything.
-					if (!(val3 == null) && text.Length > 0 && val3.text != null && val3.text.Trim() == text.Trim())
+					if (!(candidate == null) && currentName.Length > 0 && candidate.text != null && candidate.text.Trim() == currentName.Trim())
 					{
-						val2 = val3.GetComponentInParent<ButtonController>();
-						if (val2 != null)
+						nameButton = candidate.GetComponentInParent<ButtonController>();
+						if (nameButton != null)
 						{
 							break;
 						}
 					}
 				}
 			}
-			TextMeshProUGUI val4 = ((val2 != null) ? val2.GetComponentInChildren<TextMeshProUGUI>(true) : null);
-			if (val4 == null || val2 == null)
+			TextMeshProUGUI nameText = ((nameButton != null) ? nameButton.GetComponentInChildren<TextMeshProUGUI>(true) : null);
+			if (nameText == null || nameButton == null)
 			{
 				Plugin.Find("editor Random name: city name button not found");
 				return;
 			}
 			// The fixed name stops a second Add from adding another button.
-			if (val2.transform.parent.Find("CityNameRandom") != null)
+			if (nameButton.transform.parent.Find("CityNameRandom") != null)
 			{
 				return;
 			}
-			GameObject val5 = Object.Instantiate<GameObject>(val2.gameObject, val2.transform.parent);
-			val5.name = "CityNameRandom";
-			RectTransform component = val2.GetComponent<RectTransform>();
-			RectTransform component2 = val5.GetComponent<RectTransform>();
+			GameObject clone = Object.Instantiate<GameObject>(nameButton.gameObject, nameButton.transform.parent);
+			clone.name = "CityNameRandom";
+			RectTransform nameRect = nameButton.GetComponent<RectTransform>();
+			RectTransform cloneRect = clone.GetComponent<RectTransform>();
 			// Example with stretched anchors 0.2..0.8: the split is at 0.2+0.6×0.66=0.596, with 3
 			// px gaps on each side. Example with a fixed width of 300: the original becomes 195
 			// wide and moves left 51, and the clone becomes 99 wide and moves right 99.
-			if (component.anchorMax.x - component.anchorMin.x > 0.3f)
+			if (nameRect.anchorMax.x - nameRect.anchorMin.x > 0.3f)
 			{
-				float num = component.anchorMin.x + (component.anchorMax.x - component.anchorMin.x) * 0.66f;
-				component.anchorMax = new Vector2(num, component.anchorMax.y);
-				component.offsetMax = new Vector2(-3f, component.offsetMax.y);
-				component2.anchorMin = new Vector2(num, component2.anchorMin.y);
-				component2.offsetMin = new Vector2(3f, component2.offsetMin.y);
+				float split = nameRect.anchorMin.x + (nameRect.anchorMax.x - nameRect.anchorMin.x) * 0.66f;
+				nameRect.anchorMax = new Vector2(split, nameRect.anchorMax.y);
+				nameRect.offsetMax = new Vector2(-3f, nameRect.offsetMax.y);
+				cloneRect.anchorMin = new Vector2(split, cloneRect.anchorMin.y);
+				cloneRect.offsetMin = new Vector2(3f, cloneRect.offsetMin.y);
 			}
 			else
 			{
-				float x = component.sizeDelta.x;
-				component.sizeDelta = new Vector2(x * 0.66f - 3f, component.sizeDelta.y);
-				component.anchoredPosition -= new Vector2(x * 0.17f, 0f);
-				component2.sizeDelta = new Vector2(x * 0.34f - 3f, component2.sizeDelta.y);
-				component2.anchoredPosition += new Vector2(x * 0.33f, 0f);
+				float x = nameRect.sizeDelta.x;
+				nameRect.sizeDelta = new Vector2(x * 0.66f - 3f, nameRect.sizeDelta.y);
+				nameRect.anchoredPosition -= new Vector2(x * 0.17f, 0f);
+				cloneRect.sizeDelta = new Vector2(x * 0.34f - 3f, cloneRect.sizeDelta.y);
+				cloneRect.anchoredPosition += new Vector2(x * 0.33f, 0f);
 			}
-			Il2CppArrayBase<MenuAutoTextController> componentsInChildren3 = val5.GetComponentsInChildren<MenuAutoTextController>(true);
-			foreach (MenuAutoTextController val6 in componentsInChildren3)
+			foreach (MenuAutoTextController autoText in clone.GetComponentsInChildren<MenuAutoTextController>(true))
 			{
-				val6.enabled = false;
+				autoText.enabled = false;
 			}
-			ButtonController component3 = val5.GetComponent<ButtonController>();
+			ButtonController cloneButton = clone.GetComponent<ButtonController>();
 			// This assignment has its own catch, so a failure here does not stop the label and
 			// click setup below.
 			try
 			{
-				component3.useAutomaticText = false;
+				cloneButton.useAutomaticText = false;
 			}
 			catch
 			{
 			}
-			Il2CppArrayBase<TextMeshProUGUI> componentsInChildren4 = val5.GetComponentsInChildren<TextMeshProUGUI>(true);
-			foreach (TextMeshProUGUI val7 in componentsInChildren4)
+			foreach (TextMeshProUGUI cloneText in clone.GetComponentsInChildren<TextMeshProUGUI>(true))
 			{
-				val7.text = "Random";
+				cloneText.text = "Random";
 			}
-			Button button = component3.button;
+			Button button = cloneButton.button;
 			if (!(button == null))
 			{
 				// A new event drops any listeners copied from the original, so Random runs only
@@ -894,41 +891,41 @@ internal static class EditorName
 						last = unscaledTime;
 						try
 						{
-							string text3 = Current();
-							MainMenuController val9 = Object.FindObjectOfType<MainMenuController>();
-							if (val9 == null)
+							string oldName = Current();
+							MainMenuController menu = Object.FindObjectOfType<MainMenuController>();
+							if (menu == null)
 							{
 								Plugin.Find("editor Random name: menu not found");
 							}
 							else
 							{
-								string text4 = text3;
+								string newName = oldName;
 								// RandomCityName is called up to 5 times until
 								// RestartSafeController's name differs from the starting one. If
 								// all five give the same name, that name is still written.
-								for (int num2 = 0; num2 < 5 && text4 == text3; num2++)
+								for (int attempt = 0; attempt < 5 && newName == oldName; attempt++)
 								{
-									val9.RandomCityName();
-									text4 = RestartSafeController.Instance?.cityName ?? "";
+									menu.RandomCityName();
+									newName = RestartSafeController.Instance?.cityName ?? "";
 								}
 								// An empty result leaves CityData and the label unchanged.
-								if (text4.Length != 0)
+								if (newName.Length != 0)
 								{
 									if (CityData.Instance != null)
 									{
-										CityData.Instance.cityName = text4;
+										CityData.Instance.cityName = newName;
 									}
-									if (val4 != null && !val4.WasCollected)
+									if (nameText != null && !nameText.WasCollected)
 									{
-										val4.text = text4;
+										nameText.text = newName;
 									}
-									Plugin.Find("editor Random name: " + text3 + " -> " + text4);
+									Plugin.Find("editor Random name: " + oldName + " -> " + newName);
 								}
 							}
 						}
-						catch (Exception ex2)
+						catch (Exception ex)
 						{
-							Plugin.Find("editor Random name failed: " + ex2.GetType().Name + " " + ex2.Message);
+							Plugin.Find("editor Random name failed: " + ex.GetType().Name + " " + ex.Message);
 						}
 					}
 				}));
