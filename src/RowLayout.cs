@@ -52,9 +52,9 @@ internal static class RowLayout
 	/// </summary>
 	private static void DisableAutoText (GameObject go)
 	{
-		foreach (var scripts in go.GetComponentsInChildren<MenuAutoTextController>(true))
+		foreach (var script in go.GetComponentsInChildren<MenuAutoTextController>(true))
 		{
-			((Behaviour)scripts).enabled = false;
+			script.enabled = false;
 		}
 	}
 

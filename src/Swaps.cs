@@ -164,12 +164,12 @@ internal static class Swaps
             y0 = coords.Min(delegate (Vector2Int c) { return c.y; });
             y1 = coords.Max(delegate (Vector2Int c) { return c.y; });
             // Example: x from 0 to 8 gives cx 4, so the tiles at x 4 are the middle column.
-            cx = (float)(x0 + x1) / 2f;
-            cy = (float)(y0 + y1) / 2f;
+            cx = (x0 + x1) / 2f;
+            cy = (y0 + y1) / 2f;
 
             // Every playable tile, nearest the middle first.
             List<Vector2Int> playable = coords.Where(delegate (Vector2Int c) { return !Edge(c); })
-                .OrderBy(delegate (Vector2Int c) { return (float)((c.x - cx) * (c.x - cx) + (c.y - cy) * (c.y - cy)); })
+                .OrderBy(delegate (Vector2Int c) { return (c.x - cx) * (c.x - cx) + (c.y - cy) * (c.y - cy); })
                 .ThenBy(delegate (Vector2Int c) { return c.x; })
                 .ThenBy(delegate (Vector2Int c) { return c.y; })
                 .ToList();
@@ -570,7 +570,7 @@ internal static class Swaps
             {
                 // The extra constant makes this hash differ from the one in Pick, so the roll and
                 // later picks on the same tile do not share an index.
-                int h = (c.x * 73856093) ^ (c.y * 19349663) ^ (salt * 83492791) ^ unchecked((int)0x5bd1e995);
+                int h = (c.x * 73856093) ^ (c.y * 19349663) ^ (salt * 83492791) ^ 0x5bd1e995;
                 if (Plugin.HeightGradient.Value)
                 {
                     // taller buildings towards the centre, fewer floors

@@ -49,9 +49,9 @@ namespace SoDCityDensity
                 foreach (var t in root.GetComponentsInChildren<TextMeshProUGUI>(false))
                 {
                     if (t == null) continue;
-                    var p = ((TMP_Text)t).transform.parent;
+                    var p = t.transform.parent;
                     if (p == null || !p.name.StartsWith("Pick")) continue;
-                    var row = Row(((TMP_Text)t).transform);
+                    var row = Row(t.transform);
                     // Row returns the first ancestor ending in "Toggle" or "Dropdown", so the
                     // reference must be a "Landmarks…" row that does not end in "Toggle". Only the
                     // first such label is kept.
@@ -63,49 +63,48 @@ namespace SoDCityDensity
                 var m = mine[0];
                 if (!told)
                 {
-                    Plugin.Find("[TEXTCHECK] switch   " + Row(((TMP_Text)m).transform) + ": " + Desc(m));
-                    Plugin.Find("[TEXTCHECK] landmark " + Row(((TMP_Text)good).transform) + ": " + Desc(good));
-                    Plugin.Find("[TEXTCHECK] switch above: " + Above(((TMP_Text)m).transform));
-                    Plugin.Find("[TEXTCHECK] landmark above: " + Above(((TMP_Text)good).transform));
+                    Plugin.Find("[TEXTCHECK] switch   " + Row(m.transform) + ": " + Desc(m));
+                    Plugin.Find("[TEXTCHECK] landmark " + Row(good.transform) + ": " + Desc(good));
+                    Plugin.Find("[TEXTCHECK] switch above: " + Above(m.transform));
+                    Plugin.Find("[TEXTCHECK] landmark above: " + Above(good.transform));
                 }
                 var forced = new List<string>();
                 foreach (var x in mine)
                 {
                     // Font and material are copied only when the reference has one, so a null on
                     // the reference never clears the switch label's.
-                    if (((TMP_Text)x).font != ((TMP_Text)good).font && ((TMP_Text)good).font != null) { ((TMP_Text)x).font = ((TMP_Text)good).font; Add(forced, "font"); }
-                    if (((TMP_Text)x).fontSharedMaterial != ((TMP_Text)good).fontSharedMaterial && ((TMP_Text)good).fontSharedMaterial != null) { ((TMP_Text)x).fontSharedMaterial = ((TMP_Text)good).fontSharedMaterial; Add(forced, "material"); }
+                    if (x.font != good.font && good.font != null) { x.font = good.font; Add(forced, "font"); }
+                    if (x.fontSharedMaterial != good.fontSharedMaterial && good.fontSharedMaterial != null) { x.fontSharedMaterial = good.fontSharedMaterial; Add(forced, "material"); }
                     // The three alpha checks cover the vertex colour, the text's own alpha and the
                     // CanvasRenderer alpha. Any one below 0.05 is raised to fully opaque on its
                     // own, without touching the others.
-                    if (((Graphic)x).color.a < 0.05f) { var c = ((Graphic)x).color; c.a = 1f; ((Graphic)x).color = c; Add(forced, "colour alpha"); }
-                    if (((TMP_Text)x).alpha < 0.05f) { ((TMP_Text)x).alpha = 1f; Add(forced, "text alpha"); }
+                    if (x.color.a < 0.05f) { var c = x.color; c.a = 1f; x.color = c; Add(forced, "colour alpha"); }
+                    if (x.alpha < 0.05f) { x.alpha = 1f; Add(forced, "text alpha"); }
                     if (x.canvasRenderer.GetAlpha() < 0.05f) { x.canvasRenderer.SetAlpha(1f); Add(forced, "renderer alpha"); }
                     if (x.canvasRenderer.cull) { x.canvasRenderer.cull = false; Add(forced, "renderer cull"); }
-                    if (!((Behaviour)x).enabled) { ((Behaviour)x).enabled = true; Add(forced, "text enabled"); }
+                    if (!x.enabled) { x.enabled = true; Add(forced, "text enabled"); }
                     // A font size or upper auto-size bound under 4 copies all four sizing settings
                     // together, so auto sizing and its range stay consistent with each other.
-                    if (((TMP_Text)x).fontSize < 4f || ((TMP_Text)x).fontSizeMax < 4f)
+                    if (x.fontSize < 4f || x.fontSizeMax < 4f)
                     {
-                        ((TMP_Text)x).enableAutoSizing = ((TMP_Text)good).enableAutoSizing;
-                        ((TMP_Text)x).fontSizeMin = ((TMP_Text)good).fontSizeMin;
-                        ((TMP_Text)x).fontSizeMax = ((TMP_Text)good).fontSizeMax;
-                        ((TMP_Text)x).fontSize = ((TMP_Text)good).fontSize;
+                        x.enableAutoSizing = good.enableAutoSizing;
+                        x.fontSizeMin = good.fontSizeMin;
+                        x.fontSizeMax = good.fontSizeMax;
+                        x.fontSize = good.fontSize;
                         Add(forced, "font size");
                     }
-                    var r = ((TMP_Text)x).rectTransform.rect;
-                    var g = ((TMP_Text)good).rectTransform.rect;
+                    var r = x.rectTransform.rect;
                     // A rect narrower or lower than 4 units is stretched to fill its parent:
                     // anchors span 0,0 to 1,1 with zero offsets.
                     if (r.width < 4f || r.height < 4f)
                     {
-                        ((TMP_Text)x).rectTransform.anchorMin = Vector2.zero;
-                        ((TMP_Text)x).rectTransform.anchorMax = Vector2.one;
-                        ((TMP_Text)x).rectTransform.offsetMin = ((TMP_Text)x).rectTransform.offsetMax = Vector2.zero;
+                        x.rectTransform.anchorMin = Vector2.zero;
+                        x.rectTransform.anchorMax = Vector2.one;
+                        x.rectTransform.offsetMin = x.rectTransform.offsetMax = Vector2.zero;
                         Add(forced, "text rect size");
                     }
-                    if (((TMP_Text)x).overflowMode != ((TMP_Text)good).overflowMode) { ((TMP_Text)x).overflowMode = ((TMP_Text)good).overflowMode; Add(forced, "overflow mode"); }
-                    if (((MaskableGraphic)x).maskable != ((MaskableGraphic)good).maskable) { ((MaskableGraphic)x).maskable = ((MaskableGraphic)good).maskable; Add(forced, "maskable"); }
+                    if (x.overflowMode != good.overflowMode) { x.overflowMode = good.overflowMode; Add(forced, "overflow mode"); }
+                    if (x.maskable != good.maskable) { x.maskable = good.maskable; Add(forced, "maskable"); }
                 }
                 // After the first pass, a line is written only when something had to be forced
                 // again. The first pass always writes one, pointing at the Above lines when
@@ -147,16 +146,16 @@ namespace SoDCityDensity
         /// </summary>
         private static string Desc(TextMeshProUGUI t)
         {
-            var rect = ((TMP_Text)t).rectTransform.rect;
+            var rect = t.rectTransform.rect;
             return string.Format(
                 "'{0}' colour {1} alpha {2:0.##} font {3} material {4} size {5:0.#} (auto {6} {7:0}-{8:0}) enabled {9} active {10} rect {11:0}x{12:0} renderer alpha {13:0.##} cull {14} maskable {15} overflow {16} verts {17} chars",
-                ((TMP_Text)t).text, ((Graphic)t).color, ((TMP_Text)t).alpha,
-                ((TMP_Text)t).font != null ? ((TMP_Text)t).font.name : "none",
-                ((TMP_Text)t).fontSharedMaterial != null ? ((TMP_Text)t).fontSharedMaterial.name : "none",
-                ((TMP_Text)t).fontSize, ((TMP_Text)t).enableAutoSizing, ((TMP_Text)t).fontSizeMin, ((TMP_Text)t).fontSizeMax,
-                ((Behaviour)t).enabled, ((Component)t).gameObject.activeInHierarchy,
-                rect.width, rect.height, t.canvasRenderer.GetAlpha(), t.canvasRenderer.cull, ((MaskableGraphic)t).maskable,
-                ((TMP_Text)t).overflowMode, ((TMP_Text)t).textInfo != null ? ((TMP_Text)t).textInfo.characterCount : -1);
+                t.text, t.color, t.alpha,
+                t.font != null ? t.font.name : "none",
+                t.fontSharedMaterial != null ? t.fontSharedMaterial.name : "none",
+                t.fontSize, t.enableAutoSizing, t.fontSizeMin, t.fontSizeMax,
+                t.enabled, t.gameObject.activeInHierarchy,
+                rect.width, rect.height, t.canvasRenderer.GetAlpha(), t.canvasRenderer.cull, t.maskable,
+                t.overflowMode, t.textInfo != null ? t.textInfo.characterCount : -1);
         }
 
         // what sits between the switch and the panel, bottom first: a mask or a fade hides
@@ -170,13 +169,13 @@ namespace SoDCityDensity
                 var b = new List<string>();
                 // For each level, records any CanvasGroup alpha, RectMask2D, Mask and Canvas
                 // sorting order, plus the rect size and horizontal scale, in name[...] form.
-                var cg = ((Component)a).GetComponent<CanvasGroup>();
+                var cg = a.GetComponent<CanvasGroup>();
                 if (cg != null) b.Add(string.Format("group alpha {0:0.##}", cg.alpha));
-                if (((Component)a).GetComponent<RectMask2D>() != null) b.Add("rect mask");
-                if (((Component)a).GetComponent<Mask>() != null) b.Add("mask");
-                var c = ((Component)a).GetComponent<Canvas>();
+                if (a.GetComponent<RectMask2D>() != null) b.Add("rect mask");
+                if (a.GetComponent<Mask>() != null) b.Add("mask");
+                var c = a.GetComponent<Canvas>();
                 if (c != null) b.Add(string.Format("canvas order {0}", c.sortingOrder));
-                var rt = ((Component)a).GetComponent<RectTransform>();
+                var rt = a.GetComponent<RectTransform>();
                 if (rt != null) b.Add(string.Format("{0:0}x{1:0} scale {2:0.##}", rt.rect.width, rt.rect.height, a.localScale.x));
                 bits.Add(a.name + "[" + string.Join(" ", b) + "]");
                 if (a.name.EndsWith("Panel")) break;

@@ -337,7 +337,7 @@ namespace SoDCityDensity
                 // runs Step for this button's kind.
                 b.button.onClick = new Button.ButtonClickedEvent();
                 b.button.onClick.AddListener((UnityEngine.Events.UnityAction)new Action(() => Step(land)));
-                ((Selectable)b.button).interactable = true;
+                b.button.interactable = true;
                 try { b.SetInteractable(true); } catch { }
             }
             return b;
@@ -370,7 +370,7 @@ namespace SoDCityDensity
             {
                 if (button != null && Alive(button) && button.button != null)
                 {
-                    ((Selectable)button.button).interactable = has;
+                    button.button.interactable = has;
                     try { button.SetInteractable(has); } catch { }
                 }
             }
