@@ -375,10 +375,10 @@ internal sealed class OptionsPage
             UiText.FitAll(r2);
             ToggleController tg = r2.GetComponent<ToggleController>();
             if (tg != null) ButtonStrip.MakeToggle(tg, buttonTpl);
-            Help.Add(r2, null, 400f);
+            Help.Add(r2, null, Help.Width);
         }
         // lastToggle is reset so the 0.25 s debounce in Toggle cannot swallow this close.
-        Help.Panel(left, buttonTpl, (Action)(() => { if (open) { lastToggle = -1f; Toggle(); } }));
+        Help.Panel(left, buttonTpl, () => { if (open) { lastToggle = -1f; Toggle(); } });
         tabs = Tabs.Setup(left, ours, buttonTpl, rowTemplate, screen);
 
         // Lists what the left panel ended up holding.
@@ -554,7 +554,7 @@ internal sealed class OptionsPage
                 {
                     GameObject o = column.GetChild(i).gameObject;
                     if (o.activeSelf && o.Pointer != pageGo.Pointer
-                        && !ours.Exists(new Predicate<GameObject>(x => x.Pointer == o.Pointer)))
+                        && !ours.Exists(x => x.Pointer == o.Pointer))
                         hidden.Add(o);
                 }
                 foreach (GameObject o in hidden) o.SetActive(false);
