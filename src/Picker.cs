@@ -56,8 +56,8 @@ internal sealed class Picker
     /// Per-axis cap: the axis setting when positive, otherwise the shared MaxSide, and never below
     /// 2. For example, MaxWidth 0 and MaxSide 40 give 40.
     /// </summary>
-    private static int MaxW => Math.Max(2, Plugin.MaxWidth.Value > 0 ? Plugin.MaxWidth.Value : Plugin.MaxSide.Value);
-    private static int MaxH => Math.Max(2, Plugin.MaxHeight.Value > 0 ? Plugin.MaxHeight.Value : Plugin.MaxSide.Value);
+    private static int MaxW => Math.Max(MinSide, Plugin.MaxWidth.Value > 0 ? Plugin.MaxWidth.Value : Plugin.MaxSide.Value);
+    private static int MaxH => Math.Max(MinSide, Plugin.MaxHeight.Value > 0 ? Plugin.MaxHeight.Value : Plugin.MaxSide.Value);
     /// <summary>
     /// Both lists get the same entries up to the larger of the two caps; the per-axis caps are
     /// applied only where sizes are set in code.
@@ -381,14 +381,14 @@ internal sealed class Picker
     {
         // People per tile grows with city size; the density options raise it.
         float baseN = tiles <= 4 ? 11f : (tiles <= 9 ? 20f : 27f);
-        // Traced example: 100 tiles gives base 27. With density on, Shift 2, DowntownBoost 3 and
+        // Example: 100 tiles gives base 27. With density on, Shift 2, DowntownBoost 3 and
         // BigCityTiles at most 100, mult = 1.5 and people = 4050. Factor 1 then gives 405 tens, or
         // 4050, unless MinPeople is higher.
         double mult = 1.0;
         if (Plugin.DensityOn.Value)
         {
-            mult += 0.1 * Plugin.Shift.Value;
-            if (tiles >= Plugin.BigCityTiles.Value) mult += 0.1 * Plugin.DowntownBoost.Value;
+            mult += CityCost.DensityPerStep * Plugin.Shift.Value;
+            if (tiles >= Plugin.BigCityTiles.Value) mult += CityCost.DowntownPerStep * Plugin.DowntownBoost.Value;
         }
         // The multiplier is floored at 0.3, so a large negative shift cannot zero the estimate or
         // make it negative.

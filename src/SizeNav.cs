@@ -126,7 +126,7 @@ internal static class SizeTag
         var m = Tag.Match(seed);
         // Sides below 2 are rejected even when the tag itself matches.
         return m.Success && int.TryParse(m.Groups[1].Value, out w) &&
-               int.TryParse(m.Groups[2].Value, out h) && w >= 2 && h >= 2;
+               int.TryParse(m.Groups[2].Value, out h) && w >= Picker.MinSide && h >= Picker.MinSide;
     }
 
     /// <summary>

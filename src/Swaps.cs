@@ -285,13 +285,12 @@ internal static class Swaps
                 List<KeyValuePair<Vector2Int, BuildingPreset>> eats = placed.Where(delegate (KeyValuePair<Vector2Int, BuildingPreset> kv)
                     { return !Edge(kv.Key) && IsEatery(kv.Value); }).ToList();
                 int eatLeft = 0;
-                // Each pair is counted once, because k always runs past i; 3 here is the same
-                // value as EateryGap. Example: eateries at (2,2) and (4,3) are 2 apart and count
-                // as a pair.
+                // Each pair is counted once, because k always runs past i. Example: eateries at
+                // (2,2) and (4,3) are 2 apart and count as a pair.
                 for (int i = 0; i < eats.Count; i++) for (int k = i + 1; k < eats.Count; k++)
-                        if (Math.Max(Math.Abs(eats[i].Key.x - eats[k].Key.x), Math.Abs(eats[i].Key.y - eats[k].Key.y)) < 3) eatLeft++;
+                        if (Math.Max(Math.Abs(eats[i].Key.x - eats[k].Key.x), Math.Abs(eats[i].Key.y - eats[k].Key.y)) < EateryGap) eatLeft++;
                 Plugin.Find("[EATERY] chosen tiles: " + string.Join(", ", eats.Select(delegate (KeyValuePair<Vector2Int, BuildingPreset> kv)
-                    { return kv.Value.name + " " + kv.Key.x + "," + kv.Key.y; })) + "; " + eateryMoved + " moved, " + eateryKept + " kept, " + eatLeft + " pairs still closer than " + 3);
+                    { return kv.Value.name + " " + kv.Key.x + "," + kv.Key.y; })) + "; " + eateryMoved + " moved, " + eateryKept + " kept, " + eatLeft + " pairs still closer than " + EateryGap);
                 // Types below their minimum, counted by name; several presets sharing a name are
                 // grouped into one entry.
                 List<string> eatShort = pool.Where(delegate (BuildingPreset b) { return IsEatery(b) && ByName(b.name) < b.minimum; })
@@ -321,7 +320,7 @@ internal static class Swaps
                 }
                 // The result passes when at least one eatery was moved, or when no close pair is
                 // left.
-                Results.Add("Eatery spread", eateryMoved > 0 || eatLeft == 0, eats.Count + " eateries, " + eateryMoved + " moved apart, " + eatLeft + " pairs closer than " + 3 + " tiles");
+                Results.Add("Eatery spread", eateryMoved > 0 || eatLeft == 0, eats.Count + " eateries, " + eateryMoved + " moved apart, " + eatLeft + " pairs closer than " + EateryGap + " tiles");
             }
         }
         catch (Exception e) { Plugin.Find("[EATERY] report failed: " + e.Message); }
