@@ -114,10 +114,10 @@ internal static class AllTypes
         foreach (var b in built)
             if (b != null)
                 counts[b.name] = counts.TryGetValue(b.name, out int c) ? c + 1 : 1;
-        var have1 = types.Where(counts.ContainsKey).ToList();
+        var placed = types.Where(counts.ContainsKey).ToList();
         var missing = types.Where(t => !counts.ContainsKey(t)).ToList();
         var extra = counts.Keys.Where(k => !types.Contains(k)).OrderBy(x => x).ToList();
-        Plugin.Find($"At least one of each: {have1.Count} of {types.Count} types placed: {string.Join(", ", have1.Select(h => counts[h] > 1 ? $"{h} x{counts[h]}" : h))}");
+        Plugin.Find($"At least one of each: {placed.Count} of {types.Count} types placed: {string.Join(", ", placed.Select(h => counts[h] > 1 ? $"{h} x{counts[h]}" : h))}");
         if (missing.Count > 0)
             Plugin.Find($"[ONEEACH] skipped for lack of space or no allowed tile ({missing.Count}): {string.Join(", ", missing)}");
         if (extra.Count > 0)
@@ -127,6 +127,6 @@ internal static class AllTypes
         var own = types.Where(t => t.StartsWith("cb_")).ToList();
         Plugin.Find($"At least one of each: {own.Count} Own Buildings types in the pick list: {string.Join(", ", own)}");
         // The result counts as a success when at least one type was placed.
-        Results.Add("At least one of each", have1.Count > 0, $"{have1.Count} of {types.Count} types placed, {missing.Count} missing");
+        Results.Add("At least one of each", placed.Count > 0, $"{placed.Count} of {types.Count} types placed, {missing.Count} missing");
     }
 }

@@ -174,7 +174,6 @@ internal static class ButtonStrip
             // A row that already has a ToggleStrip is left unchanged, so calling this twice makes
             // no second strip.
             if (row.transform.Find("ToggleStrip") != null) return;
-            var template = t.onButton.GetComponent<RectTransform>();
             var holder = new GameObject("ToggleStrip");
             holder.transform.SetParent(row.transform, false);
             var holderRt = holder.AddComponent<RectTransform>();
@@ -189,10 +188,10 @@ internal static class ButtonStrip
                 int k = i;
                 var b = RowLayout.CloneButton(buttonTpl, holder.transform, "Pick" + k, labels[i]);
                 RowLayout.Slot(b.GetComponent<RectTransform>(), k, 2, 1);
-                var bc2 = b.GetComponent<ButtonController>();
-                try { if (bc2 != null) bc2.SetInteractable(true); } catch { }
+                var bc = b.GetComponent<ButtonController>();
+                try { if (bc != null) bc.SetInteractable(true); } catch { }
                 texts[k] = b.GetComponentInChildren<TextMeshProUGUI>(true);
-                var btn = bc2 != null ? bc2.button : b.GetComponent<Button>();
+                var btn = bc != null ? bc.button : b.GetComponent<Button>();
                 if (btn == null) continue;
                 btn.onClick = new Button.ButtonClickedEvent();
                 btn.interactable = true;

@@ -132,10 +132,9 @@ namespace SoDCityDensity
             foreach (var v in UnityEngine.Object.FindObjectsOfType<Volume>())
             {
                 if (v == null || !v.isActiveAndEnabled) continue;
-                var vol = v;
                 float oldw = v.weight;
                 steps.Add(new Step { Name = "volume '" + v.name + "' weight 0",
-                    On = () => vol.weight = 0f, Off = () => vol.weight = oldw });
+                    On = () => v.weight = 0f, Off = () => v.weight = oldw });
                 // Reading profile when no instance exists would make a new one, so the shared
                 // profile is read instead in that case.
                 var prof = v.HasInstantiatedProfile() ? v.profile : v.sharedProfile;
@@ -145,24 +144,22 @@ namespace SoDCityDensity
                 {
                     var c = comps.Current;
                     if (c == null || !c.active) continue;
-                    var cc = c;
                     // The il2cpp type name is the name matched against the suspect list below.
                     string type = c.GetIl2CppType().Name;
                     // The fog's volumetric light and its colour are each tried on their own.
                     var fog = c.TryCast<Fog>();
                     if (fog != null)
                     {
-                        var f = fog;
                         // Override sets both the flag and the value, so Off puts back both
                         // captured values exactly rather than just clearing the override.
                         bool ov0 = fog.enableVolumetricFog.overrideState; bool v0 = fog.enableVolumetricFog.value;
                         steps.Add(new Step { Name = "'" + prof.name + "' fog volumetric off",
-                            On = () => f.enableVolumetricFog.Override(false),
-                            Off = () => { f.enableVolumetricFog.value = v0; f.enableVolumetricFog.overrideState = ov0; } });
+                            On = () => fog.enableVolumetricFog.Override(false),
+                            Off = () => { fog.enableVolumetricFog.value = v0; fog.enableVolumetricFog.overrideState = ov0; } });
                         bool ao0 = fog.albedo.overrideState; var col0 = fog.albedo.value;
                         steps.Add(new Step { Name = "'" + prof.name + "' fog albedo grey (play value)",
-                            On = () => f.albedo.Override(new Color(0.944f, 0.925f, 0.926f, 1f)),
-                            Off = () => { f.albedo.value = col0; f.albedo.overrideState = ao0; } });
+                            On = () => fog.albedo.Override(new Color(0.944f, 0.925f, 0.926f, 1f)),
+                            Off = () => { fog.albedo.value = col0; fog.albedo.overrideState = ao0; } });
                     }
                     // Components active but not in this list, and not fog, get no off step.
                     bool suspect = type.EndsWith("MidtonesHighlights") || type is "Bloom" or "DepthOfField"
@@ -171,7 +168,7 @@ namespace SoDCityDensity
                     // Only active components get this far, so setting active back to true restores
                     // their earlier state.
                     steps.Add(new Step { Name = "'" + prof.name + "' " + type + " off",
-                        On = () => { cc.active = false; }, Off = () => { cc.active = true; } });
+                        On = () => { c.active = false; }, Off = () => { c.active = true; } });
                 }
             }
         }

@@ -47,13 +47,12 @@ internal static class Pad
             if (!dead && !key) return;
 
             Selectable best = null;
-            Transform bestRoot = root;
             // The first match in FindObjectsOfType's order is taken, not the nearest or the
             // topmost one.
             foreach (Selectable s in UnityEngine.Object.FindObjectsOfType<Selectable>())
             {
                 if (s == null || !s.isActiveAndEnabled || !s.interactable
-                    || s.transform.root.Pointer != bestRoot.Pointer || s.navigation.mode == Navigation.Mode.None) continue;
+                    || s.transform.root.Pointer != root.Pointer || s.navigation.mode == Navigation.Mode.None) continue;
                 best = s;
                 break;
             }

@@ -134,12 +134,12 @@ internal static class Population
                 int added = Crowd(cd, beds, expected);
                 if (added > 0)
                 {
-                    int beds2 = beds + added;
+                    int totalBeds = beds + added;
                     // Example: 200 beds at 1.5 expect 294. With 108 beds added, mult becomes 300 /
                     // 308, so the expected count stays 294 on the larger bed total.
-                    mult = (expected + 6f) / beds2; // keep the intended size exactly
-                    crowdNote += $", {added} bed places added to existing homes (crowded flats, {beds2} in all)";
-                    beds = beds2;
+                    mult = (expected + 6f) / totalBeds; // keep the intended size exactly
+                    crowdNote += $", {added} bed places added to existing homes (crowded flats, {totalBeds} in all)";
+                    beds = totalBeds;
                 }
             }
             cd.populationMultiplier = mult;
@@ -157,11 +157,11 @@ internal static class Population
             CityData cd = CityData.Instance;
             if (cd == null || cd.citizenDirectory == null) return;
             int n = cd.citizenDirectory.Count;
-            int homeless = cd.homelessDirectory?.Count ?? 0, lost = 0, homed = 0, dangling = 0, peakCrowd = 0, big = 0;
+            int homeless = cd.homelessDirectory?.Count ?? 0, jobless = 0, homed = 0, dangling = 0, peakCrowd = 0, big = 0;
             foreach (Citizen c in cd.citizenDirectory)
             {
                 if (c == null) continue;
-                if (c.job == null || c.job.employer == null) lost++;
+                if (c.job == null || c.job.employer == null) jobless++;
                 NewAddress addr = c.home;
                 if (addr == null) continue;
                 homed++;
@@ -185,7 +185,7 @@ internal static class Population
                 foreach (Occupation o in cd.jobsDirectory) if (o != null && o.employee != null) filled++;
             int compCount = cd.companyDirectory?.Count ?? 0;
             Plugin.Find($"census {when}: {n} people ({(insideTiles > 0 ? (float)n / insideTiles : 0f):0.0} per tile), "
-                + $"{homeless} homeless, {lost} without a job, "
+                + $"{homeless} homeless, {jobless} without a job, "
                 + $"{residences} homes, {jobs} jobs ({filled} filled, {jobs - filled} empty) at {compCount} companies, population setting {Plugin.PopulationLevel.Value}, "
                 + $"multiplier {cd.populationMultiplier:0.###}");
             Plugin.Find($"residents {when}: {homed} people have a home, {dangling} of them missing from their home's resident list, "

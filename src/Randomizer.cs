@@ -47,12 +47,12 @@ internal static class Randomizer
         {
             // If the panel object was collected, the wait is dropped without generating.
             if (panel == null || panel.WasCollected) { armedAt = -1f; return; }
-            int n2 = Buildings();
+            int left = Buildings();
             // After ten rechecks, about five seconds, generation goes ahead even if buildings are
             // still listed.
-            if (n2 > 0 && tries < 10) { tries++; armedAt = UnityEngine.Time.unscaledTime + 0.5f; return; }
+            if (left > 0 && tries < 10) { tries++; armedAt = UnityEngine.Time.unscaledTime + 0.5f; return; }
             armedAt = -1f;
-            Plugin.Find("Randomize Buildings: generating again" + (n2 > 0 ? $" ({n2} buildings still listed)" : ""));
+            Plugin.Find("Randomize Buildings: generating again" + (left > 0 ? $" ({left} buildings still listed)" : ""));
             panel.OnGenerateBuildingsButton();
         }
         catch (Exception e) { armedAt = -1f; Plugin.Find("Randomize Buildings: generate failed: " + e.GetType().Name + " " + e.Message); }

@@ -153,8 +153,7 @@ namespace SoDCityDensity
                     note = d;
                     if (d.StartsWith("working")) working++; else noEffect++;
                 }
-                else if (details.FirstOrDefault(kv => kv.Key.StartsWith(key, StringComparison.OrdinalIgnoreCase)).Key is string sk
-                         && sk != null)
+                else if (details.FirstOrDefault(kv => kv.Key.StartsWith(key, StringComparison.OrdinalIgnoreCase)).Key is string sk)
                 {
                     // Fallback when there is no exact key: the first stored name that begins with
                     // the key is used. For example, the key "Plaza swap" would match a longer

@@ -192,8 +192,7 @@ internal static class DensityPass
         var list = new List<BuildingPreset>();
         // FindObjectsOfTypeAll returns loaded presets whether or not they are placed. Boundary and
         // corner pieces are skipped, and the rest are sorted by name.
-        Il2CppArrayBase<UnityEngine.Object> asm = Resources.FindObjectsOfTypeAll(Il2CppType.Of<BuildingPreset>());
-        foreach (var o in asm)
+        foreach (var o in Resources.FindObjectsOfTypeAll(Il2CppType.Of<BuildingPreset>()))
         {
             BuildingPreset p = o.TryCast<BuildingPreset>();
             if (p != null && !p.boundary && !p.boundaryCorner) list.Add(p);

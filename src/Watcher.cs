@@ -52,16 +52,16 @@ public class Watcher(nint ptr) : MonoBehaviour(ptr)
             // Returning here skips Reset, so the tally is tried again on a later tick. A failure
             // goes to the catch and then to Reset, so it is not tried again.
             if (cc.loadState <= CityConstructor.LoadState.waitForPreFinalized) return; // still working
-            var tiles = new Dictionary<string, int>(); int placed = 0;
+            var perPreset = new Dictionary<string, int>(); int placed = 0;
             if (cb != null && cb.buildingDirectory != null)
                 foreach (NewBuilding bld in cb.buildingDirectory)
                 {
                     if (bld == null || bld.preset == null || bld.preset.boundary || bld.preset.boundaryCorner) continue;
-                    tiles.TryGetValue(bld.preset.name, out int c);
-                    tiles[bld.preset.name] = c + 1; placed++;
+                    perPreset.TryGetValue(bld.preset.name, out int c);
+                    perPreset[bld.preset.name] = c + 1; placed++;
                 }
             // Names are sorted by count, highest first, with ties in alphabetical order.
-            Plugin.Find($"buildings in {w}x{h}: {placed} ({string.Join(", ", tiles.OrderByDescending(k => k.Value).ThenBy(k => k.Key).Select(k => k.Key + " " + k.Value))})");
+            Plugin.Find($"buildings in {w}x{h}: {placed} ({string.Join(", ", perPreset.OrderByDescending(k => k.Value).ThenBy(k => k.Key).Select(k => k.Key + " " + k.Value))})");
             if (cb != null && cb.buildingDirectory != null)
             {
                 var bl = new List<NewBuilding>();
