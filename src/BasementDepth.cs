@@ -281,7 +281,7 @@ public class BasementView : MonoBehaviour
         var seaMat = cc != null ? cc.seaMaterial : null;
         float seaY = sea.bounds.max.y;
         var water = cc != null ? cc.basementWaterTransform : null;
-        var drawn = new List<string> { $"sea surface top {seaY:0.#}, player at {at.x:0},{at.y:0.#},{at.z:0}" };
+        var hiddenLog = new List<string> { $"sea surface top {seaY:0.#}, player at {at.x:0},{at.y:0.#},{at.z:0}" };
         var kept = new List<string>();
         foreach (var r in FindObjectsOfType<Renderer>())
         {
@@ -316,12 +316,12 @@ public class BasementView : MonoBehaviour
                     string path = par != null ? (par.parent != null ? par.parent.name + "/" : "") + par.name + "/" : "";
                     // The log is capped at 40 hidden parts, but every matching renderer is still
                     // hidden.
-                    if (drawn.Count < 40)
-                        drawn.Add($"{path}{r.name} [{why}] ({mn}, y {b.min.y:0.#} to {b.max.y:0.#}, size {b.size.x:0}x{b.size.z:0}, centre {b.center.x:0},{b.center.z:0}, {(r.enabled && r.gameObject.activeInHierarchy ? "drawn" : "off")})");
+                    if (hiddenLog.Count < 40)
+                        hiddenLog.Add($"{path}{r.name} [{why}] ({mn}, y {b.min.y:0.#} to {b.max.y:0.#}, size {b.size.x:0}x{b.size.z:0}, centre {b.center.x:0},{b.center.z:0}, {(r.enabled && r.gameObject.activeInHierarchy ? "drawn" : "off")})");
                 }
             }
         }
-        Plugin.Find($"sea parts hidden in basements ({parts.Count}): " + string.Join("; ", drawn));
+        Plugin.Find($"sea parts hidden in basements ({parts.Count}): " + string.Join("; ", hiddenLog));
         Plugin.Find("large parts at sea height kept because they belong to a building: " + (kept.Count == 0 ? "none" : string.Join("; ", kept)));
         LogVolumes();
     }

@@ -289,7 +289,7 @@ namespace SoDCityDensity
             foreach (var l in lines) l.SetActive(on);
             // On: the panel is widened, so the notes open on their right instead of running under the rows.
             // Off: back to the game's own width.
-            panels.RemoveAll(p => !Alive(p.Item1));
+            panels.RemoveAll(p => !Alive(p.panel));
             // For example, a panel first registered 600 wide becomes 600 + 412 = 1012 while help
             // is on. Its height is left unchanged.
             foreach (var (panel, baseWidth) in panels) panel.sizeDelta = new Vector2(baseWidth + (on ? Width + 12f : 0f), panel.sizeDelta.y);

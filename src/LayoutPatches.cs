@@ -180,7 +180,7 @@ internal static class LeftPanel
                 first ??= s;
                 // Each linked control's pointer is taken out of CityOptions.wanted, and a failure
                 // there is ignored.
-                Options_wanted_clear(s);
+                ForgetWanted(s);
             }
             var es = UnityEngine.EventSystems.EventSystem.current;
             if (es != null && first != null) es.SetSelectedGameObject(first.gameObject);
@@ -246,7 +246,7 @@ internal static class LeftPanel
         else RowLayout.Span(rt, x0, x1, 0.08f, 0.92f);
     }
 
-    private static void Options_wanted_clear(UnityEngine.UI.Selectable s)
+    private static void ForgetWanted(UnityEngine.UI.Selectable s)
     {
         try { CityOptions.wanted.Remove(s.Pointer); } catch { }
     }

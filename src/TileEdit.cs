@@ -354,7 +354,7 @@ namespace SoDCityDensity
             int index = row.transform.GetSiblingIndex();
             string before = index > 0 ? parent.GetChild(index - 1).name : "-";
             string after = index + 1 < parent.childCount ? parent.GetChild(index + 1).name : "-";
-            Plugin.Find("City Editor tile row " + why + ": row " + eo(row.transform) + " between '" + before + "' and '" + after + "'; Land button " + eo(lBtn) + ", Density button " + eo(dBtn));
+            Plugin.Find("City Editor tile row " + why + ": row " + Describe(row.transform) + " between '" + before + "' and '" + after + "'; Land button " + Describe(lBtn) + ", Density button " + Describe(dBtn));
         }
 
         internal static void Show(CityTile tile)
@@ -438,7 +438,7 @@ namespace SoDCityDensity
         /// Log text with the component's world position and rect size, or "?" when there is no
         /// component or RectTransform.
         /// </summary>
-        internal static string eo(Component c)
+        internal static string Describe(Component c)
         {
             var rect = c != null ? c.GetComponent<RectTransform>() : null;
             if (rect == null) return "?";
