@@ -157,13 +157,13 @@ namespace SoDCityDensity
                 // Needs at least two buttons above the new row and both of its own buttons.
                 // Otherwise the navigation is left unchanged.
                 if (top.Length < 2 || modeBtn?.button == null || actBtn?.button == null) return;
-                var preset = top[0].button;
-                var move = top[1].button;
+                var firstUpper = top[0].button;
+                var secondUpper = top[1].button;
                 var pick = modeBtn.button;
                 var act = actBtn.button;
-                if (preset == null || move == null) return;
-                var navA = preset.navigation;
-                var navB = move.navigation;
+                if (firstUpper == null || secondUpper == null) return;
+                var navA = firstUpper.navigation;
+                var navB = secondUpper.navigation;
                 if (navA.mode != Navigation.Mode.Explicit)
                 {
                     // If the menu never wired those, don't detach them
@@ -174,14 +174,14 @@ namespace SoDCityDensity
                 // The pick button goes up to the first upper button and right to the act button.
                 // The act button goes up to the second upper button and left to pick. Both take
                 // over the down targets the upper buttons had.
-                pick.navigation = new Navigation { mode = Navigation.Mode.Explicit, selectOnUp = preset, selectOnDown = navA.selectOnDown, selectOnRight = act };
-                act.navigation = new Navigation { mode = Navigation.Mode.Explicit, selectOnUp = move, selectOnDown = navB.selectOnDown ?? navA.selectOnDown, selectOnLeft = pick };
+                pick.navigation = new Navigation { mode = Navigation.Mode.Explicit, selectOnUp = firstUpper, selectOnDown = navA.selectOnDown, selectOnRight = act };
+                act.navigation = new Navigation { mode = Navigation.Mode.Explicit, selectOnUp = secondUpper, selectOnDown = navB.selectOnDown ?? navA.selectOnDown, selectOnLeft = pick };
                 // Navigation is a struct, so each changed copy has to be written back to its
                 // Selectable.
                 navA.selectOnDown = pick;
-                preset.navigation = navA;
+                firstUpper.navigation = navA;
                 navB.selectOnDown = act;
-                move.navigation = navB;
+                secondUpper.navigation = navB;
             }
             catch (Exception ex) { Plugin.Find("City Editor building look links: " + ex.GetType().Name + " " + ex.Message); }
         }

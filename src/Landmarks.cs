@@ -58,9 +58,9 @@ namespace SoDCityDensity
                 }
                 echelons.Clear();
                 List<string> moved = new List<string>();
-                foreach (var o2 in Resources.FindObjectsOfTypeAll(Il2CppType.Of<BuildingPreset>()))
+                foreach (var o in Resources.FindObjectsOfTypeAll(Il2CppType.Of<BuildingPreset>()))
                 {
-                    var b = o2.TryCast<BuildingPreset>();
+                    var b = o.TryCast<BuildingPreset>();
                     if (b == null || !b.buildingFeaturesEchelonFloors) continue;
                     int total = 0;
                     if (b.floorLayouts != null)
@@ -156,9 +156,9 @@ namespace SoDCityDensity
         {
             // A null setting is treated like a blank one.
             string over = Plugin.LayoutSeed.Value?.Trim() ?? "";
-            string base_ = CityData.Instance != null ? (CityData.Instance.seed ?? "") : "";
+            string citySeed = CityData.Instance != null ? (CityData.Instance.seed ?? "") : "";
             // For example, a setting of "abc" and a city seed of "xyz" give "abc|xyz".
-            return over.Length == 0 ? base_ : over + "|" + base_;
+            return over.Length == 0 ? citySeed : over + "|" + citySeed;
         }
 
         /// <summary>
@@ -206,30 +206,30 @@ namespace SoDCityDensity
                     int y0 = entries.Min(kv => kv.Key.y), y1 = entries.Max(kv => kv.Key.y);
                     bool Edge(Vector2Int c) { return c.x == x0 || c.x == x1 || c.y == y0 || c.y == y1; }
                     // The tiles on the bounding box's edge are appended after the ordered inner ones.
-                    var on = entries.Where(kv => !Edge(kv.Key)).ToList();
-                    var off = entries.Where(kv => Edge(kv.Key)).ToList();
+                    var inner = entries.Where(kv => !Edge(kv.Key)).ToList();
+                    var edgeTiles = entries.Where(kv => Edge(kv.Key)).ToList();
                     // minD[k] holds the squared distance from inner tile k to the nearest tile
                     // placed so far.
-                    var minD = new float[on.Count]; for (int k = 0; k < minD.Length; k++) minD[k] = float.MaxValue;
+                    var minD = new float[inner.Count]; for (int k = 0; k < minD.Length; k++) minD[k] = float.MaxValue;
                     // Start at the inner tile nearest the mean of all tiles.
                     int start = 0; float bd = float.MaxValue;
                     // On a 5x5 grid with coordinates 0 to 4, the inner tiles are the 3x3 block 1
                     // to 3, the mean is 2,2, and tile 2,2 starts the order.
-                    for (int k = 0; k < on.Count; k++) { float d = d2(on[k].Key, cx, cy); if (d < bd) { bd = d; start = k; } }
-                    var placed = new bool[on.Count];
+                    for (int k = 0; k < inner.Count; k++) { float d = d2(inner[k].Key, cx, cy); if (d < bd) { bd = d; start = k; } }
+                    var placed = new bool[inner.Count];
                     int cur = start;
                     ordered = new List<KeyValuePair<Vector2Int, CityTile>>();
-                    for (int step = 0; step < on.Count; step++)
+                    for (int step = 0; step < inner.Count; step++)
                     {
-                        placed[cur] = true; ordered.Add(on[cur]);
+                        placed[cur] = true; ordered.Add(inner[cur]);
                         int next = -1; float best = -1;
-                        for (int k = 0; k < on.Count; k++)
+                        for (int k = 0; k < inner.Count; k++)
                         {
                             if (placed[k]) continue;
                             // Only the just-placed tile can lower minD, so each step costs one
                             // pass over the inner tiles and the whole ordering is quadratic in
                             // their count.
-                            float dd = Vector2Int.Distance(on[k].Key, on[cur].Key); dd *= dd;
+                            float dd = Vector2Int.Distance(inner[k].Key, inner[cur].Key); dd *= dd;
                             if (dd < minD[k]) minD[k] = dd;
                             // The strict comparison picks the first tile in the game's order on
                             // ties; after 2,2 on the 5x5 grid, the first inner corner found is
@@ -240,7 +240,7 @@ namespace SoDCityDensity
                         if (next < 0) break;
                         cur = next;
                     }
-                    ordered.AddRange(off);   // the edge tiles, last
+                    ordered.AddRange(edgeTiles);   // the edge tiles, last
                 }
                 else  // Centre
                 {
@@ -387,7 +387,7 @@ namespace SoDCityDensity
         {
             try
             {
-                int rr = 0, ff = 0;
+                int offices = 0, companies = 0;
                 // A preset counts as a city hall office if any building it is limited to is a hall
                 // type, or if its company's name contains "CityHall" in any case.
                 foreach (var o in Resources.FindObjectsOfTypeAll(Il2CppType.Of<AddressPreset>()))
@@ -406,7 +406,7 @@ namespace SoDCityDensity
                     {
                         rooms.Add(new ValueTuple<AddressPreset, int>(p, p.maxInstances));
                         p.maxInstances = halls;
-                        rr++;
+                        offices++;
                     }
                     var co = p.company;
                     // Several office presets can share a company, so the company's native Pointer
@@ -415,10 +415,10 @@ namespace SoDCityDensity
                     {
                         firms.Add(new ValueTuple<CompanyPreset, int>(co, co.maximumNumber));
                         co.maximumNumber = halls;
-                        ff++;
+                        companies++;
                     }
                 }
-                Plugin.Find(string.Format("Extra City Halls: {0} city hall office types and {1} city hall companies now allow {2} per city, so every hall gets staff and items", rr, ff, halls));
+                Plugin.Find(string.Format("Extra City Halls: {0} city hall office types and {1} city hall companies now allow {2} per city, so every hall gets staff and items", offices, companies, halls));
             }
             catch (Exception e) { Plugin.Find("Extra City Halls offices failed, the game's values are kept: " + e.GetType().Name + " " + e.Message); }
         }

@@ -301,8 +301,8 @@ internal sealed class Picker
         int full = Estimate(tiles, 1f);
         // If even 100 people give a non-positive Installed, 0 is returned without searching.
         if (CityCost.Of(tiles, 100, full).Installed <= 0) return 0;
-        const int knob = 400000;
-        int lo = 0, hi = knob;
+        const int maxPeople = 400000;
+        int lo = 0, hi = maxPeople;
         while (lo < hi)
         {
             // Binary search for the largest Fine count in 0 to 400000. Rounding mid up
@@ -354,7 +354,7 @@ internal sealed class Picker
         // In the editor only the experimental warning is shown; the safe-size search runs only for
         // the new city menu.
         if (screen != "new city menu") return big;
-        (int side, int peopleSafe) = SafeSize();
+        (int side, _) = SafeSize();
         int safePeople = SafePeople(w * h);
         int people = Estimate(w * h);
         string suffix = big;

@@ -183,7 +183,7 @@ internal static class RowLayout
 	/// Rows to measure, each with its label and the frame it may be measured at. The value is -1
 	/// while the row waits to be seen shown.
 	/// </summary>
-	private static readonly List<(GameObject row, TextMeshProUGUI? label, int result)> pending = new();
+	private static readonly List<(GameObject row, TextMeshProUGUI? label, int frame)> pending = new();
 	/// <summary>
 	/// Button labels, with the text this mod set and their path for the log. Guard restores or
 	/// updates these.
@@ -276,7 +276,7 @@ internal static class RowLayout
 		// Backwards, so removed entries do not shift the ones still to visit.
 		for (var index = pending.Count - 1; index >= 0; index--)
 		{
-			var (row, label, result) = pending[index];
+			var (row, label, frame) = pending[index];
 			if (row == null || row.WasCollected)
 			{
 				pending.RemoveAt (index);
@@ -287,14 +287,14 @@ internal static class RowLayout
 			if (!row.activeInHierarchy)
 			{
 				// Closed: hold off until the next open
-				if (result >= 0) pending[index] = (row, label, -1);
+				if (frame >= 0) pending[index] = (row, label, -1);
 			}
-			else if (result < 0)
+			else if (frame < 0)
 			{
 				// Just shown: wait one frame for the layout
 				pending[index] = (row, label, Time.frameCount + 1);
 			}
-			else if (Time.frameCount >= result)
+			else if (Time.frameCount >= frame)
 			{
 				try
 				{
@@ -406,25 +406,25 @@ internal static class RowLayout
 		{
 			// The title's box and every control's box are taken in the row's own space, so nesting
 			// and scale between them do not matter.
-			var more = Bounds (row_rect, rect);
-			var edge = more.xMax;
+			var titleBox = Bounds (row_rect, rect);
+			var edge = titleBox.xMax;
 			foreach (var (other, _) in controls)
 			{
 				if (other == null) continue;
-				var its = Bounds (row_rect, other);
+				var controlBox = Bounds (row_rect, other);
 				// A control counts when it has width, extends right of the title's left edge and
 				// overlaps it vertically. The title then ends 6 units left of that control.
-				if (its.width > 0
-					&& its.xMax > more.xMin && its.yMin < more.yMax && its.yMax > more.yMin)
+				if (controlBox.width > 0
+					&& controlBox.xMax > titleBox.xMin && controlBox.yMin < titleBox.yMax && controlBox.yMax > titleBox.yMin)
 				{
-					edge = System.Math.Min (edge, its.xMin - 6f);
+					edge = System.Math.Min (edge, controlBox.xMin - 6f);
 				}
 			}
 			// Never further left than the title's own left edge.
-			edge = System.Math.Max (more.xMin, edge);
+			edge = System.Math.Max (titleBox.xMin, edge);
 			// Only changed when the end moves in by more than 0.01, so a title already clear of
 			// every control keeps its anchors.
-			if (edge < more.xMax - 0.01f)
+			if (edge < titleBox.xMax - 0.01f)
 			{
 				// Example: a row with xMin -200 and width 400, and an edge at 40, gives stretch
 				// 0.6. offsetMax.x becomes 240 - 0.6*400 = 0, so the edge lands at 40. If the left
