@@ -106,10 +106,8 @@ static class ElevatorButtons
                     // a copy of the B2 button sits in the same place and behaves the same
                     b = UnityEngine.Object.Instantiate(proto.gameObject, panel, false);
                     b.name = name;
-                    // The listener captures these per-button copies, so each button presses its
-                    // own floor; the CD_B4 button calls PressNumberButton(-4).
-                    int go = floor;
-                    ElevatorControlsController ctl = __instance;
+                    // The listener captures the loop's floor, a fresh one on each pass, so each
+                    // button presses its own floor; the CD_B4 button calls PressNumberButton(-4).
                     // replace the copied click handlers with one that presses this floor
                     foreach (UnityEngine.UI.Button ub in b.GetComponentsInChildren<UnityEngine.UI.Button>(true))
                     {
@@ -118,7 +116,7 @@ static class ElevatorButtons
                         ub.onClick = new UnityEngine.UI.Button.ButtonClickedEvent();
                         ub.onClick.AddListener((System.Action)(() =>
                         {
-                            try { ctl.PressNumberButton(go); }
+                            try { __instance.PressNumberButton(floor); }
                             catch (Exception e) { Plugin.Find("elevator button failed: " + e.Message); }
                         }));
                     }
@@ -228,7 +226,7 @@ static class Facing
         }
         UnityEngine.Vector3Int c = b.globalTileCoords;
         int best = int.MaxValue;
-        var past = new List<(StreetController s, int d)>();
+        var candidates = new List<(StreetController s, int d)>();
         foreach (NewTile t in set)
         {
             if (t == null || t.streetController == null)
@@ -248,13 +246,13 @@ static class Facing
             }
             // Every candidate is kept with its distance, because the nearest distance, best, is
             // known only after the loop.
-            past.Add((t.streetController, along));
+            candidates.Add((t.streetController, along));
             if (along < best)
             {
                 best = along;
             }
         }
-        if (past.Count == 0)
+        if (candidates.Count == 0)
         {
             return null;
         }
@@ -263,7 +261,7 @@ static class Facing
         // Only candidates at the smallest along distance are counted, grouped by native pointer so
         // that tiles of one street count together; on a tie the group met first in the tile set
         // wins, because a later group must beat most strictly.
-        foreach (System.Linq.IGrouping<IntPtr, (StreetController s, int d)> g in past.Where(p => p.d == best).GroupBy(p => p.s.Pointer))
+        foreach (System.Linq.IGrouping<IntPtr, (StreetController s, int d)> g in candidates.Where(p => p.d == best).GroupBy(p => p.s.Pointer))
         {
             int n = g.Count();
             if (n > most)
@@ -342,12 +340,11 @@ static class Facing
                 order.Sort((a, z) => (fdx[z] * x + fdy[z] * y).CompareTo(fdx[a] * x + fdy[a] * y));
                 int pick = -1;
                 StreetController street = null;
-                int got = 0;
                 // Takes the first direction in that order with a street beside it, so a building
                 // with no street on its centre side may end up facing away from the centre.
                 foreach (int p in order)
                 {
-                    street = StreetBeside(b, fdx[p], fdy[p], out got);
+                    street = StreetBeside(b, fdx[p], fdy[p], out _);
                     if (street != null)
                     {
                         pick = p;

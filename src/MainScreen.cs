@@ -168,16 +168,16 @@ namespace SoDCityDensity
                     int kk = k;
                     // With samePlace, button 0 takes the On button's place and button 1 the Off
                     // button's; without it, every button goes in the holder.
-                    ButtonController onSlot = samePlace ? (k == 0 ? tc.onButton : k == 1 ? tc.offButton : null) : null;
-                    Transform slot = onSlot != null ? onSlot.transform.parent : holder;
+                    ButtonController stockButton = samePlace ? (k == 0 ? tc.onButton : k == 1 ? tc.offButton : null) : null;
+                    Transform slot = stockButton != null ? stockButton.transform.parent : holder;
                     GameObject btn = RowLayout.CloneButton(src, slot, "Act" + k, labels[k]);
                     RectTransform r = btn.GetComponent<RectTransform>();
-                    if (onSlot != null)
+                    if (stockButton != null)
                     {
                         (btn.GetComponent<LayoutElement>() ?? btn.AddComponent<LayoutElement>()).ignoreLayout = true;
                         // The copy ignores layout and takes the stock button's rect, so it
                         // overlays the hidden original exactly.
-                        RowLayout.CopyRect(onSlot.GetComponent<RectTransform>(), r);
+                        RowLayout.CopyRect(stockButton.GetComponent<RectTransform>(), r);
                     }
                     else RowLayout.Slot(r, k, labels.Length, 1);
                     var button = btn.GetComponent<ButtonController>();
@@ -335,22 +335,22 @@ namespace SoDCityDensity
             if (ActionRow(tpl, parent, "PresetsRow", "", Presets, Apply, k => Plugin.Preset.Value == Presets[k], 0, 0.01f) != null) made++;
             // The template's Off button is the source for every small button; without it only the
             // preset row is built.
-            var srcRow = tpl.GetComponent<ToggleController>()?.offButton?.gameObject;
-            if (srcRow == null) return made;
+            var btnTpl = tpl.GetComponent<ToggleController>()?.offButton?.gameObject;
+            if (btnTpl == null) return made;
             // City size row: the game has a dropdown per axis; add - and + beside each.
             var wDrop = parent.Find("CityWidthDropdown");
             var hDrop = parent.Find("CityHeightDropdown");
             // - passes -1 and + passes +1 on the width axis; the height row does the same on the
             // second argument.
-            if (wDrop != null) Buttons(wDrop.gameObject, tpl, srcRow, new[] { "-", "+" }, 0.78f, 0.99f, k => { Picker.Nudge(k == 0 ? -1 : 1, 0); });
-            if (hDrop != null) Buttons(hDrop.gameObject, tpl, srcRow, new[] { "-", "+" }, 0.78f, 0.99f, k => { Picker.Nudge(0, k == 0 ? -1 : 1); });
+            if (wDrop != null) Buttons(wDrop.gameObject, tpl, btnTpl, new[] { "-", "+" }, 0.78f, 0.99f, k => { Picker.Nudge(k == 0 ? -1 : 1, 0); });
+            if (hDrop != null) Buttons(hDrop.gameObject, tpl, btnTpl, new[] { "-", "+" }, 0.78f, 0.99f, k => { Picker.Nudge(0, k == 0 ? -1 : 1); });
             // The row after the height dropdown gets a Fit to safe button, with its label moved aside to make room.
             var lastRow = hDrop != null && hDrop.GetSiblingIndex() + 1 < parent.childCount
                 ? parent.GetChild(hDrop.GetSiblingIndex() + 1) : null;
             if (lastRow != null)
             {
                 // Fit to safe fills the left part of that row, from 0.01 to 0.20 of its width.
-                Buttons(lastRow.gameObject, tpl, srcRow, new[] { "Fit to safe" }, 0.01f, 0.20f, _ => Picker.FitSafe());
+                Buttons(lastRow.gameObject, tpl, btnTpl, new[] { "Fit to safe" }, 0.01f, 0.20f, _ => Picker.FitSafe());
                 var sizeLabel = lastRow.Find("LabelText")?.GetComponent<RectTransform>();
                 // The label's left anchor moves to 0.21, just past the button's right edge, plus 6
                 // px so the text doesn't touch it.
@@ -411,9 +411,9 @@ namespace SoDCityDensity
         {
             // Steps are measured from the estimate at normal density for the current tiles, not
             // from the previous target, so pressing +100 twice gives the same value.
-            int tileAtMax = Population.Tiles();
-            int minimum = Picker.Estimate(tileAtMax, 0.05f);
-            int exactNormal = Picker.Estimate(tileAtMax, 1f);
+            int tiles = Population.Tiles();
+            int minimum = Picker.Estimate(tiles, 0.05f);
+            int exactNormal = Picker.Estimate(tiles, 1f);
             int[] delta = { 0, -500, -100, 100, 500 };
             if (i == 0) Plugin.TargetPeople.Value = 0;
             else

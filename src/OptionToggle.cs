@@ -219,7 +219,7 @@ internal sealed class OptionsPage
         float spacing = col.GetComponent<VerticalLayoutGroup>()?.spacing ?? 0;
 
         // Page one is the Open row.
-        float against = columnHeightBefore + rowHeight + spacing;
+        float page1 = columnHeightBefore + rowHeight + spacing;
 
         // Page two holds the Open row and up to one page of our rows.
         float page2 = (1 + Math.Min(ours.Count, PerPage)) * (rowHeight + spacing);
@@ -229,14 +229,14 @@ internal sealed class OptionsPage
 
         // The column grows to the taller page; in the example above max(544, 528) = 544, a growth
         // of 44 px.
-        float needed = Math.Max(against, page2);
+        float needed = Math.Max(page1, page2);
         Layout.GrowPx(col, needed - columnHeightBefore, $"{screen}, more options row");
 
-        Plugin.Find($"More City Options page ({screen}): {ours.Count} rows on {Pages} page(s), tallest {page2:0} px, page one {against:0} px");
+        Plugin.Find($"More City Options page ({screen}): {ours.Count} rows on {Pages} page(s), tallest {page2:0} px, page one {page1:0} px");
     }
 
     // The same as Build, but with a copy of a button row for Open instead of a toggle row.
-    internal void BuildButton(Transform col, ButtonController tileEdit, GameObject rowTemplate, int index,
+    internal void BuildButton(Transform col, ButtonController sourceButton, GameObject rowTemplate, int index,
                               float columnHeightBefore, System.Collections.Generic.List<GameObject> rows)
     {
         column = col;
@@ -246,7 +246,7 @@ internal sealed class OptionsPage
         ours.AddRange(rows);
 
         // A copy of the button's own row keeps only the button itself; the other buttons in it go.
-        Transform src = tileEdit.transform.parent;
+        Transform src = sourceButton.transform.parent;
         GameObject row;
         ButtonController obtn = null;
         // Pointer compares the native objects; when the button has its own parent row that row is
@@ -258,13 +258,13 @@ internal sealed class OptionsPage
             {
                 // The first button with the source button's name is kept; each other one is
                 // deactivated at once because Destroy only takes effect at the end of the frame.
-                if (obtn == null && b.gameObject.name == tileEdit.gameObject.name) obtn = b;
+                if (obtn == null && b.gameObject.name == sourceButton.gameObject.name) obtn = b;
                 else { b.gameObject.SetActive(false); UnityEngine.Object.Destroy(b.gameObject); }
             }
         }
         else
         {
-            row = RowLayout.Clone(tileEdit.gameObject, col, "MoreCityOptionsButtonRow", null);
+            row = RowLayout.Clone(sourceButton.gameObject, col, "MoreCityOptionsButtonRow", null);
             obtn = row.GetComponent<ButtonController>();
         }
         // The exception goes to the caller; nothing after this point has run.
@@ -328,8 +328,8 @@ internal sealed class OptionsPage
 
         // The column is grown by what the button row and its pages add.
         float rowHeight = rowTemplate.GetComponent<RectTransform>().rect.height;
-        LayoutElement tile = rowTemplate.GetComponent<LayoutElement>();
-        if (tile != null && tile.preferredHeight > 0) rowHeight = tile.preferredHeight;
+        LayoutElement le = rowTemplate.GetComponent<LayoutElement>();
+        if (le != null && le.preferredHeight > 0) rowHeight = le.preferredHeight;
         // The button row's own height, overridden by its preferred height when positive.
         float btnHeight = row.GetComponent<RectTransform>().rect.height;
         LayoutElement bLe = row.GetComponent<LayoutElement>();
@@ -343,7 +343,7 @@ internal sealed class OptionsPage
         float page2 = btnHeight + spacing + Math.Min(ours.Count, PerPage) * (rowHeight + spacing);
 
         // With a left panel our rows live there, so the column only needs page one.
-        if (MakeLeft(col, rowTemplate, tileEdit.gameObject, rowHeight))
+        if (MakeLeft(col, rowTemplate, sourceButton.gameObject, rowHeight))
         {
             closedText = "More City Options";
             page2 = 0;
@@ -352,30 +352,29 @@ internal sealed class OptionsPage
         float needed = Math.Max(page1, page2);
         Layout.GrowPx(col, needed - columnHeightBefore, $"{screen}, more options button");
 
-        RectTransform brt2 = obtn.GetComponent<RectTransform>();
-        Plugin.Find($"More City Options page ({screen}): button '{obtn.gameObject.name}' active {obtn.gameObject.activeInHierarchy}, size {(brt2 != null ? brt2.rect.size.ToString() : "?")}, row size {row.GetComponent<RectTransform>().rect.size}");
+        RectTransform btnRect = obtn.GetComponent<RectTransform>();
+        Plugin.Find($"More City Options page ({screen}): button '{obtn.gameObject.name}' active {obtn.gameObject.activeInHierarchy}, size {(btnRect != null ? btnRect.rect.size.ToString() : "?")}, row size {row.GetComponent<RectTransform>().rect.size}");
         Plugin.Find($"More City Options page ({screen}): button row copied from '{(src != null ? src.name : "?")}', {ours.Count} rows on page two ({page2:0} px), page one {page1:0} px");
     }
 
     private bool MakeLeft(Transform col, GameObject rowTemplate, GameObject buttonTpl, float rowH)
     {
         // The template's width is used when over 50 px, otherwise 560.
-        Rect r = rowTemplate.GetComponent<RectTransform>().rect;
-        float w = r.width;
+        float w = rowTemplate.GetComponent<RectTransform>().rect.width;
         left = LeftPanel.Make(col, "CityOptionsLeftPanel", w > 50 ? w : 560, rowH, ours.Count);
         // Without a panel our rows stay in the column, and the caller keeps its page-two height.
         if (left == null) return false;
-        foreach (GameObject r2 in ours)
+        foreach (GameObject row in ours)
         {
             // Reparented without keeping world position, then shown and fitted to the panel.
-            r2.transform.SetParent(left, false);
-            r2.transform.localScale = Vector3.one;
-            r2.SetActive(true);
-            LeftPanel.Fit(r2);
-            UiText.FitAll(r2);
-            ToggleController tg = r2.GetComponent<ToggleController>();
+            row.transform.SetParent(left, false);
+            row.transform.localScale = Vector3.one;
+            row.SetActive(true);
+            LeftPanel.Fit(row);
+            UiText.FitAll(row);
+            ToggleController tg = row.GetComponent<ToggleController>();
             if (tg != null) ButtonStrip.MakeToggle(tg, buttonTpl);
-            Help.Add(r2, null, Help.Width);
+            Help.Add(row, null, Help.Width);
         }
         // lastToggle is reset so the 0.25 s debounce in Toggle cannot swallow this close.
         Help.Panel(left, buttonTpl, () => { if (open) { lastToggle = -1f; Toggle(); } });
@@ -399,9 +398,9 @@ internal sealed class OptionsPage
         catch {}
 
         // Dropdowns whose choices fit get a strip of buttons, one per choice.
-        foreach (GameObject r2 in ours)
+        foreach (GameObject row in ours)
         {
-            DropdownController dc = r2.GetComponent<DropdownController>();
+            DropdownController dc = row.GetComponent<DropdownController>();
             if (dc == null) continue;
             string[] o = CityOptions.OptionsOf(dc);
             // Strips are made only when Fits accepts the choices; the getter falls back to the
