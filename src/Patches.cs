@@ -210,9 +210,7 @@ internal static class CityCost
         double file = (at100 * FileMbPerCitizen + extra * FileMbPerExtra) / 1024.0;
         double build = tiles * SecPerTile / 60.0;
         // Checked on every call, so the other plugin's config file is read again each time.
-        var (isFast, isSampled) = FasterLoading();
-        bool fast = isFast;
-        bool sampled = isSampled;
+        var (fast, sampled) = FasterLoading();
         // Zero or negative people give 0 lag. For 1418 people, twice 709, lag is 14 * 2^2.1 ≈ 60
         // s; with the plugin it is 0.65 of that, ≈ 39 s, and with sampling also 0.20 of that, ≈
         // 7.8 s.
@@ -609,11 +607,11 @@ internal static class CitySizeLabel
 [HarmonyPatch(typeof(MainMenuController), nameof(MainMenuController.SelectNewSave))]
 internal static class SaveSizeLabel
 {
+    private static readonly System.Text.RegularExpressions.Regex Share = new System.Text.RegularExpressions.Regex("\"cityShare\"\\s*:\\s*\"([^\"]+)\"");
     /// <summary>
     /// NameCity takes the last part in brackets at the end of the name, after a comma if there is
     /// one, so 'Save (Day 3, Harbor)' gives 'Harbor'.
     /// </summary>
-    private static readonly System.Text.RegularExpressions.Regex Share = new System.Text.RegularExpressions.Regex("\"cityShare\"\\s*:\\s*\"([^\"]+)\"");
     private static readonly System.Text.RegularExpressions.Regex NameCity = new System.Text.RegularExpressions.Regex(@"\((?:[^(),]*,\s*)?([^(),]+)\)\s*$");
     private static int logged;
 

@@ -10,7 +10,6 @@ using Il2CppInterop.Runtime.InteropTypes;
 using BepInEx.Unity.IL2CPP.Utils;
 using HarmonyLib;
 using System;
-using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using System.Runtime.CompilerServices;
 using UnityEngine;
