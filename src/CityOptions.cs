@@ -2,7 +2,7 @@
  * Clones the game's switch row and Size list row into the new-city panel, the city editor panel
  * and the load city panel, one row per city-generation setting, and ties each row to a plugin
  * setting. Attach and AttachEditor build the rows through BuildRows and hand most of them to an
- * options page; the Load City screen gets a single Flooded Basements switch placed by PlaceAbove.
+ * options page; the Load City screen gets a single Flooded Basements switch placed by PlaceBelow.
  * A row's object name is its key: Changed and ListPicked write a setting from a row through
  * SetToggle or the ListPicked switch, and Sync writes every row back from the settings through
  * GetToggle and GetList. PollLoadRow links the load row into controller navigation through
@@ -27,7 +27,7 @@ namespace SoDCityDensity;
 /// Extra option rows on the new city screen and in the city editor. The switches are clones
 /// of the game's CityEditorToggle row and the lists are clones of its Size list row, so they
 /// look and work like the game's own. The Load City panel gets its own cloned Flooded
-/// Basements row above the city list.
+/// Basements row below the city list.
 /// </summary>
 static class CityOptions
 {
@@ -214,7 +214,7 @@ static class CityOptions
     }
 
     // The Load City panel: its only switch is the greyed "flooded" one, off for every save,
-    // and no lists at all. A cloned switch row above the city list keeps the layout.
+    // and no lists at all. A cloned switch row below the city list keeps the layout.
     static void AttachLoad(MainMenuController menu, GameObject template)
     {
         // A failure here is logged on its own and leaves the new-city rows in place.
@@ -228,11 +228,11 @@ static class CityOptions
                 return;
             }
 
-            // Only the sibling order; PlaceAbove then sets the actual position and size.
+            // Only the sibling order; PlaceBelow then sets the actual position and size.
             int at = list.transform.GetSiblingIndex() + 1;
             floodLoadRow = Row(template, panel, "FloodedBasementsLoadToggle", "Flooded Basements",
                                Plugin.Flooded.Value, at);
-            PlaceAbove(floodLoadRow.GetComponent<RectTransform>(), list.GetComponent<RectTransform>(),
+            PlaceBelow(floodLoadRow.GetComponent<RectTransform>(), list.GetComponent<RectTransform>(),
                        template.GetComponent<RectTransform>());
             Plugin.Find("Flooded Basements row added to the load city screen");
         }
@@ -244,9 +244,9 @@ static class CityOptions
 
     // The row needs its own height (copying the city list's square box left it huge), keeps
     // the list's own anchors, which on that screen decide whether the list is in line with
-    // everything else, and fits in the room above the list. Where the list fills its panel
+    // everything else, and fits in the room below the list. Where the list fills its panel
     // the row fills it too, from y=0 upwards. A fixed-width list keeps its sides and gap.
-    static void PlaceAbove(RectTransform row, RectTransform list, RectTransform template)
+    static void PlaceBelow(RectTransform row, RectTransform list, RectTransform template)
     {
         // Falls back to 64 when the template has no measured height yet (1 or less).
         float h = template.rect.height > 1f ? template.rect.height : 64f;
@@ -531,13 +531,12 @@ static class CityOptions
             var panel_col = dd != null ? dd.transform.parent : null;
             if (dd == null || panel_col == null)
             { Plugin.Find("city editor options: size row not found"); return; }
-            var listTpl = dd.gameObject;
             int at = dd.transform.GetSiblingIndex() + 3;
             float h = panel_col.GetComponent<RectTransform>().rect.height;
             rowsAll.RemoveAll(r => r == null || r.WasCollected);
             // The Size row is both templates here, and the "Editor" suffix turns every switch into
             // a list.
-            var top = BuildRows(panel_col, listTpl, dd.gameObject, at, "Editor");
+            var top = BuildRows(panel_col, dd.gameObject, dd.gameObject, at, "Editor");
             // The Randomize Buildings button comes first.
             var rnd = RandomizeButton(panel, panel_col, at + top.Count);
             // It goes first in the list handed to the options page, although its sibling index
@@ -890,17 +889,17 @@ static class CityOptions
             // Works only on persistent listeners, those saved with the cloned row.
             var events = dc.dropdown?.onValueChanged;
             if (events == null) return;
-            var moved = new List<string>();
+            var switchedOff = new List<string>();
             for (int i = 0; i < events.GetPersistentEventCount(); i++)
             {
                 string m = events.GetPersistentMethodName(i);
                 if (m == "OnValueChange") continue;             // the game's own size change
                 // Switched off rather than removed; the method names are gathered for the log.
                 events.SetPersistentListenerState(i, UnityEngine.Events.UnityEventCallState.Off);
-                moved.Add(m);
+                switchedOff.Add(m);
             }
-            if (moved.Count > 0)
-                Plugin.Find($"{name}: switched off the copied size list's calls ({string.Join(", ", moved)})");
+            if (switchedOff.Count > 0)
+                Plugin.Find($"{name}: switched off the copied size list's calls ({string.Join(", ", switchedOff)})");
         }
         catch (Exception e)
         {
@@ -975,12 +974,12 @@ static class CityOptions
     static void SetToggle(string key, bool isOn)
     {
         // Keys not matched below write nothing.
-        string S = isOn ? "on" : "off";
+        string onOff = isOn ? "on" : "off";
         switch (key)
         {
             case "FloodedBasementsToggle":
                 Plugin.Flooded.Value = isOn;
-                Plugin.Find("Flooded Basements " + S);
+                Plugin.Find("Flooded Basements " + onOff);
                 // Only this switch takes effect at once. The reason given is "switch changed", so
                 // ApplyWater keeps the extra-basement shift last applied.
                 ApplyWater("switch changed");
@@ -990,75 +989,75 @@ static class CityOptions
                 // is called after it.
                 CreatorSkip.Set(isOn);
                 MainScreen.Lights();
-                Plugin.Find("Skip Character Creator " + S + " (character creator setting)");
+                Plugin.Find("Skip Character Creator " + onOff + " (character creator setting)");
                 break;
             case "AlleysToggle":
                 Plugin.Alleys.Value = isOn;
-                Plugin.Find("Alley Dead Ends " + S + " (new cities)");
+                Plugin.Find("Alley Dead Ends " + onOff + " (new cities)");
                 break;
             case "EchelonFloorsToggle":
                 Plugin.Echelons.Value = isOn;
-                Plugin.Find("Echelon Floors " + S + " (new cities)");
+                Plugin.Find("Echelon Floors " + onOff + " (new cities)");
                 break;
             case "CleanRichStreetsToggle":
                 Plugin.CleanRichStreets.Value = isOn;
-                Plugin.Find("Clean Rich Streets " + S + " (new cities)");
+                Plugin.Find("Clean Rich Streets " + onOff + " (new cities)");
                 break;
             case "WealthByAreaToggle":
                 Plugin.AreaWealth.Value = isOn;
-                Plugin.Find("Wealth by Area " + S + " (new cities)");
+                Plugin.Find("Wealth by Area " + onOff + " (new cities)");
                 break;
             case "HeightGradientToggle":
                 Plugin.HeightGradient.Value = isOn;
-                Plugin.Find("Height Gradient " + S + " (new cities)");
+                Plugin.Find("Height Gradient " + onOff + " (new cities)");
                 break;
             case "RichCentreToggle":
                 Plugin.RichCentre.Value = isOn;
-                Plugin.Find("Rich Centre " + S + " (new cities)");
+                Plugin.Find("Rich Centre " + onOff + " (new cities)");
                 break;
             case "CentralPlazaToggle":
                 Plugin.CentralPlaza.Value = isOn;
-                Plugin.Find("Central Plaza " + S + " (new cities)");
+                Plugin.Find("Central Plaza " + onOff + " (new cities)");
                 break;
             case "PlazaSwapToggle":
                 Plugin.PlazaSwap.Value = isOn;
-                Plugin.Find("Extra Parks to Plazas " + S + " (new cities)");
+                Plugin.Find("Extra Parks to Plazas " + onOff + " (new cities)");
                 break;
             case "PlazaSwapIndustryToggle":
                 Plugin.PlazaSwapIndustry.Value = isOn;
-                Plugin.Find("Plaza swap Mixed Industrial " + S);
+                Plugin.Find("Plaza swap Mixed Industrial " + onOff);
                 break;
             case "PlazaSwapTownhouseToggle":
                 Plugin.PlazaSwapTownhouse.Value = isOn;
-                Plugin.Find("Plaza swap Townhouses " + S);
+                Plugin.Find("Plaza swap Townhouses " + onOff);
                 break;
             case "SpreadSameToggle":
                 Plugin.SpreadSame.Value = isOn;
-                Plugin.Find("Spread Same Type " + S + " (new cities)");
+                Plugin.Find("Spread Same Type " + onOff + " (new cities)");
                 break;
             case "AllTypesToggle":
                 Plugin.AllTypes.Value = isOn;
-                Plugin.Find("At least one of each " + S + " (new cities)");
+                Plugin.Find("At least one of each " + onOff + " (new cities)");
                 break;
             case "NightlifeStreetToggle":
                 Plugin.NightlifeStreet.Value = isOn;
-                Plugin.Find("Night-life Street " + S + " (new cities)");
+                Plugin.Find("Night-life Street " + onOff + " (new cities)");
                 break;
             case "RandomBuildingsToggle":
                 Plugin.RandomBuildings.Value = isOn;
-                Plugin.Find("Random Buildings " + S + " (new cities and editor maps)");
+                Plugin.Find("Random Buildings " + onOff + " (new cities and editor maps)");
                 break;
             case "FaceCentreToggle":
                 Plugin.FaceCentre.Value = isOn;
-                Plugin.Find("Entrances Face Centre " + S + " (new cities)");
+                Plugin.Find("Entrances Face Centre " + onOff + " (new cities)");
                 break;
             case "VariedNeighboursToggle":
                 Plugin.VariedNeighbours.Value = isOn;
-                Plugin.Find("Varied Neighbours " + S + " (new cities)");
+                Plugin.Find("Varied Neighbours " + onOff + " (new cities)");
                 break;
             case "ExtraCityHallsToggle":
                 Plugin.ExtraCityHalls.Value = isOn;
-                Plugin.Find("Extra City Halls " + S + " (new cities)");
+                Plugin.Find("Extra City Halls " + onOff + " (new cities)");
                 break;
         }
     }

@@ -522,7 +522,7 @@ internal static class Swaps
         return use[(h & int.MaxValue) % use.Count];
     }
 
-    static IEnumerable<Vector2Int> Next(Vector2Int c)
+    static IEnumerable<Vector2Int> SideNeighbours(Vector2Int c)
     {
         yield return new Vector2Int(c.x + 1, c.y);
         yield return new Vector2Int(c.x - 1, c.y);
@@ -550,22 +550,21 @@ internal static class Swaps
             gameAsked.TryGetValue(preset.name, out a);
             gameAsked[preset.name] = a + 1;
         }
-        // The local plazaTile hides the field of the same name; Swaps.plazaTile is the field. On
-        // the plaza tile only the plaza step and OneHall can act.
-        bool plazaTile = Plugin.CentralPlaza.Value && c == Swaps.plazaTile;
+        // On the plaza tile only the plaza step and OneHall can act.
+        bool onPlaza = Plugin.CentralPlaza.Value && c == plazaTile;
         bool keep = Plugin.LandmarkMode.Value == "Centre" && Protected(preset);
         // the random roll and the height ladder: a type the city still
         // needs is only swapped for another needed type, and protected
         // buildings stay when the landmarks go to the centre
-        if ((Plugin.RandomBuildings.Value || Plugin.HeightGradient.Value) && !keep && !plazaTile)
+        if ((Plugin.RandomBuildings.Value || Plugin.HeightGradient.Value) && !keep && !onPlaza)
         {
             // The roll keeps the need status of the game's pick: if the game picked a type still
             // below its minimum, only types still below theirs are candidates, and likewise for
             // types that have met theirs.
             bool need = Missing(preset);
-            List<BuildingPreset> croll = pool.Where(delegate (BuildingPreset b) { return (Missing(b) == need) && Allowed(b, tile)
+            List<BuildingPreset> rollCandidates = pool.Where(delegate (BuildingPreset b) { return (Missing(b) == need) && Allowed(b, tile)
                 && !(Plugin.LandmarkMode.Value == "Centre" && Protected(b)); }).ToList();
-            if (croll.Count > 0)
+            if (rollCandidates.Count > 0)
             {
                 // The extra constant makes this hash differ from the one in Pick, so the roll and
                 // later picks on the same tile do not share an index.
@@ -576,20 +575,20 @@ internal static class Swaps
                     // towards the edge: the type whose floors come
                     // nearest the aim for this distance, one of the
                     // three nearest when Random Buildings is on
-                    int lo = croll.Min(Floors);
-                    int hi = croll.Max(Floors);
+                    int lo = rollCandidates.Min(Floors);
+                    int hi = rollCandidates.Max(Floors);
                     // Max(0.5, maxPlay) keeps the division finite when every playable tile sits at
                     // the middle.
                     float d = 1f - Mathf.Clamp01(Dist(c) / Math.Max(0.5f, maxPlay));
                     float aim = lo + d * (hi - lo);
-                    List<BuildingPreset> near = croll
+                    List<BuildingPreset> near = rollCandidates
                         .OrderBy(delegate (BuildingPreset b) { return Math.Abs(Floors(b) - aim); })
                         .ThenBy(delegate (BuildingPreset b) { return b.name; })
                         .Take(Plugin.RandomBuildings.Value ? 3 : 1).ToList();
                     preset = near[(h & int.MaxValue) % near.Count];
                     heightDone++;
                 }
-                else preset = croll[(h & int.MaxValue) % croll.Count];
+                else preset = rollCandidates[(h & int.MaxValue) % rollCandidates.Count];
                 // A tile counts as rolled only under Random Buildings; the height ladder counts
                 // its own tiles in heightDone.
                 if (Plugin.RandomBuildings.Value)
@@ -601,7 +600,7 @@ internal static class Swaps
         }
         // Runs after the roll, so an inner tile can be taken over whatever the roll chose, unless
         // that choice is already a Centre First type.
-        if (!plazaTile && Plugin.LandmarkMode.Value == "Centre"
+        if (!onPlaza && Plugin.LandmarkMode.Value == "Centre"
             && inner.Contains(c) && !Named(preset, Plugin.CentreFirst.Value))
         {
             // a Centre First type not placed yet takes an inner tile,
@@ -610,7 +609,7 @@ internal static class Swaps
             if (protectedB != null) { preset = protectedB; centreDone++; centreUsed.Add(protectedB.name + " " + c.x + "," + c.y); }
         }
 
-        if (plazaTile)
+        if (onPlaza)
         {
             // The plaza tile takes a plaza-named type picked by position hash; if none is allowed,
             // the earlier choice stays.
@@ -624,19 +623,19 @@ internal static class Swaps
             // a night-life type allowed here; an eatery only below its
             // hard limit and not right next to another eatery. None
             // allowed: the game's pick stays
-            BuildingPreset pz = Pick(pool.Where(delegate (BuildingPreset b)
+            BuildingPreset night = Pick(pool.Where(delegate (BuildingPreset b)
             { return Named(b, Plugin.NightNames.Value) && Allowed(b, tile)
                 && (!IsEatery(b) || ((b.hardLimit <= 0 || ByName(b.name) < b.hardLimit)
                     && NearestEatery(c) >= EateryGap)); }).ToList(), tile);
-            if (pz != null) { preset = pz; nightDone++; nightNamesUsed.Add(pz.name); }
+            if (night != null) { preset = night; nightDone++; nightNamesUsed.Add(night.name); }
         }
         // must-have types stay: neighbours are only varied between
         // optional types
-        if (Plugin.VariedNeighbours.Value && !MustHave(preset) && !plazaTile)
+        if (Plugin.VariedNeighbours.Value && !MustHave(preset) && !onPlaza)
         {
             // Only neighbours already set up can be compared; tiles placed later are checked when
             // their own turn comes.
-            List<BuildingPreset> near = Next(c).Where(placed.ContainsKey).Select(delegate (Vector2Int n) { return placed[n]; }).ToList();
+            List<BuildingPreset> near = SideNeighbours(c).Where(placed.ContainsKey).Select(delegate (Vector2Int n) { return placed[n]; }).ToList();
             BuildingPreset cur = preset;
             if (near.Any(delegate (BuildingPreset n) { return n.Pointer == cur.Pointer; }))
             {
@@ -647,10 +646,10 @@ internal static class Swaps
                 if (alt != null) { preset = alt; variedDone++; }
             }
         }
-        if (!plazaTile) PlazaSwapStep(tile, ref preset);
+        if (!onPlaza) PlazaSwapStep(tile, ref preset);
         // Count above zero limits this to repeats. A type still short of its minimum is never
         // moved away.
-        if (Plugin.SpreadSame.Value && !plazaTile && Count(preset) > 0 && !Missing(preset))
+        if (Plugin.SpreadSame.Value && !onPlaza && Count(preset) > 0 && !Missing(preset))
         {
             // a repeat standing next to its own kind becomes a type none
             // of the eight neighbours has. A type the city still needs
@@ -667,11 +666,11 @@ internal static class Swaps
                 if (alt != null) { preset = alt; spreadDone++; }
             }
         }
-        if (Plugin.SpreadSame.Value && !plazaTile)
+        if (Plugin.SpreadSame.Value && !onPlaza)
             EaterySpread(tile, ref preset);
         // one copy of each type before any repeat, before the parks
-        if (Plugin.AllTypes.Value && !AllTypes.Small && !plazaTile) OneEachFirst(tile, ref preset);
-        if (!plazaTile) ParkLast(tile, ref preset);
+        if (Plugin.AllTypes.Value && !AllTypes.Small && !onPlaza) OneEachFirst(tile, ref preset);
+        if (!onPlaza) ParkLast(tile, ref preset);
         // Runs for every tile, the plaza tile included, so a second city hall never stands.
         OneHall(tile, ref preset);
     }
@@ -687,12 +686,12 @@ internal static class Swaps
         foreach (BuildingPreset b in placed.Values) if (IsHall(b)) have++;
         // The first city hall always stays.
         if (have < 1) return;
-        // This local pool hides the field; it reads the same list through the Pool property.
-        List<BuildingPreset> pool = Swaps.Pool.Where(delegate (BuildingPreset b) { return !IsHall(b) && !b.boundary && !b.boundaryCorner && Allowed(b, tile); }).ToList();
-        List<BuildingPreset> need = pool.Where(delegate (BuildingPreset b) { return ByName(b.name) < AllTypes.Required(b); }).ToList();
+        // The types allowed here other than halls, read from the pool through the Pool property.
+        List<BuildingPreset> allowed = Swaps.Pool.Where(delegate (BuildingPreset b) { return !IsHall(b) && !b.boundary && !b.boundaryCorner && Allowed(b, tile); }).ToList();
+        List<BuildingPreset> need = allowed.Where(delegate (BuildingPreset b) { return ByName(b.name) < AllTypes.Required(b); }).ToList();
         // Types placed fewer times than AllTypes.Required gives come first; when there are none,
         // any allowed type is used.
-        BuildingPreset alt = Pick(need.Count > 0 ? need : pool, tile);
+        BuildingPreset alt = Pick(need.Count > 0 ? need : allowed, tile);
         if (alt == null) return;
         Plugin.Find("[HALLS] " + tile.cityCoord.x + "," + tile.cityCoord.y + ": second " + preset.name + " -> " + alt.name);
         preset = alt;
@@ -775,8 +774,8 @@ internal static class Swaps
             // Candidates have no copy by name yet; those with a required count of at least one are
             // preferred.
             List<BuildingPreset> later = pool.Where(delegate (BuildingPreset b) { return !b.boundary && !b.boundaryCorner && ByName(b.name) == 0 && Allowed(b, tile); }).ToList();
-            List<BuildingPreset> later1 = later.Where(delegate (BuildingPreset b) { return AllTypes.Required(b) >= 1; }).ToList();
-            BuildingPreset alt = Pick(later1.Count > 0 ? later1 : later, tile);
+            List<BuildingPreset> laterRequired = later.Where(delegate (BuildingPreset b) { return AllTypes.Required(b) >= 1; }).ToList();
+            BuildingPreset alt = Pick(laterRequired.Count > 0 ? laterRequired : later, tile);
             if (alt != null) { oneSwapped++; Plugin.Find("[ONEEACH] " + c.x + "," + c.y + ": " + same.name + " already has " + ByName(same.name) + ", " + alt.name + " (none yet) here instead"); preset = alt; }
         }
         // Logs the first appearance of each type in placement order, whether it came from the game
@@ -831,11 +830,11 @@ internal static class Swaps
             if (free < need + 8) { eateryKept++; Plugin.Find("[EATERY] kept " + ask.name + " at " + c.x + "," + c.y + ": " + near + " from another eatery, but only " + free + " tiles left for " + need + " required copies"); return; }
         }
         // A non-eatery type the city still needs comes first.
-        List<BuildingPreset> pz = pool.Where(delegate (BuildingPreset b)
+        List<BuildingPreset> candidates = pool.Where(delegate (BuildingPreset b)
             { return !IsEatery(b) && Missing(b) && Allowed(b, tile); }).ToList();
         // nothing the city still needs allowed here: an optional type
-        if (pz.Count == 0) pz = pool.Where(delegate (BuildingPreset b) { return !IsEatery(b) && !MustHave(b) && !Named(b, Plugin.PlazaNames.Value) && Allowed(b, tile); }).ToList();
-        BuildingPreset alt = Pick(pz, tile);
+        if (candidates.Count == 0) candidates = pool.Where(delegate (BuildingPreset b) { return !IsEatery(b) && !MustHave(b) && !Named(b, Plugin.PlazaNames.Value) && Allowed(b, tile); }).ToList();
+        BuildingPreset alt = Pick(candidates, tile);
         if (alt == null) { eateryKept++; Plugin.Find("[EATERY] kept " + ask.name + " at " + c.x + "," + c.y + ": " + near + " from another eatery, nothing else allowed on this tile"); return; }
         preset = alt; eateryMoved++;
         Plugin.Find("[EATERY] " + ask.name + " at " + c.x + "," + c.y
@@ -963,12 +962,12 @@ internal static class Swaps
                 .Where(delegate (KeyValuePair<Vector2Int, BuildingPreset> kv) { return !Edge(kv.Key) && Protected(kv.Value); }).ToList();
             // Average distance over every placed playable tile; the protected types must sit
             // nearer than this for Centre to pass.
-            float ringAvg = placed.Keys.Where(delegate (Vector2Int k) { return !Edge(k); }).Select(Dist).DefaultIfEmpty(0).Average();
+            float playableAvg = placed.Keys.Where(delegate (Vector2Int k) { return !Edge(k); }).Select(Dist).DefaultIfEmpty(0).Average();
             // 99 when no protected type is placed, so the Centre check fails.
             float protAvg = prot.Count > 0 ? prot.Average(delegate (KeyValuePair<Vector2Int, BuildingPreset> kv) { return Dist(kv.Key); }) : 99f;
-            bool ok = landmarks.Count > 0 && (mode != "Centre" || protAvg < ringAvg);
+            bool ok = landmarks.Count > 0 && (mode != "Centre" || protAvg < playableAvg);
             if (mode == "Centre") Plugin.Find("Landmarks Centre check: " + Plugin.CentreFirst.Value + " types average "
-                + protAvg.ToString("0.0") + " tiles from the centre, playable tiles average " + ringAvg.ToString("0.0"));
+                + protAvg.ToString("0.0") + " tiles from the centre, playable tiles average " + playableAvg.ToString("0.0"));
             Results.Add("Landmarks " + mode, ok, landmarks.Count == 0 ? "no must-have building was placed"
                 : "must-haves at average " + avg.ToString("0.0") + " tiles from the centre (city reaches "
                     + maxD.ToString("0.0") + ")" + (centreDone > 0 ? ", inner ring: " + string.Join(", ", centreUsed) : "")
@@ -1021,11 +1020,11 @@ internal static class Swaps
         {
             // who is at the centre against who is at the edge, from
             // the finished city: status as results, numbers as notes
-            List<KeyValuePair<Vector2Int, CityTile>> ring = tiles.Where(delegate (KeyValuePair<Vector2Int, CityTile> kv) { return !Edge(kv.Key); }).ToList();
+            List<KeyValuePair<Vector2Int, CityTile>> playableTiles = tiles.Where(delegate (KeyValuePair<Vector2Int, CityTile> kv) { return !Edge(kv.Key); }).ToList();
             // Split at half of maxD: with maxD 6, tiles within 3 of the middle are the centre and
             // the rest are the edge.
-            List<KeyValuePair<Vector2Int, CityTile>> middle = ring.Where(delegate (KeyValuePair<Vector2Int, CityTile> kv) { return Dist(kv.Key) <= maxD / 2f; }).ToList();
-            List<KeyValuePair<Vector2Int, CityTile>> edge = ring.Where(delegate (KeyValuePair<Vector2Int, CityTile> kv) { return Dist(kv.Key) > maxD / 2f; }).ToList();
+            List<KeyValuePair<Vector2Int, CityTile>> middle = playableTiles.Where(delegate (KeyValuePair<Vector2Int, CityTile> kv) { return Dist(kv.Key) <= maxD / 2f; }).ToList();
+            List<KeyValuePair<Vector2Int, CityTile>> edge = playableTiles.Where(delegate (KeyValuePair<Vector2Int, CityTile> kv) { return Dist(kv.Key) > maxD / 2f; }).ToList();
             if (middle.Count > 0 && edge.Count > 0)
             {
                 if (Plugin.HeightGradient.Value)
