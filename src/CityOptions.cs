@@ -166,8 +166,8 @@ static class CityOptions
                 UiText.FitAll(firstPage[i]);
                 var row = firstPage[i].GetComponent<DropdownController>();
                 // The game row's On button serves as the model for each button of the strip.
-                var on = switchRow.GetComponent<ToggleController>();
-                if (row != null && on?.onButton != null)
+                var gameToggle = switchRow.GetComponent<ToggleController>();
+                if (row != null && gameToggle?.onButton != null)
                 {
                     var opts = OptionsOf(row);
                     if (opts != null && ButtonStrip.Fits(opts, 40))
@@ -177,7 +177,7 @@ static class CityOptions
                         // The strip reads its options and current value through delegates, so it
                         // follows later changes to the setting. It falls back to the options
                         // captured now if the key yields none.
-                        ButtonStrip.Make(row, on.onButton.gameObject, () => OptionsOf(row) ?? opts,
+                        ButtonStrip.Make(row, gameToggle.onButton.gameObject, () => OptionsOf(row) ?? opts,
                                          () => CurrentOf(row), extra);
                         if (extra > 0f)
                         {
@@ -332,15 +332,15 @@ static class CityOptions
                 Fix(sel);
             foreach (var sel in rowParts)
                 Fix(sel);
-            int cityRows = 0;  // parts whose up went to the list now go up to the row
+            int redirected = 0;  // parts whose up went to the list now go up to the row
             // Scans every active selectable under the row's root canvas. Parts whose up led to any
-            // list part are redirected to the row, and cityRows counts them for the log.
+            // list part are redirected to the row, and redirected counts them for the log.
             foreach (var sel in floodLoadRow.transform.root.GetComponentsInChildren<Selectable>(false))
                 if (!IsIn(listParts, sel) && !IsIn(rowParts, sel) && IsIn(listParts, sel.navigation.selectOnUp))
-                { Fix(sel); cityRows++; }
+                { Fix(sel); redirected++; }
             Plugin.Find($"load city row linked for the controller ({why}): list parts "
                         + $"{string.Join("/", listParts.ConvertAll(x => x.name))} down -> {rowParts[0].name}, "
-                        + $"row down -> {(belowList != null ? belowList.name : "nothing yet")}, {cityRows} parts now go up to the row");
+                        + $"row down -> {(belowList != null ? belowList.name : "nothing yet")}, {redirected} parts now go up to the row");
         }
         catch (Exception e)
         {
